@@ -116,6 +116,7 @@ namespace com.daldator.eqall.custom
                     catch (Exception exDec)
                     {
                         System.Windows.Forms.MessageBox.Show("Error installing openH264.dll. Setup will be interrupted.\n" + exDec.Message + "\nWARNING: H.264 Video Codec will not be available.", "eQall", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                        bError = true;
                     }
                     // Delete the file now
                     try
