@@ -345,7 +345,7 @@ namespace com.daldator.eqall.windows
             _linphoneService.PlayDtmf((char)e.Key, 250);
         }
 
-        private void OnResetToDefaultConfiguration()
+        internal void OnResetToDefaultConfiguration()
         {
             if(defaultConfigRequest)return;
             defaultConfigRequest = true;
@@ -548,7 +548,7 @@ namespace com.daldator.eqall.windows
             _flashWindowHelper?.StopFlashing();
             // Tones are stopped only when the failed call is the foreground one, so a background
             // call ending does not silence the current call's ringing.
-            if (_mainViewModel.CallsModel.ForegroundCall.Equals(e))
+            if (Equals(_mainViewModel.CallsModel.ForegroundCall, e))
             {
                 ServiceManager.Instance.SoundService.StopRingBackTone();
                 ServiceManager.Instance.SoundService.StopRingTone();
@@ -562,7 +562,7 @@ namespace com.daldator.eqall.windows
             _notificationManager.HideNotification(e);
             // Same rule as OnCallFailed: only the foreground call's end stops ring and ringback
             // tones.
-            if (_mainViewModel.CallsModel.ForegroundCall.Equals(e))
+            if (Equals(_mainViewModel.CallsModel.ForegroundCall, e))
             {
                 ServiceManager.Instance.SoundService.StopRingBackTone();
                 ServiceManager.Instance.SoundService.StopRingTone();

@@ -13,7 +13,7 @@ namespace com.daldator.eqall.windows.Args
 
         public bool DoBlindTransfer { get; set; }
 
-        public MakeCallEventArgs(string dialString, bool isVideoOn)
+        public MakeCallEventArgs(string dialString, bool isVideoOn = false)
         {
             DialString = dialString;
             IsVideoOn = isVideoOn;          

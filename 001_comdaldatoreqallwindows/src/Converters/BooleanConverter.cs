@@ -129,13 +129,11 @@ namespace com.daldator.eqall.windows.Converters
                         return "Very Bad";
                         
 
-                    // Bad and VeryBad share the same label, so the labels lag one step behind the
-                    // enum names.
                     case QualityIndicator.Bad:
-                        return "Very Bad";
+                        return "Bad";
 
                     case QualityIndicator.Poor:
-                        return "Bad";
+                        return "Poor";
 
                     case QualityIndicator.Average:
                         return "Satisfactory";

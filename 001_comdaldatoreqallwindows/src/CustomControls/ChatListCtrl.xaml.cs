@@ -5,8 +5,6 @@ using System.Windows.Controls;
 
 namespace com.daldator.eqall.windows.CustomControls
 {
-    using UI = Tools.UICommon;
-
     /// <summary>
     /// Interaction logic for ChatListCtrl.xaml
     /// </summary>

@@ -2,8 +2,6 @@ using com.daldator.eqall.windows.Args;
 using com.daldator.eqall.windows.Model;
 using com.daldator.eqall.windows.Services;
 using com.daldator.eqall.windows.ViewModel;
-using com.daldator.eqall.windows.Extensions;
-using com.daldator.eqall.windows.Utils;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,9 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using WForms=System.Windows.Forms.Keys;
-using com.daldator.eqall.windows.Model.LocalContact;
-using com.daldator.eqall.windows.Db;
-using com.daldator.eqall.windows.VideoControls;
 using System.Timers;
 using System.Linq;
 
@@ -350,8 +345,8 @@ namespace com.daldator.eqall.windows.CustomControls
 				case Key.Multiply:
 					PerformClick("*", true);
 					break;
-				// D3 maps to the pound key whether or not Shift is held.
-				case Key.D3:
+				// Shift+3 is the pound key.
+				case Key.D3 when (Keyboard.Modifiers & ModifierKeys.Shift) != 0:
 					PerformClick("#", true);
 					break;
 			}

@@ -1,7 +1,6 @@
 using com.daldator.eqall.windows.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
-using com.daldator.eqall.windows.Common;
 
 namespace com.daldator.eqall.windows.CustomControls
 {

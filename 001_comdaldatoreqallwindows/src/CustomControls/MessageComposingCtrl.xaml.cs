@@ -1,5 +1,5 @@
 using com.daldator.eqall.core.Model;
-using com.daldator.eqall.windows.Tools;
+using com.daldator.eqall.windows.CustomControls.Messaging;
 using com.daldator.eqall.windows.ViewModel;
 using System;
 using System.Threading;
@@ -156,12 +156,12 @@ namespace com.daldator.eqall.windows.CustomControls
                 // Remember current message and make sure we restore the same conversation at the top
                 // of the list
 
-                ChatMessage selected = null;
+                BaseChatMessageItem selected = null;
                 // The item at index 1 is the anchor kept in view after older messages are added
                 // above it. With fewer than two items the selection is cleared.
                 if (MessageListView.Items.Count > 1)
                 {
-                    selected = MessageListView.Items[1] as ChatMessage;
+                    selected = MessageListView.Items[1] as BaseChatMessageItem;
                 }
 
                 ComposingModel.LoadMoreMessages(Services.ServiceManager.Instance.ChatService.MessageHistoryRange);

@@ -504,7 +504,7 @@ namespace com.daldator.eqall.windows.Services
             Account account = ServiceManager.Instance.AccountService.FindAccount(args.EventOrigin.AccountId);
             if (account == null)
             {
-                System.Console.WriteLine("WARNING Null account on publish state changed. " + args.EventOrigin.From.Username + "@" + App.DefaultAccount.DefaultDomain);
+                System.Console.WriteLine("WARNING Null account on publish state changed. " + args.EventOrigin.From.Username + "@" + args.EventOrigin.From.Domain);
                 return;
             }
             var registrator = AccountRegistratorList.Where(r =>
@@ -656,9 +656,8 @@ namespace com.daldator.eqall.windows.Services
             }
             if (!e.RefreshOp && e.RegisterOp)
             {
-                // Sender is the AccountRegistrator, so the "as Account" cast gives null. Listeners
-                // get a null sender.
-                AccountRegistered?.Invoke(sender as Account, e.IsSuccess);
+                // Sender is the AccountRegistrator; listeners get its account.
+                AccountRegistered?.Invoke((sender as AccountRegistrator)?.Account, e.IsSuccess);
             }
         }
 
@@ -1386,6 +1385,7 @@ namespace com.daldator.eqall.windows.Services
             {
                 var args = new AutoProvisioningCompletedEventArgs(false);
                 args.ErrorMessage = ex.Message;
+                args.URI = uri;
                 AutoProvisionCompleted?.Invoke(ex, args);
             }
         }

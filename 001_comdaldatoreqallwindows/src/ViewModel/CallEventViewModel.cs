@@ -233,8 +233,8 @@ namespace com.daldator.eqall.windows.ViewModel
                 ContactModel = new ContactViewModel(contactModel.Contact);
                else
                    ContactModel = new ContactViewModel(contactModel.PhonebookContact, contactModel.Account);
-               // This must run after ContactModel is assigned. AllowAddContact is set after
-               // UpdateParams in both branches, so the final value is decided here.
+               // This must run after ContactModel is assigned. For an unknown caller UpdateParams
+               // runs last, so the service codes keep "Add contact" off.
                UpdateParams(contactModel.ContactUI);
                ContactModel.ViewModelID = contactModel.ViewModelID;
                ContactModel.Avatar = contactModel.Avatar;
@@ -245,8 +245,8 @@ namespace com.daldator.eqall.windows.ViewModel
                ContactModel = new ContactViewModel(new Contact(new ContactID(CallEvent.Username)));
                string name = string.IsNullOrEmpty(CallEvent.DisplayName) ? CallEvent.Username : CallEvent.DisplayName;
 
-               UpdateParams(name);
                AllowAddContact = true;
+               UpdateParams(name);
            }
         }
 

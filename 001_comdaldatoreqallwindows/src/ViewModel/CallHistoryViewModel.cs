@@ -99,6 +99,7 @@ namespace com.daldator.eqall.windows.ViewModel
 					{
 						callItem.Model.ContactModel.ContactUI = e.ContactUI;
 						callItem.Model.ContactModel.Avatar = e.Avatar;
+						callItem.Model.DisplayName = e.ContactUI;
 						viewNeedsRefreshing = true;
 					}
 				}
@@ -155,9 +156,10 @@ namespace com.daldator.eqall.windows.ViewModel
                 UnseenMissedCallsCount = 0;
 
                 // A null account empties the list and reports a zero count, and returns before
-                // DataLoadCompleted is set back to true.
+                // DataLoadCompleted is set back to true; filtering is switched on again.
                 if (account == null)
                 {
+                    _disableFiltering = false;
                     Calls.Clear();
                     MissedCallsCountChanged?.Invoke(this, EventArgs.Empty);
                     return;

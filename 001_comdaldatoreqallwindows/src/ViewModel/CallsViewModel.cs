@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using com.daldator.eqall.core.Events;
 using com.daldator.eqall.core.Model.Configuration;
 using com.daldator.eqall.core.Services;
-using com.daldator.eqall.video;
 using com.daldator.eqall.windows.Enums;
 using com.daldator.eqall.core.linphone;
 using com.daldator.eqall.windows.Args;
@@ -1012,6 +1011,8 @@ namespace com.daldator.eqall.windows.ViewModel
                 if (isForeground)
                 {
                     ForegroundCall = _callsList.Count > 0 ? _callsList[0] : null;
+                    if (ForegroundCall != null)
+                        ForegroundCall.IsForeground = true;
                 }
                 remainCallsCount = _callsList.Count;
             }
@@ -1111,9 +1112,7 @@ namespace com.daldator.eqall.windows.ViewModel
         public void SubscribeForEvents()
         {
             _linphoneService.OnHoldStateChangedEvent += OnHoldStateChanged;
-            // This removes the camera mute handler instead of adding it, so OnCameraMuted gets no
-            // events from this subscription.
-            _linphoneService.OnCameraMuteEvent -= OnCameraMuted;
+            _linphoneService.OnCameraMuteEvent += OnCameraMuted;
             _linphoneService.CallStateChangedEvent += OnCallStateChanged;
             _linphoneService.ErrorEvent += OnErrorEvent;
             _linphoneService.OnConferenceStarted += ConferenceStarted;
@@ -1211,23 +1210,23 @@ namespace com.daldator.eqall.windows.ViewModel
                         //convert e.CallQuality to QualityIndicator
                         if (e.CallQuality >= 4.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Exceptional;
+                            vm.CallQuality = QualityIndicator.Excellent;
                         }
                         else if (e.CallQuality >= 3.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Great;
+                            vm.CallQuality = QualityIndicator.Average;
                         }
                         else if (e.CallQuality >= 2.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Average;
+                            vm.CallQuality = QualityIndicator.Poor;
                         }
                         else if (e.CallQuality >= 1.0f)
                         {
-                            vm.CallQuality = QualityIndicator.FairlyBad;
+                            vm.CallQuality = QualityIndicator.Bad;
                         }
                         else if (e.CallQuality >= 0.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Bad;
+                            vm.CallQuality = QualityIndicator.VeryBad;
                         }
                         else
                         {
@@ -1300,7 +1299,7 @@ namespace com.daldator.eqall.windows.ViewModel
             CallViewModel vm = FindCallViewModel(e.LcCall);
             if (vm != null)
             {
-                vm.IsVideoOn = e.IsMuted;
+                vm.IsVideoOn = !e.IsMuted;
                 AudioVideoSettingsUpdated?.Invoke(this, vm);
             }
         }
@@ -1477,11 +1476,12 @@ namespace com.daldator.eqall.windows.ViewModel
             bool isTimedout = false;
             callViewModel.OnClosed(ref isTimedout, call.LinphoneMessage, call.SipErrorCode, true);
 
-            // This locks on errorCallQueue itself, while OnCallStateError and DeferedHideOnError
-            // lock on deferredLock around the same queue.
-            lock (errorCallQueue)
+            // Queued like a failed call, so DeferedHideOnError removes it once the timer elapses.
+            lock (deferredLock)
             {
                 errorCallQueue.Enqueue(callViewModel);
+                deferredHideTimer.Interval = TimeSpan.FromMilliseconds(DECLINE_WAIT_TIMEOUT);
+                deferredHideTimer.Start();
             }
             ServiceManager.Instance.SoundService.StopRingBackTone();
             ServiceManager.Instance.SoundService.StopRingTone();
@@ -1636,18 +1636,18 @@ namespace com.daldator.eqall.windows.ViewModel
                 ServiceManager.Instance.FindAccountRegistrator(call.Account);
                 ServiceManager.Instance.LinphoneService.UpdateMediaSettings(call.Account);
                 double val;
-                // Gains are stored as percentages from 0 to 100, with 50 as the default and the
+                // Gains are stored as percentages from 0 to 100, with 100 as the default and the
                 // fallback for unparsable text. The core expects a fraction, so a stored "75"
                 // becomes 0.75.
-                if (!double.TryParse(ServiceManager.Instance.ConfigurationService.Get(ConfSection.GENERAL, ConfEntry.MicrophoneGain, "50"), out val))
+                if (!double.TryParse(ServiceManager.Instance.ConfigurationService.Get(ConfSection.GENERAL, ConfEntry.MicrophoneGain, "100"), out val))
                 {
-                    val = 50;
+                    val = 100;
                 }
              ServiceManager.Instance.LinphoneService.SetMicrophoneGain((float)(val / 100));
                 
-                if (!double.TryParse(ServiceManager.Instance.ConfigurationService.Get(ConfSection.GENERAL, ConfEntry.SpeakerVolume, "50"), out val))
+                if (!double.TryParse(ServiceManager.Instance.ConfigurationService.Get(ConfSection.GENERAL, ConfEntry.SpeakerVolume, "100"), out val))
                 {
-                    val = 50;
+                    val = 100;
                 }
                 ServiceManager.Instance.LinphoneService.SetSpeakerVolume((float)(val / 100));
             }
@@ -1819,7 +1819,9 @@ namespace com.daldator.eqall.windows.ViewModel
 
         private bool CanToggleRecord(object arg)
         {
-            return false;
+            if (ForegroundCall == null)
+                return false;
+            return (ForegroundCall.CallState == CallState.StreamsRunning);
         }
 
         private void ToggleRecordAction(object args)

@@ -184,6 +184,14 @@ namespace com.daldator.eqall.windows.ViewModel
             ClearMessages();
         }
 
+        private void ClearMessages()
+        {
+            lock (Messages)
+            {
+                Messages.Clear();
+            }
+        }
+
         internal void SetChatScrollPos(int pos)
         {
             if (Chat != null)
@@ -251,6 +259,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 SetActiveChatContact(null, ReceiverAddress, null);
             }
             SendSimpleMessage(Chat, MessageText, MessageContentType.Text);
+            MessageText = string.Empty;
         }
         
         internal void ReplyMessageAction(ChatMessageViewModel model)
@@ -268,15 +277,13 @@ namespace com.daldator.eqall.windows.ViewModel
         private bool SendSimpleMessage(Chat chat, string message, MessageContentType contentType =MessageContentType.Text)
         {
             // Sending is only queued here. The actual send runs in OnSendMessage when the
-            // processor raises MessageSent, after SubscribeForEvents has started it. The input box
-            // is cleared right away, before the send happens.
+            // processor raises MessageSent, after SubscribeForEvents has started it.
             _messageProcessor.EnqueueInput(new ChatMessageViewModel()
             {
                 Chat = chat,
                 MessageText = message,
                 ContentType = contentType
             });
-            MessageText = string.Empty;
             return true;
         }
         public string ReceiverAddress

@@ -6,7 +6,6 @@ using com.daldator.eqall.windows.Args;
 using com.daldator.eqall.windows.Events;
 using com.daldator.eqall.windows.Model;
 using System.Windows;
-using com.daldator.eqall.core.Constants;
 
 namespace com.daldator.eqall.windows.ViewModel
 {

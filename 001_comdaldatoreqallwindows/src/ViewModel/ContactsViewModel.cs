@@ -11,7 +11,6 @@ using com.daldator.eqall.windows.Services;
 using System.Windows.Data;
 using System.Threading;
 using com.daldator.eqall.windows.Args;
-using com.daldator.eqall.windows.Commands;
 using com.daldator.eqall.core.Extensions;
 using Microsoft.Win32;
 using com.daldator.eqall.windows.Model;
@@ -198,16 +197,12 @@ namespace com.daldator.eqall.windows.ViewModel
                 // Contact is deleted from favorites
                 if (fn != null)
                 {
-                    // With isFavorite true, this removes the first favorite row found for that
-                    // contact.
-                    if (fn.Contact != null)
+                    // The favorite row of this very phone goes, with its own call and chat handlers.
+                    fn.Model?.RemoveMakeCallMethod(MakeCallRequested);
+                    fn.Model?.RemoveStartChatMethod(StartChatRequested);
+                    lock (Contacts)
                     {
-                        this.RemoveContactModel(fn.Contact, null, true);
-                    }
-
-                    if (fn.PhoneBookContact != null)
-                    {
-                        this.RemoveContactModel(null, fn.PhoneBookContact, true);
+                        Contacts.Remove(fn);
                     }
                 }
 
@@ -277,13 +272,13 @@ namespace com.daldator.eqall.windows.ViewModel
             }
 
             LOG.Info("OnAccount Changed. Current Phonebook Uid = " + _currentPhonebookDeviceUid);
-            // When the new account's AccountID equals the stored phonebook uid, nothing is cleared
+            // When the new account's UnitID equals the stored phonebook uid, nothing is cleared
             // or reloaded. Otherwise the old account's phonebook rows go, and the uid is reset.
             if (e.OldDefaultAccount != null)
             {
                 if (e.NewDefaultAccount != null)
                 {
-                    if (e.NewDefaultAccount.AccountID == _currentPhonebookDeviceUid)
+                    if (e.NewDefaultAccount.UnitID == _currentPhonebookDeviceUid)
                     {
                         return;
                     }
@@ -522,7 +517,7 @@ namespace com.daldator.eqall.windows.ViewModel
                     shortName = userName;
                 }
 
-                ServiceManager.Instance.ContactService.AddLinphoneContact(vCard.FormattedName, shortName, userName);
+                ServiceManager.Instance.ContactService.AddLinphoneContact(vCard.FormattedName, shortName, App.DefaultDomain);
             }
         }
 
@@ -596,15 +591,21 @@ namespace com.daldator.eqall.windows.ViewModel
                 }));
                 return;
             }
-            // Adds the contact only if it is not listed yet. The view is refreshed either way, so
-            // edits show up.
-            if (FindContact(e.Contact) == null)
+            // Adds the contact only if it is not listed yet; a listed one takes the edited name and
+            // avatar, and the history follows. The view is refreshed either way.
+            var row = FindContact(e.Contact);
+            if (row == null)
             {
                 var model = _contactsService.FindContact(e.Contact);
                 if (model != null)
                 {
                     AddContact(model, true);
                 }
+            }
+            else
+            {
+                row.Model.UpdateFromContact();
+                ContactViewModelUpdated?.Invoke(this, row.Model);
             }
             ContactsListView?.Refresh();
         }

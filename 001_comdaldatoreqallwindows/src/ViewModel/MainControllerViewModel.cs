@@ -7,9 +7,7 @@ using com.daldator.eqall.core.Interfaces;
 using com.daldator.eqall.core.linphone;
 using com.daldator.eqall.core.Model;
 using com.daldator.eqall.windows.Args;
-using com.daldator.eqall.windows.Constants;
 using com.daldator.eqall.windows.Enums;
-using com.daldator.eqall.windows.OpenSource.Linphone;
 using com.daldator.eqall.windows.Services;
 using com.daldator.eqall.windows.Utilities;
 
@@ -65,7 +63,7 @@ namespace com.daldator.eqall.windows.ViewModel
         /// </summary>
         private void OnMissedCallsCountChanged(object callEvent, EventArgs args)
         {
-            if (NavigationModel.ActivePage == NavigationType.History)
+            if (NavigationModel.ActivePage == NavigationType.Recents)
             {
                 HistoryModel.ResetLastMissedCallTime();
             }

@@ -156,8 +156,8 @@ namespace com.daldator.eqall.windows.ViewModel
 
         private void SetDefaultNumberAction(object args)
         {
-            // A boolean parameter sets or clears the default; any other parameter, null included,
-            // means make it the default.
+            // A boolean parameter tells whether the choice is also stored (false when a stored
+            // default is only shown); any other parameter, null included, stores it.
             var setDefault = true;
             if(args is Boolean)
             {

@@ -1,4 +1,3 @@
-using com.daldator.eqall.core.Utils;
 using com.daldator.eqall.video;
 using com.daldator.eqall.windows.Services;
 using System.Windows;
@@ -12,7 +11,8 @@ namespace com.daldator.eqall.windows.Views
     public partial class ScreenOverlayWindow : Window
     {
         /// <summary>
-        /// Holds no logic of its own; its XAML declares only the bare window element.
+        /// A transparent, topmost window over the work area. Its unnamed NotificationArea shows
+        /// the popups of NotificationManager, with the templates the selector looks up.
         /// </summary>
         public ScreenOverlayWindow()
         {

@@ -16,8 +16,10 @@ using com.daldator.eqall.windows.ViewModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
+using System.Windows.Threading;
 
 using winForms = System.Windows.Forms;
+using Call = com.daldator.eqall.core.Model.Call;
 
 
 namespace com.daldator.eqall.windows.Views
@@ -38,6 +40,25 @@ namespace com.daldator.eqall.windows.Views
         public VideoView() : base(ECallWindowType.REMOTE_VIDEO_VIEW)
         {
             InitializeComponent();
+            IsVisibleChanged += OnVisibilityChanged;
+        }
+
+        /// <summary>
+        /// The call handlers skip display work while the window is hidden, so showing it replays
+        /// the connected and streams-running steps for the attached call once the layout is done.
+        /// </summary>
+        private void OnVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (!IsVisible || ctrlCall.CallModel == null)
+                return;
+
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() =>
+            {
+                if (!IsVisible || ctrlCall.CallModel == null)
+                    return;
+                OnConncted(this, ctrlCall.CallModel);
+                OnStreamsRunning(this, ctrlCall.CallModel);
+            }));
         }
 
         public VideoView(MainControllerViewModel vm)
@@ -226,7 +247,7 @@ namespace com.daldator.eqall.windows.Views
             }
             catch (Exception ex)
             {
-                Console.WriteLine("RearrangeUICallView", ex);
+                Console.WriteLine("RearrangeUICallView: " + ex);
             }
         }
 
@@ -537,13 +558,38 @@ namespace com.daldator.eqall.windows.Views
 
         #region ICallSubscriber Members
 
+        /// <summary>
+        /// Raised on the engine's thread. The calls model has no event for a local update
+        /// (Updating), so that state is taken here.
+        /// </summary>
         public void OnCallStateChanged(Call call)
         {
+            if (call == null || call.CallState != CallState.Updating)
+                return;
 
+            ServiceManager.Instance.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                CallViewModel callViewModel = _mainViewModel.CallsModel.FindCallViewModel(call);
+                if (callViewModel != null)
+                    OnUpdating(this, callViewModel);
+            }));
         }
 
         public void SubscribeForCallsEvents(CallsViewModel callsModel)
         {
+            callsModel.OnCallConnected += OnConncted;
+            callsModel.OnCallStreamsRunning += OnStreamsRunning;
+            callsModel.OnCallRemotePaused += OnRemotePaused;
+            callsModel.OnCallResumed += OnResumed;
+            callsModel.OnCallRemoteUpdated += OnUpdated;
+            callsModel.OnCallLocalPaused += OnLocalPaused;
+            callsModel.OnCallTransferred += OnCallTransferred;
+            callsModel.OnCallTerminated += OnCallTerminated;
+            callsModel.AudioVideoSettingsUpdated += AudioVideoSettingsUpdated;
+            callsModel.CallTimerElapsed += OnCallTimerElapsed;
+            ctrlCall.SwitchSelfVideoRequested += callsModel.SwitchSelfVideo;
+            // MainWindow.UninitializeMainWindow removes it again.
+            ServiceManager.Instance.LinphoneService.CallStateChangedEvent += OnCallStateChanged;
         }
 
         void AudioVideoSettingsUpdated(object sender, CallViewModel e)
@@ -555,6 +601,17 @@ namespace com.daldator.eqall.windows.Views
 
         public void UnsubscribeFromCallsEvents(CallsViewModel callsModel)
         {
+            callsModel.OnCallConnected -= OnConncted;
+            callsModel.OnCallStreamsRunning -= OnStreamsRunning;
+            callsModel.OnCallRemotePaused -= OnRemotePaused;
+            callsModel.OnCallResumed -= OnResumed;
+            callsModel.OnCallRemoteUpdated -= OnUpdated;
+            callsModel.OnCallLocalPaused -= OnLocalPaused;
+            callsModel.OnCallTransferred -= OnCallTransferred;
+            callsModel.OnCallTerminated -= OnCallTerminated;
+            callsModel.AudioVideoSettingsUpdated -= AudioVideoSettingsUpdated;
+            callsModel.CallTimerElapsed -= OnCallTimerElapsed;
+            ctrlCall.SwitchSelfVideoRequested -= callsModel.SwitchSelfVideo;
         }
 
         private void OnCallStreamsRunning(object sender, CallViewModel e)

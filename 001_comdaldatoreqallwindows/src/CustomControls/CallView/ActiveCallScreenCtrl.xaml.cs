@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using com.daldator.eqall.windows.Args;
-using com.daldator.eqall.windows.CustomControls.CallMediaStats;
 
 namespace com.daldator.eqall.windows.CustomControls.CallView
 {
@@ -55,7 +54,7 @@ namespace com.daldator.eqall.windows.CustomControls.CallView
         /// <param name="e">i.e. Key event args containing details about the key that was pressed</param>
         internal void ReceiveKeyboardEvent(object sender, KeyEventArgs e)
         {
-            // Only the numeric keypad digits, Multiply, Return and D3 map to tones; every other
+            // Only the numeric keypad digits, Multiply, Return and Shift+3 map to tones; every other
             // key falls through to default and does nothing.
             Console.WriteLine(e.Key);
             // SetDataContext must have run before keyboard events arrive, because _viewModel is
@@ -97,9 +96,9 @@ namespace com.daldator.eqall.windows.CustomControls.CallView
                 case Key.Multiply:
                     PerformClick("*");
                     break;
-                // Return and D3 both send "#".
+                // Return and Shift+3 both send "#".
                 case Key.Return:
-                case Key.D3:
+                case Key.D3 when (Keyboard.Modifiers & ModifierKeys.Shift) != 0:
                     PerformClick("#");
                     break;
                 default:

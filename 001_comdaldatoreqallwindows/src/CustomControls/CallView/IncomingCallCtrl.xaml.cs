@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using com.daldator.eqall.windows.ViewModel;
@@ -80,6 +81,7 @@ namespace com.daldator.eqall.windows.CustomControls.CallView
             // Each call adds another handler, so repeated subscriptions to the same model stack
             // up. The model's event also holds this control until UnsubscribeFromCallsEvents runs.
             model.OnIncomingCall += OnIncomingCall;
+            model.PropertyChanged += OnCallsPropertyChanged;
         }
 
         /// <summary>
@@ -89,6 +91,7 @@ namespace com.daldator.eqall.windows.CustomControls.CallView
         public void UnsubscribeFromCallsEvents(CallsViewModel model)
         {
             model.OnIncomingCall -= OnIncomingCall;
+            model.PropertyChanged -= OnCallsPropertyChanged;
         }
 
         /// <summary>
@@ -100,6 +103,19 @@ namespace com.daldator.eqall.windows.CustomControls.CallView
         {
             // The newest incoming call replaces whatever model the control was showing.
             SetCallViewModel(e);
+        }
+
+        /// <summary>
+        /// Whenever the incoming view is shown again, the ringing call is the foreground call: after
+        /// a newer ringing call ends, the view shows the one that still rings.
+        /// </summary>
+        private void OnCallsPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            var model = sender as CallsViewModel;
+            if (e.PropertyName == "RenderIncomingCall" && model.RenderIncomingCall && model.ForegroundCall != null)
+            {
+                SetCallViewModel(model.ForegroundCall);
+            }
         }
     }
 }

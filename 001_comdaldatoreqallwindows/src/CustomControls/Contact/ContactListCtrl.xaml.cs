@@ -1,3 +1,4 @@
+using com.daldator.eqall.core.Enums;
 using com.daldator.eqall.windows.Services;
 using com.daldator.eqall.windows.ViewModel;
 using log4net;
@@ -47,14 +48,22 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
 
         private void ShowOutlookContacts(object sender, RoutedEventArgs e)
         {
+            _contactsViewModel.ContactListType = ContactType.OutLook;
         }
 
         private void ShowSipContacts(object sender, RoutedEventArgs e)
         {
+            _contactsViewModel.ContactListType = ContactType.Contact;
+        }
+
+        private void ShowPhonebookContacts(object sender, RoutedEventArgs e)
+        {
+            _contactsViewModel.ContactListType = ContactType.PhoneBook;
         }
 
         private void ShowFavoriteContacts(object sender, RoutedEventArgs e)
         {
+            _contactsViewModel.ContactListType = ContactType.Favorites;
         }
 
         /// <summary>

@@ -98,10 +98,20 @@ namespace com.daldator.eqall.windows.CustomControls.Recents
             _callsViewModel.EventSearchCriteria = SearchTextBox.Text;
         }
 
+        private void ShowAllCalls( object sender, RoutedEventArgs e )
+        {
+            _callsViewModel.CallsListType = HistoryType.All;
+        }
+
+        private void ShowMissedCalls( object sender, RoutedEventArgs e )
+        {
+            _callsViewModel.CallsListType = HistoryType.Missed;
+        }
+
         private async void ClearSearchRecents( object sender, RoutedEventArgs e )
         {
-            // No dialog appears unless clearing is allowed and an account is set.
-            if ( _callsViewModel.AllowClearRecents && App.DefaultAccount != null )
+            // No dialog appears unless a search selects records and an account is set.
+            if ( _callsViewModel.AllowClearSelectedRecents && App.DefaultAccount != null )
             {
                 MetroWindow mw = System.Windows.Application.Current.MainWindow as MetroWindow;
                 var settings = new MetroDialogSettings

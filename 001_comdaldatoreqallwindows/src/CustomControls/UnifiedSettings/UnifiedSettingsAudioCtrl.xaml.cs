@@ -1,15 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
-using com.daldator.commons.logging;
 using System.Windows.Resources;
 using MahApps.Metro.Controls;
 using System;
 using Microsoft.Win32.SafeHandles;
-using com.daldator.eqall.Common.Models;
 using com.daldator.eqall.windows.CustomControls.CallView;
 using com.daldator.eqall.windows.Services;
 using com.daldator.eqall.windows.ViewModel;
-using eQall.Core;
 
 namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
 {

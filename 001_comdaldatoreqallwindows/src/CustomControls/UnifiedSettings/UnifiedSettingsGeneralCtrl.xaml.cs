@@ -1,4 +1,3 @@
-using com.daldator.eqall.core.Logging;
 using com.daldator.eqall.windows.ViewModel;
 using System.Windows;
 using System.Windows.Controls;

@@ -156,6 +156,8 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
 
         public void OnPreferredFPS(object sender, RoutedEventArgs args)
         {
+            // The typed value reaches the view model before it is compared.
+            ((TextBox)sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
             if (VideoPreferences.CurrentAccount == null)
             {
                 return;

@@ -1,0 +1,9 @@
+namespace com.daldator.eqall.windows.ViewModel
+{
+  /// <summary>
+  /// Settings of one account (the Account section).
+  /// </summary>
+  public class AccountSettingsViewModel
+  {
+  }
+}

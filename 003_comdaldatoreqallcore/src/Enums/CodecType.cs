@@ -1,0 +1,8 @@
+namespace com.daldator.eqall.core.Enums
+{
+    public enum CodecType
+    {
+        Audio,
+        Video
+    }
+}

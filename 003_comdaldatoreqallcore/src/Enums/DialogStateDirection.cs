@@ -1,0 +1,9 @@
+namespace com.daldator.eqall.core.Enums
+{
+    public enum DialogStateDirection
+    {
+        None,
+        Initiator,
+        Recipient
+    }
+}

@@ -1,0 +1,10 @@
+namespace com.daldator.eqall.core.Enums
+{
+    public enum HistoryEventTypes
+    {
+        Add,
+        Changed,
+        Bulk,
+        Delete
+    }
+}
