@@ -1570,6 +1570,7 @@ namespace com.daldator.eqall.windows.ViewModel
         {
              callViewModel.OnResumed();
              callViewModel.IsCallOnHold = false;
+             OnCallResumed?.Invoke(this, callViewModel);
         }
 
         private void OnCallStateLocalPaused(CallViewModel callViewModel)
@@ -1844,7 +1845,9 @@ namespace com.daldator.eqall.windows.ViewModel
 
         private bool CanToggleVideo(object arg)
         {
-            return false;
+            if (ForegroundCall == null)
+                return false;
+            return ForegroundCall.CallState == CallState.StreamsRunning;
         }
 
         private void ToggleVideoAction(object args)

@@ -327,7 +327,7 @@ namespace com.daldator.eqall.windows.Views
                 return;
 
             // Events for a call other than the one on screen are ignored.
-            if (!ctrlCall.CallModel.Equals(callViewModel))
+            if (!callViewModel.Equals(ctrlCall.CallModel))
                 return;
 
             ShowCallOverlayWindow(IsVisible);
@@ -342,7 +342,7 @@ namespace com.daldator.eqall.windows.Views
             if (!IsVisible)
                 return;
 
-            if (!ctrlCall.CallModel.Equals(callViewModel))
+            if (!callViewModel.Equals(ctrlCall.CallModel))
                 return;
 
             ShowCallOverlayWindow(IsVisible);
