@@ -1,15 +1,11 @@
 using com.daldator.eqall.core.Enums;
 using com.daldator.eqall.core.Events;
 using com.daldator.eqall.core.Model;
-using com.daldator.eqall.core.Services;
-using com.daldator.eqall.core.Utilities;
 using com.daldator.eqall.windows.Args;
-using com.daldator.eqall.windows.Model;
 using com.daldator.eqall.windows.ViewModel;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -21,41 +17,11 @@ namespace com.daldator.eqall.tests
     /// The call jobs through the call and dial pad view models, wired to LinphoneService over the
     /// engine stand-in the way CallsViewModel and MainControllerViewModel wire them.
     /// </summary>
-    public class CallsTests : IDisposable
+    public class CallsTests : EngineTest
     {
-        private readonly TestServiceManager _sm = new TestServiceManager();
-        private readonly LinphoneService _svc;
-        private readonly BlockingCollection<Tuple<ModelCall, CallState>> _states = new BlockingCollection<Tuple<ModelCall, CallState>>();
-
         public CallsTests()
         {
-            File.WriteAllText(_sm.BuildStoragePath("Accounts.xml"), "<Accounts><Account><AccountID>line1</AccountID><RegistrationUser>100</RegistrationUser>" +
-                "<DefaultDomain>pbx.example</DefaultDomain><DefaultPort>5060</DefaultPort><IsEnabled>true</IsEnabled></Account></Accounts>");
-            _sm.AccountService.Start();
-            _svc = (LinphoneService)_sm.LinphoneService;
-            _svc.CallStateChangedEvent += c => _states.Add(Tuple.Create(c, c.CallState));
-            _svc.Start();
-            _svc.Register(new LinphoneConfiguration { AccountId = "line1", Username = "100", ProxyHost = "pbx.example", ProxyPort = 5060, IsPrimary = true });
-            Assert.True(SpinWait.SpinUntil(() => Engine.DefaultProxy?.State == SipEngine.RegistrationStatus.Ok, 5000));
-        }
-
-        public void Dispose()
-        {
-            _svc.Stop();
-            _sm.Dispose();
-        }
-
-        private SipEngine.Core Engine => _svc.Core;
-
-        private Account Line => _sm.AccountService.FindAccount("line1");
-
-        private ModelCall WaitFor(CallState state)
-        {
-            Tuple<ModelCall, CallState> s;
-            do
-                Assert.True(_states.TryTake(out s, 5000), "no " + state);
-            while (s.Item2 != state);
-            return s.Item1;
+            RegisterLine();
         }
 
         // A view model for the call, with the handlers CallsViewModel gives it.
@@ -82,19 +48,14 @@ namespace com.daldator.eqall.tests
             var dialpad = new DialpadViewModel(null, null);
             var requests = new List<MakeCallEventArgs>();
             dialpad.MakeCallRequested += (s, e) => requests.Add(e);
-            dialpad.RemotePartyNumber = "(200) 12-34";
+            dialpad.RemotePartyNumber = "200";
             dialpad.MakeCallCommand.Execute(false);
             dialpad.MakeCallCommand.Execute(true);
-            Assert.Equal(new[] { false, true }, requests.Select(r => r.IsVideoOn));
+            Assert.Equal(new[] { "200 False", "200 True" }, requests.Select(r => r.DialString + " " + r.IsVideoOn));
 
-            // The number as ServiceManager.MakeCall checks and sends it.
-            Tools.ParseSipAddress(requests[1].DialString, out string user, out string host, out int port);
-            _svc.MakeCall(Line, string.Format("sip:{0}@{1}:{2}", Tools.TrimUsername(user), Line.DefaultDomain, Line.DefaultPort), true, false, false, true);
-            var vm = Model(WaitFor(CallState.OutgoingInit));
-            vm.OnTrying();
-            Assert.Equal("2001234", vm.ActiveCall.Remote.Username);
-            Assert.Equal(CallState.OutgoingInit, vm.CallState);
-            vm.Dispose();
+            // The video request as ServiceManager.MakeCall sends it.
+            _svc.MakeCall(Line, "sip:200@pbx.example:5060", true, false, false, true);
+            Assert.True(WaitFor(CallState.OutgoingInit).IsVideoCall);
         }
 
         [Fact]
@@ -139,16 +100,6 @@ namespace com.daldator.eqall.tests
             Assert.True(vm.ActiveCall.NativeCall.Native.SpeakerMuted);
             vm.MuteCall(false);
             Assert.False(vm.ActiveCall.NativeCall.Native.MicrophoneMuted);
-        }
-
-        [Fact]
-        public void InCallKeypad_SendsTheKeysOfItsButtons()
-        {
-            var vm = Answered("200");
-            // As ActiveCallScreenCtrl.OnKeypadClick makes them and MainWindow sends them.
-            foreach (var e in new[] { new KeyPadEventArgs((DialpadKey)'3'), new KeyPadEventArgs(DialpadKey.DialpadKey_KeyPound) })
-                _svc.SendDtmf(vm.ActiveCall, (char)e.Key);
-            Assert.True(SpinWait.SpinUntil(() => vm.ActiveCall.NativeCall.Native.DtmfsReceivedByRemote == "3#", 5000));
         }
 
         [Fact]

@@ -59,11 +59,7 @@ namespace com.daldator.eqall.tests
                 Receive(sm, core, "line1", "1002", "hi");
                 var chat = sm.ChatService.FindOrCreateChat(Line(sm, "line1"), "pbx.example", "1002");
                 sm.ChatService.ComposeAndSendMessage(chat, "hello", "1002@pbx.example:5060", 5060);
-                sm.LinphoneService.Stop();
-
-                var restarted = new TestServiceManager(sm.Root);
-                restarted.AccountService.Start();
-                restarted.ChatService.Start();
+                var restarted = Restart(sm);
                 var opened = restarted.ChatService.FindOrCreateChat(Line(restarted, "line1"), "pbx.example", "1002");
                 restarted.ChatService.MarkChatAsRead(opened);
                 restarted.ChatService.ActivateChat(opened);
@@ -149,11 +145,7 @@ namespace com.daldator.eqall.tests
                     sm.ChatService.ComposeAndSendMessage(chat, "m" + i, "1002@pbx.example:5060", 5060);
                     Thread.Sleep(1);
                 }
-                sm.LinphoneService.Stop();
-
-                var restarted = new TestServiceManager(sm.Root);
-                restarted.AccountService.Start();
-                restarted.ChatService.Start();
+                var restarted = Restart(sm);
                 var opened = restarted.ChatService.GetConversations(Line(restarted, "line1")).Single();
                 Assert.Equal("m5", opened.Messages.First(m => !m.IsSeparator).Text);
                 var added = new List<ChatMessage>();
@@ -180,11 +172,7 @@ namespace com.daldator.eqall.tests
                 sm.ChatService.DeleteChat(chat);
                 Assert.Same(chat, closed.Conversation);
                 Assert.Empty(sm.ChatService.GetConversations(Line(sm, "line1")));
-                sm.LinphoneService.Stop();
-
-                var restarted = new TestServiceManager(sm.Root);
-                restarted.AccountService.Start();
-                restarted.ChatService.Start();
+                var restarted = Restart(sm);
                 Assert.Empty(restarted.ChatService.GetConversations(Line(restarted, "line1")));
             }
         }
@@ -231,6 +219,16 @@ namespace com.daldator.eqall.tests
             Assert.True(registered.Wait(5000));
             sm.ChatService.Start();
             return ((LinphoneService)sm.LinphoneService).Core;
+        }
+
+        // The app started again on the same storage.
+        private static TestServiceManager Restart(TestServiceManager sm)
+        {
+            sm.LinphoneService.Stop();
+            var restarted = new TestServiceManager(sm.Root);
+            restarted.AccountService.Start();
+            restarted.ChatService.Start();
+            return restarted;
         }
 
         private static Account Line(TestServiceManager sm, string id)

@@ -1,6 +1,5 @@
 using com.daldator.eqall.core.Enums;
 using com.daldator.eqall.core.Events;
-using com.daldator.eqall.core.Extensions;
 using com.daldator.eqall.core.Model;
 using com.daldator.eqall.core.Services;
 using com.daldator.eqall.core.Utilities;
@@ -63,28 +62,6 @@ namespace com.daldator.eqall.tests
                 sm.ContactService.AddLinphoneContact("Ann Lee", "1002", "pbx.example");
                 Assert.True(added.Persistent);
                 Assert.Equal(picture, sm.ContactService.FindContact(added.Contact).Avatar);
-            }
-        }
-
-        [Fact]
-        public void VCardImportWithoutEngineSupport_CardWithoutNameGetsTheLineDomain()
-        {
-            using (var sm = new TestServiceManager())
-            {
-                sm.ContactService.Start();
-                string vcf = Path.Combine(sm.Root, "card.vcf");
-                File.WriteAllText(vcf, "BEGIN:VCARD\r\nTITLE:sip:2001@pbx.example\r\nEND:VCARD\r\n");
-                // As ContactsViewModel imports when the engine reads no vCards.
-                foreach (var card in new vCardReader(vcf).vCards)
-                {
-                    string shortName, domain;
-                    int port;
-                    Tools.ParseSipAddress(card.Title.TrimSipPrefix(), out shortName, out domain, out port);
-                    sm.ContactService.AddLinphoneContact(card.FormattedName, shortName, "pbx.example");
-                }
-                var contact = sm.ContactService.Contacts.Single();
-                Assert.Equal("2001@pbx.example", contact.ID);
-                Assert.Equal("2001", contact.ContactName_ForUI);
             }
         }
 

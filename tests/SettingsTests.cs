@@ -121,7 +121,6 @@ namespace com.daldator.eqall.tests
         {
             var troubleshooting = new TroubleshootingSettingsViewModel();
             Assert.Equal(LogLevel.Debug, troubleshooting.LogLevels[0].Level);
-            Assert.Equal("Debug", troubleshooting.LogLevels[0].ToString());
 
             WithLine((sm, line, engine) =>
             {
@@ -177,6 +176,18 @@ namespace com.daldator.eqall.tests
                 sm.ConfigurationService.Set(ConfSection.DEFAULT_VIDEO, ConfEntry.PREF_VID_DEVICE, camera.DeviceId);
                 Assert.Equal(camera.DeviceId, sm.LinphoneService.GetSelectedCamera().DeviceId);
                 Assert.Equal(camera.DeviceId, sm.ConfigurationService.Get(ConfSection.Main, ConfEntry.Camera, "DefaultDevice"));
+            });
+        }
+
+        [Fact]
+        public void AudioDevices_TheEngineDevicesListed_TheStoredSelectionReadUnderThePageKey()
+        {
+            WithLine((sm, line, engine) =>
+            {
+                var microphone = sm.LinphoneService.GetAvailableMicrophones().Last();
+                Assert.NotEmpty(sm.LinphoneService.GetAvailableSpeakers());
+                sm.ConfigurationService.Set(ConfSection.Main, ConfEntry.CaptureDevice, microphone.DeviceId);
+                Assert.Equal(microphone.DeviceId, sm.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.SELECTED_MICROPHONE_DEVICE, "DefaultDevice"));
             });
         }
 

@@ -1,9 +1,14 @@
+using com.daldator.eqall.core.Enums;
 using com.daldator.eqall.core.Interfaces;
 using com.daldator.eqall.core.Model;
 using com.daldator.eqall.core.Services;
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Windows.Threading;
+using Xunit;
 
 namespace com.daldator.eqall.tests
 {
@@ -70,6 +75,65 @@ namespace com.daldator.eqall.tests
             }
             catch (IOException)
             {
+            }
+        }
+    }
+
+    /// <summary>
+    /// A TestServiceManager with its LinphoneService over the engine stand-in, started; every call
+    /// state it reports is queued. RegisterLine stores the line "line1" (100 at pbx.example) and
+    /// registers it.
+    /// </summary>
+    public abstract class EngineTest : IDisposable
+    {
+        protected readonly TestServiceManager _sm = new TestServiceManager();
+        protected readonly LinphoneService _svc;
+        private readonly BlockingCollection<Tuple<Call, CallState>> _states = new BlockingCollection<Tuple<Call, CallState>>();
+
+        protected EngineTest()
+        {
+            _svc = (LinphoneService)_sm.LinphoneService;
+            _svc.CallStateChangedEvent += c => _states.Add(Tuple.Create(c, c.CallState));
+            _svc.Start();
+        }
+
+        public void Dispose()
+        {
+            _svc.Stop();
+            _sm.Dispose();
+        }
+
+        protected SipEngine.Core Engine => _svc.Core;
+
+        /// <summary>The stored line, once RegisterLine has run.</summary>
+        protected Account Line { get; private set; }
+
+        protected void RegisterLine()
+        {
+            File.WriteAllText(_sm.BuildStoragePath("Accounts.xml"), "<Accounts><Account><AccountID>line1</AccountID><RegistrationUser>100</RegistrationUser>" +
+                "<DefaultDomain>pbx.example</DefaultDomain><DefaultPort>5060</DefaultPort><IsEnabled>true</IsEnabled></Account></Accounts>");
+            _sm.AccountService.Start();
+            Line = _sm.AccountService.FindAccount("line1");
+            _svc.Register(new LinphoneConfiguration { AccountId = "line1", Username = "100", ProxyHost = "pbx.example", ProxyPort = 5060, IsPrimary = true });
+            Assert.True(SpinWait.SpinUntil(() => Engine.DefaultProxy?.State == SipEngine.RegistrationStatus.Ok, 5000));
+        }
+
+        protected static T Take<T>(BlockingCollection<T> queue)
+        {
+            T item;
+            Assert.True(queue.TryTake(out item, 5000), "timed out");
+            return item;
+        }
+
+        /// <summary>Skips states until the wanted one; returns the call and every state seen on the way.</summary>
+        protected Call WaitFor(CallState state, List<CallState> seen = null)
+        {
+            while (true)
+            {
+                var s = Take(_states);
+                seen?.Add(s.Item2);
+                if (s.Item2 == state)
+                    return s.Item1;
             }
         }
     }

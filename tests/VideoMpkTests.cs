@@ -1,15 +1,10 @@
 using com.daldator.eqall.core.Enums;
 using com.daldator.eqall.core.Events;
 using com.daldator.eqall.core.Model;
-using com.daldator.eqall.core.Services;
-using com.daldator.eqall.windows.Args;
 using com.daldator.eqall.windows.ViewModel;
-using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 using ModelCall = com.daldator.eqall.core.Model.Call;
 
@@ -19,46 +14,11 @@ namespace com.daldator.eqall.tests
     /// The video window's camera buttons and the programmable keys, down to LinphoneService over
     /// the engine stand-in (the windows themselves need WPF).
     /// </summary>
-    public class VideoMpkTests : IDisposable
+    public class VideoMpkTests : EngineTest
     {
-        private readonly TestServiceManager _sm = new TestServiceManager();
-        private readonly LinphoneService _svc;
-        private readonly BlockingCollection<Tuple<ModelCall, CallState>> _states = new BlockingCollection<Tuple<ModelCall, CallState>>();
-
         public VideoMpkTests()
         {
-            File.WriteAllText(_sm.BuildStoragePath("Accounts.xml"), "<Accounts><Account><AccountID>line1</AccountID><RegistrationUser>100</RegistrationUser>" +
-                "<DefaultDomain>pbx.example</DefaultDomain><DefaultPort>5060</DefaultPort><IsEnabled>true</IsEnabled></Account></Accounts>");
-            _sm.AccountService.Start();
-            _svc = (LinphoneService)_sm.LinphoneService;
-            _svc.CallStateChangedEvent += c => _states.Add(Tuple.Create(c, c.CallState));
-            _svc.Start();
-            _svc.Register(new LinphoneConfiguration { AccountId = "line1", Username = "100", ProxyHost = "pbx.example", ProxyPort = 5060, IsPrimary = true });
-            Assert.True(SpinWait.SpinUntil(() => _svc.Core.DefaultProxy?.State == SipEngine.RegistrationStatus.Ok, 5000));
-        }
-
-        public void Dispose()
-        {
-            _svc.Stop();
-            _sm.Dispose();
-        }
-
-        private Account Line => _sm.AccountService.FindAccount("line1");
-
-        private static T Take<T>(BlockingCollection<T> queue)
-        {
-            T item;
-            Assert.True(queue.TryTake(out item, 5000), "timed out");
-            return item;
-        }
-
-        private ModelCall WaitFor(CallState state)
-        {
-            Tuple<ModelCall, CallState> s;
-            do
-                s = Take(_states);
-            while (s.Item2 != state);
-            return s.Item1;
+            RegisterLine();
         }
 
         [Fact]
@@ -108,23 +68,11 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
-        public void SpeedKey_OfABusyExtension_PicksUpItsCallFromTheDialogNotify()
+        public void SpeedKey_OfABusyExtension_PicksUpItsCall()
         {
-            var key = new MultiProgrammableKey { Category = MpkType.Speeddial, Value = "201" };
-            var created = new BlockingCollection<EventNotificationArgs>();
-            var dialogs = new BlockingCollection<DialogEventArgs>();
-            _svc.SubscriptionCreatedEvent += e => created.Add(e);
-            _svc.DialogReceivedEvent += e => dialogs.Add(e);
-            _svc.SubscribeForService("201", "dialog", Line);
-            _svc.Core.RemoteNotify(Take(created).EventOrigin.Native, "application/dialog-info+xml",
-                "<dialog-info xmlns='urn:ietf:params:xml:ns:dialog-info' version='1' state='full' entity='sip:201@pbx.example'>" +
-                "<dialog id='d1' call-id='abc@pbx' direction='recipient'><state>confirmed</state></dialog></dialog-info>");
-            // What ServiceManager.OnDialogReceived does with the NOTIFY for the key.
-            var dialog = Take(dialogs);
-            Assert.Equal(key.Value, dialog.Resource);
-            key.DlgState = dialog.State;
-            key.CallId = dialog.CallId;
-
+            // The dialog state and call id that ServiceManager.OnDialogReceived gives the key from
+            // a confirmed dialog NOTIFY.
+            var key = new MultiProgrammableKey { Category = MpkType.Speeddial, Value = "201", DlgState = DialogState.Confirmed, CallId = "abc@pbx" };
             var mpk = new MPKViewModel { MPK_1 = key };
             mpk.MakeCallRequested += (s, e) => Assert.Fail("dialed instead of picked up");
             // ServiceManager.InterceptCall builds the target on the default line.

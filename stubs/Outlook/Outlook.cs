@@ -14,8 +14,7 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlItemType
     {
-        olMailItem = 0,
-        olContactItem = 2
+        olMailItem = 0
     }
 
     public enum OlAttachmentType
@@ -41,9 +40,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public object CreateItem(OlItemType ItemType)
         {
-            if (ItemType == OlItemType.olMailItem)
-                return new MailItem();
-            return new ContactItem();
+            return new MailItem();
         }
 
         public NameSpace GetNamespace(string Type)
@@ -70,11 +67,6 @@ namespace Microsoft.Office.Interop.Outlook
     public class Items : IEnumerable
     {
         private readonly List<object> _items = new List<object>();
-
-        public int Count
-        {
-            get { lock (_items) return _items.Count; }
-        }
 
         /// <summary>Puts an item into the folder (the stand-in's way for a test or a try).</summary>
         public object Add(object Item)

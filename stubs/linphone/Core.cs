@@ -71,7 +71,6 @@ namespace SipEngine
         }
 
         public string ConfigPath { get; }
-        public CoreState State { get; private set; }
         public bool NetworkReachable { get; private set; }
         public bool VcardSupported => false;
 
@@ -235,7 +234,6 @@ namespace SipEngine
 
         private void SetState(CoreState state)
         {
-            State = state;
             GlobalStateChanged?.Invoke(state);
         }
 
@@ -540,8 +538,6 @@ namespace SipEngine
         {
             Post(() =>
             {
-                ev.ContentType = contentType;
-                ev.Body = body;
                 SetPublish(ev, PublishStatus.Progress);
                 SetPublish(ev, PublishStatus.Ok);
             });
@@ -556,11 +552,8 @@ namespace SipEngine
             });
         }
 
-        public List<SipEvent> Events { get { lock (_lock) return _events.ToList(); } }
-
         private void SetSubscription(SipEvent ev, SubscriptionStatus state)
         {
-            ev.SubscriptionState = state;
             SubscriptionStateChanged?.Invoke(ev, state);
         }
 
@@ -576,7 +569,6 @@ namespace SipEngine
 
         private void SetPublish(SipEvent ev, PublishStatus state)
         {
-            ev.PublishState = state;
             PublishStateChanged?.Invoke(ev, state);
         }
 
@@ -592,7 +584,7 @@ namespace SipEngine
             var remote = SipAddress.Parse(to);
             if (remote == null)
                 return null;
-            var msg = new ChatMessage { Proxy = from, IsOutgoing = true, From = from.Identity, To = remote, ContentType = contentType, Text = text };
+            var msg = new ChatMessage { Proxy = from, From = from.Identity, ContentType = contentType, Text = text };
             lock (_lock) _sentMessages.Add(msg);
             Post(() =>
             {
@@ -609,7 +601,6 @@ namespace SipEngine
 
         private void SetMessage(ChatMessage msg, MessageStatus state)
         {
-            msg.State = state;
             MessageStateChanged?.Invoke(msg, state);
         }
 
@@ -701,14 +692,9 @@ namespace SipEngine
             Post(() => NotifyReceived?.Invoke(ev, contentType, body));
         }
 
-        public void RemoteTerminateSubscription(SipEvent subscription)
-        {
-            Post(() => EndSubscription(subscription, SubscriptionStatus.Terminated));
-        }
-
         public void RemoteSendMessage(ProxyConfig to, string from, string contentType, string text)
         {
-            var msg = new ChatMessage { Proxy = to, IsOutgoing = false, From = SipAddress.Parse(from), To = to.Identity, ContentType = contentType, Text = text, State = MessageStatus.Delivered };
+            var msg = new ChatMessage { Proxy = to, From = SipAddress.Parse(from), ContentType = contentType, Text = text };
             Post(() => MessageReceived?.Invoke(msg));
         }
 

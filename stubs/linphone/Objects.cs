@@ -164,23 +164,14 @@ namespace SipEngine
         public SipAddress From { get; internal set; }
         public SipAddress Resource { get; internal set; }
         public bool IsPublish { get; internal set; }
-        public SubscriptionStatus SubscriptionState { get; internal set; }
-        public PublishStatus PublishState { get; internal set; }
-        public string ContentType { get; internal set; }
-        /// <summary>The last body published through this event.</summary>
-        public string Body { get; internal set; }
     }
 
     public class ChatMessage : EngineObject
     {
         public ProxyConfig Proxy { get; internal set; }
-        public bool IsOutgoing { get; internal set; }
         public SipAddress From { get; internal set; }
-        public SipAddress To { get; internal set; }
         public string ContentType { get; internal set; }
         public string Text { get; internal set; }
-        public DateTime Time { get; internal set; } = DateTime.Now;
-        public MessageStatus State { get; internal set; }
     }
 
     public class SoundDevice

@@ -56,10 +56,6 @@ namespace com.daldator.eqall.windows.ViewModel
       AudioCodecs = account?.AudioCodecsList;
     }
 
-    public void Uninitialize()
-    {
-    }
-
     /// <summary>
     /// Applies the codec list to the engine, which saves the account.
     /// </summary>

@@ -165,6 +165,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 OnPropertyChanged("ErrorMessage");
                 OnPropertyChanged("IsVideoOn");
                 OnPropertyChanged("IsMuteOn");
+                OnPropertyChanged("IsSpeakerOn");
                 OnPropertyChanged("IsNumpadOn");
                 OnPropertyChanged("IsCallInfoOn");
                 OnPropertyChanged("IsCallOnHold");
@@ -1383,6 +1384,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 case "ErrorMessage":
                 case "IsVideoOn":
                 case "IsMuteOn":
+                case "IsSpeakerOn":
                 case "IsNumpadOn":
                 case "IsCallInfoOn":
                 case "IsCallOnHold":

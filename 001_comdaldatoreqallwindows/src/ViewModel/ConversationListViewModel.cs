@@ -47,14 +47,15 @@ namespace com.daldator.eqall.windows.ViewModel
             ChatItemCtrl item = Conversations.FirstOrDefault(c => chat.Equals(c.ChatModel.Chat));
             if (item == null)
             {
-                // The contact list's row when it has a contact (a popup opens the chat by its
-                // username), else one made from the chat's own contact.
+                // The contact list's row when its username is the chat's (a popup opens the chat
+                // by that username; an Outlook contact's is its name), else one made from the
+                // chat's own contact.
                 ContactViewModel contact = _contactsModel.GetContact(chat.Contact.Username);
                 ChatViewModel model = new ChatViewModel()
                 {
                     Chat = chat,
                     Account = chat.Account,
-                    ContactModel = (contact?.Contact != null) ? contact : new ContactViewModel(chat.Contact)
+                    ContactModel = (contact?.Contact?.Username == chat.Contact.Username) ? contact : new ContactViewModel(chat.Contact)
                 };
                 model.AddStartChatMethod(OnStartChatRequested);
                 model.AddDeleteChatMethod(OnDeleteChatRequested);

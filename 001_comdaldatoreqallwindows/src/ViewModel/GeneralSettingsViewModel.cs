@@ -50,13 +50,5 @@ namespace com.daldator.eqall.windows.ViewModel
         StartOnBoot = key?.GetValue("eQall") != null;
       }
     }
-
-    public void Uninitialize()
-    {
-    }
-
-    public void SaveData()
-    {
-    }
   }
 }

@@ -48,13 +48,5 @@ namespace com.daldator.eqall.windows.ViewModel
       StunServer = account?.STUNAddress;
       UseOutboundProxy = account?.UseOutboundProxy ?? false;
     }
-
-    public void Uninitialize()
-    {
-    }
-
-    public void SaveData()
-    {
-    }
   }
 }

@@ -69,13 +69,5 @@ namespace com.daldator.eqall.windows.ViewModel
       CurrentLogLevel = level;
       SelectedLogLevel = LogLevels.FirstOrDefault(l => l.Level == level);
     }
-
-    public void Uninitialize()
-    {
-    }
-
-    public void SaveData()
-    {
-    }
   }
 }

@@ -92,13 +92,5 @@ namespace com.daldator.eqall.windows.ViewModel
       CfgCameraDevice = Cameras.FirstOrDefault(c => c.DeviceId == savedCamera) ?? ServiceManager.Instance.GetSelectedCamera() ?? new Device(savedCamera, DeviceType.CAMERA);
       SelectedCamera = Cameras.FirstOrDefault(c => c.DeviceId == CfgCameraDevice.DeviceId);
     }
-
-    public void Uninitialize()
-    {
-    }
-
-    public void SaveData()
-    {
-    }
   }
 }

@@ -137,15 +137,6 @@ namespace com.daldator.eqall.windows.ViewModel
       PreferredRtcpFeedback = RtcpFeedbackOptions.FirstOrDefault(o => o.DisplayName.Equals(mode, StringComparison.OrdinalIgnoreCase)) ?? RtcpFeedbackOptions[0];
     }
 
-    public void Uninitialize()
-    {
-    }
-
-    public void SaveData()
-    {
-      SaveCodecChanges();
-    }
-
     /// <summary>
     /// Applies the video codec list to the engine, which saves the account.
     /// </summary>

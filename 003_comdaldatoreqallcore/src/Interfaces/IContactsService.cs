@@ -25,9 +25,9 @@ namespace com.daldator.eqall.core.Interfaces
         ObservableCollection<Contact> OutlookContacts { get; }
 
         /// <summary>
-        /// Marks the stored favourite numbers on the given contacts. With a null list and
-        /// phonebook true, FavoriteOptionUpdated is raised for the stored favourites of the
-        /// default line's phonebook.
+        /// Marks the stored favourite numbers on the given contacts. With phonebook true,
+        /// FavoriteOptionUpdated is raised for the stored favourites of phone book entries (keys
+        /// of no personal or Outlook contact).
         /// </summary>
         void LoadFavoriteOptions(IEnumerable<Contact> contacts, bool phonebook);
 

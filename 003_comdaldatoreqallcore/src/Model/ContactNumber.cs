@@ -14,6 +14,5 @@ namespace com.daldator.eqall.core.Model
         public string Number { get; set; }
         public PhoneType NumberKind { get; set; }
         public bool IsFavorite { get; set; }
-        public bool IsDefault { get; set; }
     }
 }

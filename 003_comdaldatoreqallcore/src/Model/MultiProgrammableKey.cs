@@ -20,7 +20,6 @@ namespace com.daldator.eqall.core.Model
 
         public MpkType Category { get; set; }
         public string Value { get; set; }
-        public string Label { get; set; }
 
         [XmlIgnore]
         public DialogState DlgState

@@ -100,8 +100,7 @@ namespace com.daldator.eqall.core.Model
             account.MpkItems = (mpk ?? new List<QxMpk>()).Select(k => new MultiProgrammableKey
             {
                 Category = Enum.TryParse(k.type, true, out MpkType type) ? type : MpkType.Invalid,
-                Value = k.value,
-                Label = k.label
+                Value = k.value
             }).ToList();
         }
 
@@ -121,6 +120,5 @@ namespace com.daldator.eqall.core.Model
     {
         public string type { get; set; }
         public string value { get; set; }
-        public string label { get; set; }
     }
 }

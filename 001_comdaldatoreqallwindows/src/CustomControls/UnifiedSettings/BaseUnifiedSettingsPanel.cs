@@ -24,7 +24,6 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
 
         public virtual void Uninitialize()
         {
-            GetViewModel()?.Uninitialize();
         }
 
         public virtual void ShowAdvancedOptions(bool show)

@@ -135,8 +135,8 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
         }
 
         /// <summary>
-        /// The mute toggle has no binding. The state is read from the control and kept on
-        /// App.DefaultAccount, while CurrentAccount is what gets saved.
+        /// The state is read from the control and kept on App.DefaultAccount, while
+        /// CurrentAccount is what gets saved.
         /// </summary>
         private void OnVideoMute(object sender, RoutedEventArgs e)
         {
