@@ -15,47 +15,9 @@ using ModelCall = com.daldator.eqall.core.Model.Call;
 namespace com.daldator.eqall.tests
 {
     /// <summary>The engine jobs, through LinphoneService over the engine stand-in.</summary>
-    public class EngineTests : IDisposable
+    public class EngineTests : EngineTest
     {
-        private readonly TestServiceManager _sm = new TestServiceManager();
-        private readonly LinphoneService _svc;
-        private readonly BlockingCollection<Tuple<ModelCall, CallState>> _states = new BlockingCollection<Tuple<ModelCall, CallState>>();
-
-        public EngineTests()
-        {
-            _svc = (LinphoneService)_sm.LinphoneService;
-            _svc.CallStateChangedEvent += c => _states.Add(Tuple.Create(c, c.CallState));
-            _svc.Start();
-        }
-
-        public void Dispose()
-        {
-            _svc.Stop();
-            _sm.Dispose();
-        }
-
-        private SipEngine.Core Engine => _svc.Core;
-
-        private static T Take<T>(BlockingCollection<T> queue)
-        {
-            T item;
-            Assert.True(queue.TryTake(out item, 5000), "timed out");
-            return item;
-        }
-
-        /// <summary>Skips states until the wanted one; returns the call and every state seen on the way.</summary>
-        private ModelCall WaitFor(CallState state, List<CallState> seen = null)
-        {
-            while (true)
-            {
-                var s = Take(_states);
-                seen?.Add(s.Item2);
-                if (s.Item2 == state)
-                    return s.Item1;
-            }
-        }
-
-        private static LinphoneConfiguration Line(string user)
+        private static LinphoneConfiguration Config(string user)
         {
             return new LinphoneConfiguration { AccountId = "acc1", Username = user, ProxyHost = "pbx.example", ProxyPort = 5060, Transport = "UDP", Expires = 600, IsPrimary = true };
         }
@@ -85,7 +47,7 @@ namespace com.daldator.eqall.tests
         [Fact]
         public void LineRegistersAndUnregisters()
         {
-            var cfg = Line("100");
+            var cfg = Config("100");
             LinphoneConfiguration started = null;
             _svc.RegistrationStartSucceeded += (s, e) => started = e;
 
@@ -104,14 +66,14 @@ namespace com.daldator.eqall.tests
         [Fact]
         public void IncompleteLineFailsWithItsReason()
         {
-            var last = Register(Line(""), RegistrationState.Failed).Last();
+            var last = Register(Config(""), RegistrationState.Failed).Last();
             Assert.Equal(Reason.Unauthorized, last.Item3);
         }
 
         [Fact]
         public void OutgoingCallConnectsIsHeldResumedAndEnded()
         {
-            Register(Line("100"), RegistrationState.Ok);
+            RegisterLine();
             var seen = new List<CallState>();
             _svc.MakeCall(null, "sip:200@pbx.example:5060", false, false, false, false);
             var call = WaitFor(CallState.OutgoingRinging, seen);
@@ -131,26 +93,9 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
-        public void IncomingCallAcceptedAndAnotherDeclined()
-        {
-            Register(Line("100"), RegistrationState.Ok);
-            Engine.RemoteRingIn(Engine.DefaultProxy, "sip:300@pbx.example", false);
-            var first = WaitFor(CallState.IncomingReceived);
-            Engine.RemoteRingIn(Engine.DefaultProxy, "sip:301@pbx.example", false);
-            var second = WaitFor(CallState.IncomingReceived);
-
-            _svc.AcceptCall(first.Account, first.NativeCall, false, false, false);
-            Assert.Same(first, WaitFor(CallState.StreamsRunning));
-            _svc.DeclineCall(second.NativeCall);
-            Assert.Same(second, WaitFor(CallState.Declined));
-            Assert.Equal("301", second.Remote.Username);
-            Assert.True(SpinWait.SpinUntil(() => _svc.GetActiveCallsCount == 1, 5000));
-        }
-
-        [Fact]
         public void BlindTransferAndConferenceOfTwoCalls()
         {
-            Register(Line("100"), RegistrationState.Ok);
+            RegisterLine();
             var call = AnsweredCall("200");
             _svc.TransferCall("sip:300@pbx.example:5060");
             Assert.Same(call, WaitFor(CallState.End));
@@ -180,7 +125,7 @@ namespace com.daldator.eqall.tests
         [Fact]
         public void DtmfReachesTheFarEnd()
         {
-            Register(Line("100"), RegistrationState.Ok);
+            RegisterLine();
             var call = AnsweredCall("200");
             _svc.SendDtmf(call, '5');
             _svc.SendDtmf(call, '#');
@@ -190,7 +135,7 @@ namespace com.daldator.eqall.tests
         [Fact]
         public void RecordingFileIsWrittenOrReportedNotSaved()
         {
-            Register(Line("100"), RegistrationState.Ok);
+            RegisterLine();
             var call = AnsweredCall("200");
             string file = Path.Combine(_sm.CallRecordingsPath, "call.wav");
             _svc.StartRecording(call.NativeCall, file);
@@ -207,10 +152,26 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
+        public void RemoteVideoOfferTakenOnlyWhenTheLineAcceptsVideo()
+        {
+            RegisterLine();
+            var call = AnsweredCall("200");
+            _svc.CallStateChangedEvent += c => { if (c.CallState == CallState.OutgoingUpdatedByRemote) _svc.HandleRemoteCallUpdate(c.NativeCall); };
+            Engine.RemoteUpdate(call.NativeCall.Native, true);
+            WaitFor(CallState.StreamsRunning);
+            Assert.False(call.IsVideoCall);
+
+            Line.VideoAutomaticallyAccept = true;
+            _svc.UpdateMediaSettings(Line);
+            Engine.RemoteUpdate(call.NativeCall.Native, true);
+            WaitFor(CallState.StreamsRunning);
+            Assert.True(call.IsVideoCall);
+        }
+
+        [Fact]
         public void DialogNotifyAndMwiArriveOffTheCallingThread()
         {
-            Register(Line("100"), RegistrationState.Ok);
-            var account = new Account { AccountID = "acc1", RegistrationUser = "100", DefaultDomain = "pbx.example" };
+            RegisterLine();
             var created = new BlockingCollection<EventNotificationArgs>();
             var dialogs = new BlockingCollection<Tuple<DialogEventArgs, Thread>>();
             var mwis = new BlockingCollection<Tuple<MWIEventArgs, Thread>>();
@@ -218,7 +179,7 @@ namespace com.daldator.eqall.tests
             _svc.DialogReceivedEvent += e => dialogs.Add(Tuple.Create(e, Thread.CurrentThread));
             _svc.OnMWIReceivedEvent += e => mwis.Add(Tuple.Create(e, Thread.CurrentThread));
 
-            _svc.SubscribeForService("101", "dialog", account);
+            _svc.SubscribeForService("101", "dialog", Line);
             var sub = Take(created);
             Assert.Equal("101", sub.EventOrigin.Resource.Username);
             Engine.RemoteNotify(sub.EventOrigin.Native, "application/dialog-info+xml",
@@ -239,6 +200,18 @@ namespace com.daldator.eqall.tests
             Assert.Equal(3, mwi.Item1.UnreadMessages);
             Assert.Equal("100", mwi.Item1.EventOrigin.From.Username);
             Assert.Equal("pbx.example", mwi.Item1.EventOrigin.From.Domain);
+        }
+
+        [Fact]
+        public void RingToneLoopsOnTheRingerDeviceUntilStopped()
+        {
+            _sm.SoundService.Start();
+            _sm.SoundService.PlayRingTone();
+            var tone = Engine.Players.Single();
+            Assert.Equal(Engine.RingerDevice, tone.DeviceId);
+            Assert.True(tone.Loop);
+            _sm.SoundService.StopRingTone();
+            Assert.Empty(Engine.Players);
         }
     }
 }

@@ -70,12 +70,12 @@ namespace SipEngine
                 pt.Enabled = GetConfig("payloads", pt.MimeType + "/" + pt.ClockRate, "1") == "1";
         }
 
-        public string ConfigPath { get; }
+        private string ConfigPath { get; }
         public bool NetworkReachable { get; private set; }
         public bool VcardSupported => false;
 
         // ---- settings, kept in the config file ----
-        public string GetConfig(string section, string key, string def)
+        private string GetConfig(string section, string key, string def)
         {
             lock (_config)
             {
@@ -84,7 +84,7 @@ namespace SipEngine
             }
         }
 
-        public void SetConfig(string section, string key, string value)
+        private void SetConfig(string section, string key, string value)
         {
             lock (_config) _config[section + "." + key] = value ?? "";
         }
@@ -634,10 +634,10 @@ namespace SipEngine
 
         // ---- the far end (called by a test or a try only) ----
 
-        /// <summary>A call rings in on a line.</summary>
-        public Call RemoteRingIn(ProxyConfig to, string from, bool video)
+        /// <summary>A call rings in on a line; autoAnswer: the caller asks for it to be answered at once (Call-Info answer-after).</summary>
+        public Call RemoteRingIn(ProxyConfig to, string from, bool video, bool autoAnswer = false)
         {
-            var call = new Call { Direction = CallDirection.Incoming, Remote = SipAddress.Parse(from), Proxy = to };
+            var call = new Call { Direction = CallDirection.Incoming, Remote = SipAddress.Parse(from), Proxy = to, AutoAnswerRequested = autoAnswer };
             call.CurrentParams.VideoEnabled = video;
             lock (_lock) _calls.Add(call);
             Post(() => SetCall(call, CallStatus.IncomingReceived, "Incoming call", 0));

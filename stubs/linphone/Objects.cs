@@ -74,7 +74,7 @@ namespace SipEngine
             return string.IsNullOrEmpty(a.Domain) ? null : a;
         }
 
-        public string AsUri()
+        internal string AsUri()
         {
             return "sip:" + (string.IsNullOrEmpty(User) ? "" : User + "@") + Domain + (Port > 0 ? ":" + Port : "");
         }
@@ -126,7 +126,7 @@ namespace SipEngine
         public bool RemoteVideoOffered { get; internal set; }
         public Conference Conference { get; internal set; }
         public string RecordFile { get; internal set; }
-        public bool IsRecording { get; internal set; }
+        internal bool IsRecording { get; set; }
         /// <summary>Where the far end was sent by a transfer (REFER), with Replaces for an attended one.</summary>
         public string ReferTo { get; internal set; }
 
@@ -153,7 +153,7 @@ namespace SipEngine
 
     public class Conference : EngineObject
     {
-        public List<Call> Participants { get; } = new List<Call>();
+        internal List<Call> Participants { get; } = new List<Call>();
     }
 
     /// <summary>A subscription, an incoming NOTIFY out of any subscription, or a publication.</summary>
@@ -187,7 +187,7 @@ namespace SipEngine
         public string MimeType { get; internal set; }
         public int ClockRate { get; internal set; }
         public int Channels { get; internal set; }
-        public int Bitrate { get; internal set; }
+        internal int Bitrate { get; set; }
         public bool Enabled { get; set; } = true;
         public string Fmtp { get; set; }
     }
@@ -207,7 +207,6 @@ namespace SipEngine
             OnMs = onMs;
             OffMs = offMs;
             Loop = loop;
-            IsPlaying = true;
             if (!loop)
                 _end = new Timer(o => Stop(), null, onMs, Timeout.Infinite);
         }
@@ -218,11 +217,9 @@ namespace SipEngine
         public int OnMs { get; }
         public int OffMs { get; }
         public bool Loop { get; }
-        public bool IsPlaying { get; private set; }
 
         public void Stop()
         {
-            IsPlaying = false;
             _end?.Dispose();
             _end = null;
             _core.RemovePlayer(this);

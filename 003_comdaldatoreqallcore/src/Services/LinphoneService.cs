@@ -104,7 +104,7 @@ namespace com.daldator.eqall.core.Services
         public string CoreConfigPath { get; set; }
 
         /// <summary>Calls the engine still holds, ended ones excluded.</summary>
-        public int GetActiveCallsCount => _core?.Calls.Count ?? 0;
+        public int GetActiveCallsCount => _core?.Calls.Count(c => c.State != SipEngine.CallStatus.End && c.State != SipEngine.CallStatus.Error) ?? 0;
 
         public bool VCardSupported => _core?.VcardSupported ?? false;
 

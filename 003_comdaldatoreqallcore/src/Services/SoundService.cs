@@ -6,7 +6,7 @@ namespace com.daldator.eqall.core.Services
 {
     /// <summary>
     /// Ring tone on the engine's ringer device; ring-back tone and the connection sounds on its
-    /// playback device. Nothing plays while the engine is not running.
+    /// playback device. Nothing plays before the engine has started.
     /// </summary>
     public class SoundService : ISoundService
     {

@@ -14,7 +14,6 @@ namespace com.daldator.eqall.core.linphone
     public enum Reason
     {
         None,
-        NoResponse,
         Unauthorized,
         Forbidden,
         NotFound,
