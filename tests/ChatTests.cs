@@ -209,16 +209,10 @@ namespace com.daldator.eqall.tests
         // Both stored lines registered with the engine stand-in; the chat service started.
         private static SipEngine.Core Start(TestServiceManager sm)
         {
-            File.WriteAllText(sm.BuildStoragePath("Accounts.xml"), LinesFile);
-            sm.AccountService.Start();
             sm.LinphoneService.Start();
-            var registered = new CountdownEvent(2);
-            sm.LinphoneService.RegistrationStateChangedEvent += (p, s, r, id) => { if (s == RegistrationState.RegistrationOk) registered.Signal(); };
-            sm.LinphoneService.Register(new LinphoneConfiguration { AccountId = "line1", IsPrimary = true, Username = "1001", ProxyHost = "pbx.example", ProxyPort = 5060 });
-            sm.LinphoneService.Register(new LinphoneConfiguration { AccountId = "line2", Username = "2001", ProxyHost = "pbx.example", ProxyPort = 5060 });
-            Assert.True(registered.Wait(5000));
+            var core = sm.RegisterLines(LinesFile);
             sm.ChatService.Start();
-            return ((LinphoneService)sm.LinphoneService).Core;
+            return core;
         }
 
         // The app started again on the same storage.

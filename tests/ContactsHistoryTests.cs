@@ -193,12 +193,8 @@ namespace com.daldator.eqall.tests
 
         private static SipEngine.Core StartLines(TestServiceManager sm)
         {
-            File.WriteAllText(sm.BuildStoragePath("Accounts.xml"), LinesFile);
-            sm.AccountService.Start();
             sm.LinphoneService.Start();
-            sm.LinphoneService.Register(new LinphoneConfiguration { AccountId = "line1", IsPrimary = true, Username = "1001", ProxyHost = "pbx.example", ProxyPort = 5060 });
-            sm.LinphoneService.Register(new LinphoneConfiguration { AccountId = "line2", Username = "2001", ProxyHost = "pbx.example", ProxyPort = 5060 });
-            return ((LinphoneService)sm.LinphoneService).Core;
+            return sm.RegisterLines(LinesFile);
         }
 
         private static void MissedCall(SipEngine.Core core, string lineUser, string from)

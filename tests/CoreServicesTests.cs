@@ -3,7 +3,6 @@ using com.daldator.eqall.core.Events;
 using com.daldator.eqall.core.linphone;
 using com.daldator.eqall.core.Model;
 using com.daldator.eqall.core.Model.Configuration;
-using com.daldator.eqall.core.Services;
 using com.daldator.eqall.core.Utilities;
 using com.daldator.eqall.stubs.provisioning;
 using System.Collections.Generic;
@@ -99,11 +98,8 @@ namespace com.daldator.eqall.tests
         // A stored line registered with the engine stand-in; the stand-in's engine for the far end.
         private static SipEngine.Core StartLine(TestServiceManager sm)
         {
-            File.WriteAllText(sm.BuildStoragePath("Accounts.xml"), LinesFile);
-            sm.AccountService.Start();
             sm.LinphoneService.Start();
-            sm.LinphoneService.Register(new LinphoneConfiguration { AccountId = "line1", IsPrimary = true, Username = "1001", ProxyHost = "pbx.example", ProxyPort = 5060 });
-            return ((LinphoneService)sm.LinphoneService).Core;
+            return sm.RegisterLines(LinesFile);
         }
 
         [Fact]
@@ -148,12 +144,12 @@ namespace com.daldator.eqall.tests
                 Assert.Equal("1001", line.RegistrationUser);
                 Assert.Single(sm.AccountService.GetEnabledAccounts());
 
-                var changes = new List<bool>();
-                sm.AccountService.OnAccountActivityChanged += (s, enabled) => changes.Add(enabled && s == line);
+                var changes = new List<object>();
+                sm.AccountService.OnAccountActivityChanged += (s, enabled) => { changes.Add(s); changes.Add(enabled); };
                 line.IsEnabled = false;
                 sm.AccountService.Save();
                 sm.AccountService.Save();
-                Assert.Equal(new[] { false }, changes);
+                Assert.Equal(new object[] { line, false }, changes);
 
                 var restarted = new TestServiceManager(sm.Root).AccountService;
                 restarted.Start();

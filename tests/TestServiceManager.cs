@@ -6,6 +6,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using Xunit;
@@ -66,6 +67,25 @@ namespace com.daldator.eqall.tests
 
         public override Dispatcher Dispatcher => _dispatcher;
 
+        /// <summary>
+        /// Stores the lines given as the text of Accounts.xml, loads them and registers each with
+        /// the started engine stand-in (the first as the primary line), and waits until all are
+        /// registered; returns the stand-in, which plays the far end.
+        /// </summary>
+        public SipEngine.Core RegisterLines(string accountsXml)
+        {
+            File.WriteAllText(BuildStoragePath("Accounts.xml"), accountsXml);
+            AccountService.Start();
+            var lines = AccountService.GetAccountsList();
+            foreach (var line in lines)
+            {
+                LinphoneService.Register(new LinphoneConfiguration { AccountId = line.AccountID, IsPrimary = line == lines[0], Username = line.RegistrationUser, ProxyHost = line.DefaultDomain, ProxyPort = 5060 });
+            }
+            var core = ((LinphoneService)LinphoneService).Core;
+            Assert.True(SpinWait.SpinUntil(() => core.Proxies.Count(p => p.State == SipEngine.RegistrationStatus.Ok) == lines.Count, 5000));
+            return core;
+        }
+
         /// <summary>Deletes the temp folder (the services are not stopped).</summary>
         public void Dispose()
         {
@@ -110,12 +130,9 @@ namespace com.daldator.eqall.tests
 
         protected void RegisterLine()
         {
-            File.WriteAllText(_sm.BuildStoragePath("Accounts.xml"), "<Accounts><Account><AccountID>line1</AccountID><RegistrationUser>100</RegistrationUser>" +
+            _sm.RegisterLines("<Accounts><Account><AccountID>line1</AccountID><RegistrationUser>100</RegistrationUser>" +
                 "<DefaultDomain>pbx.example</DefaultDomain><DefaultPort>5060</DefaultPort><IsEnabled>true</IsEnabled></Account></Accounts>");
-            _sm.AccountService.Start();
             Line = _sm.AccountService.FindAccount("line1");
-            _svc.Register(new LinphoneConfiguration { AccountId = "line1", Username = "100", ProxyHost = "pbx.example", ProxyPort = 5060, IsPrimary = true });
-            Assert.True(SpinWait.SpinUntil(() => Engine.DefaultProxy?.State == SipEngine.RegistrationStatus.Ok, 5000));
         }
 
         protected static T Take<T>(BlockingCollection<T> queue)
