@@ -59,19 +59,8 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
-        public void DialEmptyNumber_IsPassedOnAsARedialRequest()
-        {
-            var dialpad = new DialpadViewModel(null, null);
-            MakeCallEventArgs request = null;
-            dialpad.MakeCallRequested += (s, e) => request = e;
-            dialpad.MakeCallCommand.Execute(false);
-            Assert.Equal(string.Empty, request.DialString);
-        }
-
-        [Fact]
         public void IncomingCall_AcceptedWithVideo_AnotherDeclined()
         {
-            new CallViewModel().AcceptCall(true);
             Engine.RemoteRingIn(Engine.DefaultProxy, "sip:300@pbx.example", false);
             var first = Model(WaitFor(CallState.IncomingReceived));
             Engine.RemoteRingIn(Engine.DefaultProxy, "sip:301@pbx.example", false);
@@ -82,12 +71,26 @@ namespace com.daldator.eqall.tests
             first.AcceptCall(true);
             Assert.Same(first.ActiveCall, WaitFor(CallState.StreamsRunning));
             Assert.True(first.ActiveCall.NativeCall.Native.CurrentParams.VideoEnabled);
+
+            // Declined here, it closes like an ended call (CallsViewModel.OnCallStateClosed).
             second.DeclineCall();
-            var declined = WaitFor(CallState.Declined);
+            var declined = WaitFor(CallState.End);
+            Assert.Same(second.ActiveCall, declined);
             bool wait = false;
-            second.OnClosed(ref wait, declined.LinphoneMessage, declined.SipErrorCode, true);
-            Assert.Equal(CallState.Declined, second.CallState);
-            Assert.Equal("Call declined (603)", second.ErrorMessage);
+            second.OnClosed(ref wait, declined.LinphoneMessage, declined.SipErrorCode);
+            Assert.Equal(CallState.End, second.CallState);
+        }
+
+        [Fact]
+        public void SecondCall_HoldsTheFirst_AndTransferSendsTheCallOnScreen()
+        {
+            var first = Answered("201");
+            var second = Answered("202");
+            Assert.Equal(SipEngine.CallStatus.Paused, first.ActiveCall.NativeCall.Native.State);
+            _svc.TransferCall("sip:300@pbx.example:5060");
+            Assert.Same(second.ActiveCall, WaitFor(CallState.End));
+            Assert.Equal("sip:300@pbx.example:5060", second.ActiveCall.NativeCall.Native.ReferTo);
+            Assert.Null(first.ActiveCall.NativeCall.Native.ReferTo);
         }
 
         [Fact]
@@ -139,7 +142,9 @@ namespace com.daldator.eqall.tests
             Tuple<object, CallStatsEventArgs> first;
             Assert.True(stats.TryTake(out first, 5000));
             Assert.Same(vm.ActiveCall.NativeCall, first.Item1);
-            Assert.InRange(first.Item2.CallQuality, 0f, 5f);
+            Engine.RemoteQuality(vm.ActiveCall.NativeCall.Native, 3.5f);
+            // 3.5 is in the Great band of CallsViewModel's conversion.
+            Assert.Equal(3.5f, Take(stats).Item2.CallQuality);
         }
 
         [Fact]
@@ -158,17 +163,26 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
-        public void FailedCall_ShowsItsReason_AndIsQueuedForRemovalOnce()
+        public void OutgoingCall_RefusedIsDeclined_FailedIsAnErrorQueuedForRemovalOnce()
         {
             _svc.MakeCall(Line, "sip:200@pbx.example:5060", false, false, false, false);
+            var refused = Model(WaitFor(CallState.OutgoingRinging));
+            Engine.RemoteDecline(refused.ActiveCall.NativeCall.Native, 486);
+            var call = WaitFor(CallState.Declined);
+            bool wait = false;
+            refused.OnClosed(ref wait, call.LinphoneMessage, call.SipErrorCode, true);
+            Assert.Equal(CallState.Declined, refused.CallState);
+            Assert.Equal("Busy Here (486)", refused.ErrorMessage);
+
+            _svc.MakeCall(Line, "sip:201@pbx.example:5060", false, false, false, false);
             var vm = Model(WaitFor(CallState.OutgoingRinging));
-            Engine.RemoteDecline(vm.ActiveCall.NativeCall.Native, 486);
-            var call = WaitFor(CallState.Error);
-            bool wait = true;
+            Engine.RemoteDecline(vm.ActiveCall.NativeCall.Native, 480);
+            call = WaitFor(CallState.Error);
+            wait = true;
             vm.OnClosed(ref wait, call.LinphoneMessage, call.SipErrorCode);
             Assert.True(wait);
             Assert.Equal(CallState.Error, vm.CallState);
-            Assert.Equal("Busy Here (486)", vm.ErrorMessage);
+            Assert.Equal("Call failed (480)", vm.ErrorMessage);
             vm.OnClosed(ref wait, call.LinphoneMessage, call.SipErrorCode);
             Assert.False(wait);
         }

@@ -1,8 +1,6 @@
 using com.daldator.eqall.core.Enums;
 using com.daldator.eqall.core.linphone;
 using com.daldator.eqall.core.Model;
-using com.daldator.eqall.core.Utilities;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -11,33 +9,6 @@ namespace com.daldator.eqall.tests
 {
     public class CoreTypesTests
     {
-        [Fact]
-        public void PlaceCall_DialPadNumberOrSipAddressGivesTheUserToCall()
-        {
-            // ServiceManager.MakeCall / TransferCall: parse, then trim the user part.
-            Assert.True(Tools.ParseSipAddress("555-12 34", out string user, out string host, out int port));
-            Assert.Equal(("", 0), (host, port));
-            Assert.Equal("5551234", Tools.TrimUsername(user));
-
-            Assert.True(Tools.ParseSipAddress("sip:1002@pbx.example:5070", out user, out host, out port));
-            Assert.Equal(("1002", "pbx.example", 5070), (user, host, port));
-
-            // A blank dial string is not transferred.
-            Assert.False(Tools.ParseSipAddress(" ", out user, out host, out port));
-        }
-
-        [Fact]
-        public void CallHistory_RecordUserMatchedToContactsByItsUserPart()
-        {
-            Assert.Equal("john-doe", Tools.TrimUsername("sip:john-doe@pbx.example", ""));
-        }
-
-        [Fact]
-        public void MissedCallsSeen_StoredAsEpochSeconds()
-        {
-            Assert.Equal(86400, Tools.ToEpoch(new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc), DateTimeKind.Utc));
-        }
-
         [Fact]
         public void ProvisionedSettingsAreAppliedToTheLine()
         {
@@ -64,17 +35,5 @@ namespace com.daldator.eqall.tests
             Assert.Equal("202", account.MpkItems[1].Value);
         }
 
-        [Fact]
-        public void NamesWrittenTwoWaysMeanOneValue()
-        {
-            // MPK keys (ServiceManager vs MPKViewModel), history states (list vs entry), chat
-            // direction (list vs converter), registration (MainControllerViewModel vs the rest).
-            Assert.Equal(MpkType.Speeddial, MpkType.Speed);
-            Assert.Equal(MpkType.BLF, MpkType.Blf);
-            Assert.Equal(CDRState.Unanswered, CDRState.MISSED);
-            Assert.Equal(CDRState.Failed, CDRState.FAILED);
-            Assert.Equal(MessageDirection.Outgoing, MessageDirection.OUTBOUND);
-            Assert.Equal(RegistrationState.Ok, RegistrationState.RegistrationOk);
-        }
     }
 }

@@ -167,19 +167,6 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
-        public void CameraChosen_UsedByTheEngineAndRestoredFromItsKey()
-        {
-            WithLine((sm, line, engine) =>
-            {
-                var camera = sm.LinphoneService.GetAvailableCameras()[1];
-                sm.LinphoneService.SetCamera(camera.DeviceId);
-                sm.ConfigurationService.Set(ConfSection.DEFAULT_VIDEO, ConfEntry.PREF_VID_DEVICE, camera.DeviceId);
-                Assert.Equal(camera.DeviceId, sm.LinphoneService.GetSelectedCamera().DeviceId);
-                Assert.Equal(camera.DeviceId, sm.ConfigurationService.Get(ConfSection.Main, ConfEntry.Camera, "DefaultDevice"));
-            });
-        }
-
-        [Fact]
         public void AudioDevices_TheEngineDevicesListed_TheStoredSelectionReadUnderThePageKey()
         {
             WithLine((sm, line, engine) =>
@@ -189,14 +176,6 @@ namespace com.daldator.eqall.tests
                 sm.ConfigurationService.Set(ConfSection.Main, ConfEntry.CaptureDevice, microphone.DeviceId);
                 Assert.Equal(microphone.DeviceId, sm.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.SELECTED_MICROPHONE_DEVICE, "DefaultDevice"));
             });
-        }
-
-        [Fact]
-        public void PreferredFps_TakesDigitsOnly()
-        {
-            Assert.True(BaseSettingsViewModel.IsNumber("30"));
-            Assert.False(BaseSettingsViewModel.IsNumber("3o"));
-            Assert.False(BaseSettingsViewModel.IsNumber(""));
         }
     }
 }

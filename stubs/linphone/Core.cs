@@ -301,6 +301,7 @@ namespace SipEngine
             lock (_lock) _calls.Add(call);
             Post(() =>
             {
+                PauseRunning();
                 SetCall(call, CallStatus.OutgoingInit, "Starting outgoing call", 0);
                 SetCall(call, CallStatus.OutgoingProgress, "In progress", 0);
                 SetCall(call, CallStatus.OutgoingRinging, "Remote ringing", 180);
@@ -317,6 +318,7 @@ namespace SipEngine
                 call.CurrentParams.VideoEnabled = p.VideoEnabled;
                 call.CurrentParams.LowBandwidth = p.LowBandwidth;
                 call.CurrentParams.EarlyMediaSending = p.EarlyMediaSending;
+                PauseRunning();
                 Connect(call);
             });
         }
@@ -338,13 +340,22 @@ namespace SipEngine
 
         public void Pause(Call call)
         {
-            Post(() =>
-            {
-                if (call.State != CallStatus.StreamsRunning)
-                    return;
-                SetCall(call, CallStatus.Pausing, "Pausing call", 0);
-                SetCall(call, CallStatus.Paused, "Call paused", 0);
-            });
+            Post(() => PauseCall(call));
+        }
+
+        private void PauseCall(Call call)
+        {
+            if (call.State != CallStatus.StreamsRunning)
+                return;
+            SetCall(call, CallStatus.Pausing, "Pausing call", 0);
+            SetCall(call, CallStatus.Paused, "Call paused", 0);
+        }
+
+        /// <summary>Holds the running call that is in no conference, as the engine does before it places or answers another.</summary>
+        private void PauseRunning()
+        {
+            foreach (var c in Calls.Where(c => c.Conference == null))
+                PauseCall(c);
         }
 
         public void Resume(Call call)
@@ -609,7 +620,7 @@ namespace SipEngine
 
         public TonePlayer PlayTone(string deviceId, int freq1, int freq2, int onMs, int offMs, bool loop)
         {
-            var p = new TonePlayer(this, deviceId, freq1, freq2, onMs, offMs, loop);
+            var p = new TonePlayer(this, deviceId, onMs, loop);
             lock (_players) _players.Add(p);
             return p;
         }
@@ -659,7 +670,7 @@ namespace SipEngine
             Post(() =>
             {
                 if (call.State == CallStatus.OutgoingRinging || call.State == CallStatus.OutgoingProgress)
-                    EndCall(call, CallStatus.Error, code == 486 ? "Busy Here" : "Declined", code);
+                    EndCall(call, CallStatus.Error, code == 486 ? "Busy Here" : code == 603 ? "Declined" : "Call failed", code);
             });
         }
 
@@ -676,6 +687,17 @@ namespace SipEngine
                 call.RemoteVideoOffered = video;
                 if (call.State == CallStatus.StreamsRunning)
                     SetCall(call, CallStatus.UpdatedByRemote, "Call updated by remote (video " + (video ? "on" : "off") + ")", 0);
+            });
+        }
+
+        /// <summary>The media from the far end now rates this quality (0 bad to 5 best); the statistics are updated.</summary>
+        public void RemoteQuality(Call call, float quality)
+        {
+            Post(() =>
+            {
+                call.Quality = quality;
+                if (call.State == CallStatus.StreamsRunning)
+                    RaiseStats(call);
             });
         }
 
@@ -710,11 +732,16 @@ namespace SipEngine
             call.CurrentParams.MediaEncryption = MediaEncryption;
             SetCall(call, CallStatus.Connected, "Connected", 200);
             SetCall(call, CallStatus.StreamsRunning, "Streams running", 0);
+            RaiseStats(call);
+        }
+
+        private void RaiseStats(Call call)
+        {
             var audio = AudioPayloadTypes.FirstOrDefault(p => p.Enabled);
             var video = call.CurrentParams.VideoEnabled ? VideoPayloadTypes.FirstOrDefault(p => p.Enabled) : null;
             CallStatsUpdated?.Invoke(call, new CallStats
             {
-                Quality = 5f,
+                Quality = call.Quality,
                 AudioCodec = audio?.MimeType,
                 VideoCodec = video?.MimeType,
                 DownloadBandwidth = (audio?.Bitrate ?? 0) + (video?.Bitrate ?? 0),

@@ -124,6 +124,8 @@ namespace SipEngine
         public bool CameraEnabled { get; internal set; } = true;
         /// <summary>Whether the far end's last re-INVITE offered video.</summary>
         public bool RemoteVideoOffered { get; internal set; }
+        /// <summary>The quality rating of the far end's media, 0 (bad) to 5 (best), as its statistics report it.</summary>
+        public float Quality { get; internal set; } = 5f;
         public Conference Conference { get; internal set; }
         public string RecordFile { get; internal set; }
         internal bool IsRecording { get; set; }
@@ -198,24 +200,16 @@ namespace SipEngine
         private readonly Core _core;
         private Timer _end;
 
-        internal TonePlayer(Core core, string deviceId, int freq1, int freq2, int onMs, int offMs, bool loop)
+        internal TonePlayer(Core core, string deviceId, int onMs, bool loop)
         {
             _core = core;
             DeviceId = deviceId;
-            Frequency1 = freq1;
-            Frequency2 = freq2;
-            OnMs = onMs;
-            OffMs = offMs;
             Loop = loop;
             if (!loop)
                 _end = new Timer(o => Stop(), null, onMs, Timeout.Infinite);
         }
 
         public string DeviceId { get; }
-        public int Frequency1 { get; }
-        public int Frequency2 { get; }
-        public int OnMs { get; }
-        public int OffMs { get; }
         public bool Loop { get; }
 
         public void Stop()

@@ -1211,23 +1211,23 @@ namespace com.daldator.eqall.windows.ViewModel
                         //convert e.CallQuality to QualityIndicator
                         if (e.CallQuality >= 4.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Excellent;
+                            vm.CallQuality = QualityIndicator.Exceptional;
                         }
                         else if (e.CallQuality >= 3.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Average;
+                            vm.CallQuality = QualityIndicator.Great;
                         }
                         else if (e.CallQuality >= 2.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Poor;
+                            vm.CallQuality = QualityIndicator.Average;
                         }
                         else if (e.CallQuality >= 1.0f)
                         {
-                            vm.CallQuality = QualityIndicator.Bad;
+                            vm.CallQuality = QualityIndicator.FairlyBad;
                         }
                         else if (e.CallQuality >= 0.0f)
                         {
-                            vm.CallQuality = QualityIndicator.VeryBad;
+                            vm.CallQuality = QualityIndicator.Bad;
                         }
                         else
                         {

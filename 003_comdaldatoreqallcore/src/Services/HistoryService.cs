@@ -109,7 +109,7 @@ namespace com.daldator.eqall.core.Services
 
         /// <summary>
         /// Follows each call from its first state to its end and then records it: answered when
-        /// it connected, otherwise missed (incoming), failed (error) or attempted (outgoing).
+        /// it connected, otherwise missed (incoming), failed (error or refused) or attempted (outgoing).
         /// </summary>
         private void OnCallStateChanged(Call call)
         {
@@ -157,7 +157,7 @@ namespace com.daldator.eqall.core.Services
             }
             else
             {
-                record.Status = call.CallState == CallState.Error ? CDRState.Failed : CDRState.Attempted;
+                record.Status = call.CallState == CallState.End ? CDRState.Attempted : CDRState.Failed;
             }
             EnsureLoaded(call.Account);
             lock (_records)

@@ -971,11 +971,11 @@ namespace com.daldator.eqall.core.Services
                 case SipEngine.CallStatus.UpdatedByRemote: return CallState.OutgoingUpdatedByRemote;
                 case SipEngine.CallStatus.Updating: return CallState.Updating;
                 case SipEngine.CallStatus.Referred: return CallState.Referred;
-                case SipEngine.CallStatus.Error: return CallState.Error;
-                case SipEngine.CallStatus.End:
-                    // An incoming call refused before it was answered ends as Declined.
-                    return native.Direction == SipEngine.CallDirection.Incoming && (code == 603 || code == 486)
-                        ? CallState.Declined : CallState.End;
+                case SipEngine.CallStatus.Error:
+                    // An outgoing call that the far end refused (busy or decline) ends as Declined.
+                    return native.Direction == SipEngine.CallDirection.Outgoing && (code == 603 || code == 486)
+                        ? CallState.Declined : CallState.Error;
+                case SipEngine.CallStatus.End: return CallState.End;
                 default: return CallState.Idle;
             }
         }

@@ -96,9 +96,9 @@ namespace com.daldator.eqall.core.linphone
         Poor,
         FairlyBad = Poor,
         Average,
-        Great,
         Excellent,
-        Exceptional = Excellent
+        Exceptional = Excellent,
+        Great = Excellent
     }
 
     public enum LogLevel
