@@ -6,6 +6,7 @@ using com.daldator.eqall.core.Services;
 using com.daldator.eqall.windows.Model;
 using com.daldator.eqall.windows.ViewModel;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -116,20 +117,38 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
-        public void RemoteComposing_ShownThenClearedByTheMessage()
+        public void RemoteComposing_ShownThenClearedByTheNoticeOrTheMessage()
         {
             using (var sm = new TestServiceManager())
             {
                 var core = Start(sm);
                 var chat = sm.ChatService.FindOrCreateChat(Line(sm, "line1"), "pbx.example", "1002");
-                var composing = new ManualResetEventSlim();
-                sm.ChatService.RemoteIsComposing += (s, e) => { if (e.Conversation.IsRemoteComposing) composing.Set(); };
+                var notices = new BlockingCollection<bool>();
+                sm.ChatService.RemoteIsComposing += (s, e) => notices.Add(e.Conversation.IsRemoteComposing);
 
                 core.RemoteComposing(core.DefaultProxy, "sip:1002@pbx.example", true);
-                Assert.True(composing.Wait(5000));
+                Assert.True(EngineTest.Take(notices));
                 Assert.Contains("1002", chat.RemoteComposingInfo);
+                core.RemoteComposing(core.DefaultProxy, "sip:1002@pbx.example", false);
+                Assert.False(EngineTest.Take(notices));
+
+                core.RemoteComposing(core.DefaultProxy, "sip:1002@pbx.example", true);
+                Assert.True(EngineTest.Take(notices));
                 Receive(sm, core, "line1", "1002", "hi");
                 Assert.False(chat.IsRemoteComposing);
+            }
+        }
+
+        [Fact]
+        public void OwnTyping_NoticeReachesTheFarEnd()
+        {
+            using (var sm = new TestServiceManager())
+            {
+                var core = Start(sm);
+                var chat = sm.ChatService.FindOrCreateChat(Line(sm, "line1"), "pbx.example", "1002");
+                // MessageComposingCtrl.OnTextInput -> ChatMessagesListViewModel.SendRemoteComposing.
+                sm.ChatService.SendRemoteComposing(chat);
+                Assert.True(SpinWait.SpinUntil(() => { lock (core.ComposingSentTo) return core.ComposingSentTo.Any(to => to.Contains("1002@pbx.example")); }, 5000));
             }
         }
 

@@ -66,6 +66,22 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
+        public void EditContactNumber_ThePictureFollowsTheNumber()
+        {
+            using (var sm = new TestServiceManager())
+            {
+                sm.ContactService.Start();
+                File.WriteAllBytes(sm.BuildContactsCachePath("1002.png"), new byte[] { 1 });
+                sm.ContactService.AddLinphoneContact("Ann Lee", "1002", "pbx.example");
+                sm.ContactService.EditLinphoneContact(sm.ContactService.FindPersonalContact("1002"), "Ann Lee", "1003", "pbx.example");
+
+                var restarted = new TestServiceManager(sm.Root).ContactService;
+                restarted.Start();
+                Assert.Equal(sm.BuildContactsCachePath("1003.png"), restarted.FindPersonalContact("1003").Avatar);
+            }
+        }
+
+        [Fact]
         public void CallOrChatFromNumber_RaisesTheRequestsWithThatNumber()
         {
             var number = new PhoneNumberViewModel("1002", PhoneType.Mobile);

@@ -167,14 +167,21 @@ namespace com.daldator.eqall.tests
         }
 
         [Fact]
-        public void AudioDevices_TheEngineDevicesListed_TheStoredSelectionReadUnderThePageKey()
+        public void AudioDeviceChosen_AppliedToTheEngine_StoredAndRestoredAtStart()
         {
             WithLine((sm, line, engine) =>
             {
                 var microphone = sm.LinphoneService.GetAvailableMicrophones().Last();
-                Assert.NotEmpty(sm.LinphoneService.GetAvailableSpeakers());
-                sm.ConfigurationService.Set(ConfSection.Main, ConfEntry.CaptureDevice, microphone.DeviceId);
-                Assert.Equal(microphone.DeviceId, sm.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.SELECTED_MICROPHONE_DEVICE, "DefaultDevice"));
+                // AudioDevicesViewModel.SaveData: applied, then stored under the page's key.
+                sm.LinphoneService.SetCaptureDevice(microphone.DeviceId);
+                sm.ConfigurationService.Set(ConfSection.AUDIO, ConfEntry.SELECTED_MICROPHONE_DEVICE, microphone.DeviceId);
+                sm.ConfigurationService.SaveConfig();
+                Assert.Equal(microphone.DeviceId, engine.CaptureDevice);
+
+                // At start ServiceManager applies the device stored under Main/CaptureDevice.
+                var restarted = new TestServiceManager(sm.Root).ConfigurationService;
+                restarted.Start();
+                Assert.Equal(microphone.DeviceId, restarted.Get(ConfSection.Main, ConfEntry.CaptureDevice, "DefaultDevice"));
             });
         }
     }

@@ -135,7 +135,7 @@ namespace com.daldator.eqall.tests
             Line = _sm.AccountService.FindAccount("line1");
         }
 
-        protected static T Take<T>(BlockingCollection<T> queue)
+        internal static T Take<T>(BlockingCollection<T> queue)
         {
             T item;
             Assert.True(queue.TryTake(out item, 5000), "timed out");

@@ -240,6 +240,7 @@ namespace com.daldator.eqall.windows.CustomControls
 
         private void OnTextInput(object sender, TextCompositionEventArgs e)
         {
+            ComposingModel?.SendRemoteComposing();
         }
 
         private void OnScrollChanged(object sender, ScrollChangedEventArgs e)

@@ -390,9 +390,44 @@ namespace com.daldator.eqall.windows.ViewModel
       SpeakerList.Clear();
     }
 
+    /// <summary>
+    /// Applies each chosen device that differs from the stored one to the engine, and stores it
+    /// under the key that ServiceManager restores it from at start.
+    /// </summary>
     public void SaveData()
     {
+      if (Changed(SelectedMicrophone, CfgMicrophoneDevice))
+      {
+        ServiceManager.Instance.LinphoneService.SetCaptureDevice(SelectedMicrophone.DeviceId);
+        CfgMicrophoneDevice = Store(ConfEntry.SELECTED_MICROPHONE_DEVICE, SelectedMicrophone);
+      }
+      if (Changed(SelectedSpeaker, CfgSpeakerDevice))
+      {
+        ServiceManager.Instance.LinphoneService.SetSpeakerDevice(SelectedSpeaker.DeviceId);
+        CfgSpeakerDevice = Store(ConfEntry.SELECTED_SPEAKER_DEVICE, SelectedSpeaker);
+      }
+      if (Changed(SelectedRinger, CfgRingerDevice))
+      {
+        ServiceManager.Instance.LinphoneService.SetRingerDevice(SelectedRinger.DeviceId);
+        CfgRingerDevice = Store(ConfEntry.SELECTED_RINGER_DEVICE, SelectedRinger);
+      }
+      if (Changed(SelectedMediaDevice, CfgMediaDevice))
+      {
+        ServiceManager.Instance.LinphoneService.SetMediaDevice(SelectedMediaDevice.DeviceId);
+        CfgMediaDevice = Store(ConfEntry.SELECTED_MEDIA_DEVICE, SelectedMediaDevice);
+      }
+    }
 
+    private static bool Changed(Device selected, Device stored)
+    {
+      return selected != null && selected.DeviceId != stored?.DeviceId;
+    }
+
+    private static Device Store(ConfEntry entry, Device device)
+    {
+      ServiceManager.Instance.ConfigurationService.Set(ConfSection.AUDIO, entry, device.DeviceId);
+      ServiceManager.Instance.ConfigurationService.SaveConfig();
+      return device;
     }
   }
 }

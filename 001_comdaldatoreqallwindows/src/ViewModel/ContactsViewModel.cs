@@ -1338,6 +1338,7 @@ namespace com.daldator.eqall.windows.ViewModel
             set
             {
                 _activeContacts = value;
+                OnPropertyChanged("ContactListType");
                 UpdateContactsView();
             }
         }

@@ -322,7 +322,7 @@ namespace com.daldator.eqall.core.Services
             ConversationUpdated?.Invoke(this, new ConversationUpdatedEventArgs(chat));
         }
 
-        private void OnRemoteComposing(Account account, string fromUser, string fromDomain)
+        private void OnRemoteComposing(Account account, string fromUser, string fromDomain, bool composing)
         {
             if (account == null)
                 return;
@@ -333,7 +333,7 @@ namespace com.daldator.eqall.core.Services
             }
             if (chat == null)
                 return;
-            chat.IsRemoteComposing = true;
+            chat.IsRemoteComposing = composing;
             chat.RemoteComposingInfo = fromUser + " is typing...";
             RemoteIsComposing?.Invoke(this, new RemoteComposingEventArgs(chat));
         }

@@ -109,6 +109,10 @@ namespace com.daldator.eqall.core.Services
                 return;
             lock (Contacts)
             {
+                // A stored picture is named after the number, so it takes the new number's name.
+                string avatar = _manager.BuildContactsCachePath(username.Trim() + Path.GetExtension(stored.Avatar));
+                if (File.Exists(stored.Avatar) && !File.Exists(avatar))
+                    File.Move(stored.Avatar, avatar);
                 stored.ID = Address(username, domain);
                 Fill(stored, displayName, username);
                 SaveContacts();

@@ -39,7 +39,7 @@ namespace com.daldator.eqall.core.Services
         public delegate void ErrorDelegate(object sender, string message, LinphoneErrorCode code);
         public delegate void CameraMuteDelegate(CameraMuteEventArgs e);
         public delegate void MessageReceivedDelegate(Account account, string fromUser, string fromDomain, string text, MessageContentType type);
-        public delegate void ComposingDelegate(Account account, string fromUser, string fromDomain);
+        public delegate void ComposingDelegate(Account account, string fromUser, string fromDomain, bool composing);
 
         private static readonly ILog LOG = LogManager.GetLogger(typeof(LinphoneService));
         private static readonly XNamespace DialogNs = "urn:ietf:params:xml:ns:dialog-info";
@@ -1136,8 +1136,7 @@ namespace com.daldator.eqall.core.Services
 
         private void OnEngineIsComposingReceived(SipEngine.ProxyConfig proxy, SipEngine.SipAddress from, bool composing)
         {
-            if (composing)
-                RemoteComposingEvent?.Invoke(FindAccount(FindLine(proxy)), from?.User, from?.Domain);
+            RemoteComposingEvent?.Invoke(FindAccount(FindLine(proxy)), from?.User, from?.Domain, composing);
         }
 
         #endregion

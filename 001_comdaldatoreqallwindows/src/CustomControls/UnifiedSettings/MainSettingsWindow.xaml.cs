@@ -73,6 +73,11 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
             _settingsModel.ActiveSettings = (SettingsType)Enum.Parse(typeof(SettingsType), (string)((Button)sender).Tag);
         }
 
+        private void OnAudioDeviceSelected(object sender, SelectionChangedEventArgs e)
+        {
+            _settingsModel.AudioDevicesSettings.SaveData();
+        }
+
         private void OnResetToDefaultConfiguration(object sender, RoutedEventArgs e)
         {
             (Application.Current.MainWindow as MainWindow)?.OnResetToDefaultConfiguration();
