@@ -396,38 +396,26 @@ namespace com.daldator.eqall.windows.ViewModel
     /// </summary>
     public void SaveData()
     {
-      if (Changed(SelectedMicrophone, CfgMicrophoneDevice))
-      {
-        ServiceManager.Instance.LinphoneService.SetCaptureDevice(SelectedMicrophone.DeviceId);
-        CfgMicrophoneDevice = Store(ConfEntry.SELECTED_MICROPHONE_DEVICE, SelectedMicrophone);
-      }
-      if (Changed(SelectedSpeaker, CfgSpeakerDevice))
-      {
-        ServiceManager.Instance.LinphoneService.SetSpeakerDevice(SelectedSpeaker.DeviceId);
-        CfgSpeakerDevice = Store(ConfEntry.SELECTED_SPEAKER_DEVICE, SelectedSpeaker);
-      }
-      if (Changed(SelectedRinger, CfgRingerDevice))
-      {
-        ServiceManager.Instance.LinphoneService.SetRingerDevice(SelectedRinger.DeviceId);
-        CfgRingerDevice = Store(ConfEntry.SELECTED_RINGER_DEVICE, SelectedRinger);
-      }
-      if (Changed(SelectedMediaDevice, CfgMediaDevice))
-      {
-        ServiceManager.Instance.LinphoneService.SetMediaDevice(SelectedMediaDevice.DeviceId);
-        CfgMediaDevice = Store(ConfEntry.SELECTED_MEDIA_DEVICE, SelectedMediaDevice);
-      }
+      var linphone = ServiceManager.Instance.LinphoneService;
+      CfgMicrophoneDevice = Save(SelectedMicrophone, CfgMicrophoneDevice, ConfEntry.SELECTED_MICROPHONE_DEVICE, linphone.SetCaptureDevice);
+      CfgSpeakerDevice = Save(SelectedSpeaker, CfgSpeakerDevice, ConfEntry.SELECTED_SPEAKER_DEVICE, linphone.SetSpeakerDevice);
+      CfgRingerDevice = Save(SelectedRinger, CfgRingerDevice, ConfEntry.SELECTED_RINGER_DEVICE, linphone.SetRingerDevice);
+      CfgMediaDevice = Save(SelectedMediaDevice, CfgMediaDevice, ConfEntry.SELECTED_MEDIA_DEVICE, linphone.SetMediaDevice);
     }
 
-    private static bool Changed(Device selected, Device stored)
+    /// <summary>
+    /// The stored device, or the selected one once it is applied and stored.
+    /// </summary>
+    private static Device Save(Device selected, Device stored, ConfEntry entry, Action<string> apply)
     {
-      return selected != null && selected.DeviceId != stored?.DeviceId;
-    }
-
-    private static Device Store(ConfEntry entry, Device device)
-    {
-      ServiceManager.Instance.ConfigurationService.Set(ConfSection.AUDIO, entry, device.DeviceId);
+      if (selected == null || selected.DeviceId == stored?.DeviceId)
+      {
+        return stored;
+      }
+      apply(selected.DeviceId);
+      ServiceManager.Instance.ConfigurationService.Set(ConfSection.AUDIO, entry, selected.DeviceId);
       ServiceManager.Instance.ConfigurationService.SaveConfig();
-      return device;
+      return selected;
     }
   }
 }
