@@ -56,11 +56,13 @@ namespace com.daldator.eqall.tests
             model.Account = line;
             Assert.Equal(0, model.UnreadMessages);
 
-            line.SipRegistrationState = RegistrationState.Ok;
-            Assert.Equal(3, model.UnreadMessages);
-
             var changed = new List<string>();
             model.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            line.SipRegistrationState = RegistrationState.Ok;
+            Assert.Equal(new[] {"UnreadMessages"}, changed);
+            Assert.Equal(3, model.UnreadMessages);
+
+            changed.Clear();
             oldLine.UnreadMessages = 7;
             line.UnreadMessages = 4;
             Assert.Equal(new[] {"UnreadMessages"}, changed);

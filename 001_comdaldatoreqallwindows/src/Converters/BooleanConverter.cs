@@ -109,7 +109,7 @@ namespace com.daldator.eqall.windows.Converters
         
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return new NotImplementedException();
+            throw new NotImplementedException();
         }
     }
 
@@ -470,14 +470,9 @@ namespace com.daldator.eqall.windows.Converters
                 {
                     if (((MessageContentType)value) == TrueEquivalent || ((MessageContentType)value) == TrueEquivalent2)
                     {
-                        if (!OppositeValue)
-                        {
-                            return Visibility.Visible;
-                        }
+                        return OppositeValue ? Visibility.Collapsed : Visibility.Visible;
                     }
 
-                    // With OppositeValue set, every value returns Visible, matching or not, and a
-                    // match never collapses. Without it, a non-match collapses.
                     return OppositeValue ? Visibility.Visible : Visibility.Collapsed;
                 }
             }

@@ -30,10 +30,10 @@ namespace com.daldator.eqall.windows.Converters
         {
             var result = null as object;
 
-            // A null source value throws instead of falling through to a default.
+            // A null source value matches no case.
             if (value == null)
             {
-                throw new ArgumentNullException("value");
+                return result;
             }
 
             // Cases can be set to null through the property, so both null and empty lead to a null

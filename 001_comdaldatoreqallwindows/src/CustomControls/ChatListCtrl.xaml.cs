@@ -15,7 +15,7 @@ namespace com.daldator.eqall.windows.CustomControls
         public ChatListCtrl()
         {
             InitializeComponent();
-            // The handler is attached for the control's lifetime to a service-wide event.
+            // The handler is attached to a service-wide event while the control is loaded.
             Services.ServiceManager.Instance.ChatService.ConversationClosed += ChatManagerOnConversationClosed;
         }
 
@@ -48,11 +48,13 @@ namespace com.daldator.eqall.windows.CustomControls
         #region Event Handlers
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-
+            Services.ServiceManager.Instance.ChatService.ConversationClosed -= ChatManagerOnConversationClosed;
+            Services.ServiceManager.Instance.ChatService.ConversationClosed += ChatManagerOnConversationClosed;
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
+            Services.ServiceManager.Instance.ChatService.ConversationClosed -= ChatManagerOnConversationClosed;
         }
 
         private void OnChatSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

@@ -154,6 +154,8 @@ namespace com.daldator.eqall.windows.CustomControls
 
 		private void OnPlusPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
+			// A long press released off the button raised no Click to clear the flag.
+			plusButtonHold = false;
 			if (timerHold != null)
 			{
 				timerHold.Enabled = true;
@@ -214,6 +216,8 @@ namespace com.daldator.eqall.windows.CustomControls
 		private void AddressBox_OnTextInput(object sender, TextCompositionEventArgs e)
 		{
 			var input = e.Text.ToLower();
+			// Empty text (a control-key chord) is in every key's letters, so it maps to no key.
+			if (input.Length == 0) return;
 			if ("1" == input)
 			{
 				// Called with raiseEvent false because the TextBox inserts the typed text itself.

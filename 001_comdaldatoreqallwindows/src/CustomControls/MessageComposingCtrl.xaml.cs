@@ -54,12 +54,18 @@ namespace com.daldator.eqall.windows.CustomControls
         #region Methods
         /// <summary>
         /// The view model must not be null, because its events are subscribed right after it is
-        /// stored.
+        /// stored. A view model set before is let go.
         /// </summary>
         public void SetDataContext(ChatMessagesListViewModel viewModel)
         {
+            if (_viewModel != null)
+            {
+                _viewModel.ConversationUpdated -= OnConversationUpdated;
+                _viewModel.ConversationReset -= OnConversationReset;
+            }
             ComposingModel = viewModel;
             DataContext = _viewModel;
+            Services.ServiceManager.Instance.ChatService.ConversationUpdated -= OnChatRoomUpdated;
             Services.ServiceManager.Instance.ChatService.ConversationUpdated += OnChatRoomUpdated;
 
             // Subscribe to notification when the message are loaded so that we can scroll at 
@@ -96,6 +102,8 @@ namespace com.daldator.eqall.windows.CustomControls
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            Services.ServiceManager.Instance.ChatService.ConversationUpdated -= OnChatRoomUpdated;
+            Services.ServiceManager.Instance.ChatService.ConversationUpdated += OnChatRoomUpdated;
             // Assumes the ListBox template is a Border holding a ScrollViewer; with any other
             // template no scroll hooks are attached.
             if (System.Windows.Media.VisualTreeHelper.GetChild(MessageListView, 0) is Border border)
@@ -143,6 +151,7 @@ namespace com.daldator.eqall.windows.CustomControls
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
+            Services.ServiceManager.Instance.ChatService.ConversationUpdated -= OnChatRoomUpdated;
         }
         #endregion
 

@@ -237,6 +237,9 @@ namespace com.daldator.eqall.windows.Model
 
 		private void LinphoneServiceOnRegistrationStartFailed(object sender, LinphoneConfiguration e)
 		{
+			if (!LinphoneConfig.Equals(e))
+				return;
+
 			LOG.Error($"[{Account.RegistrationUser}] REgistration Start Failed. {e.Username}@{e.ProxyHost}:{e.ProxyPort}");
 
 			lock (lockRegister)
@@ -425,6 +428,10 @@ namespace com.daldator.eqall.windows.Model
 				return;
 			}
 
+			// The registrator may have been disposed while this tick was queued.
+			if (Account == null)
+				return;
+
 			LOG.Debug($"[{Account.RegistrationUser}] Registration Guard Timout. {Account.DefaultDomain}:{Account.DefaultPort}");
 
 			StopRegistrationGuardTimer(false);
@@ -446,6 +453,10 @@ namespace com.daldator.eqall.windows.Model
 				})));
 				return;
 			}
+
+			// The registrator may have been disposed while this tick was queued.
+			if (Account == null)
+				return;
 
 			LOG.Debug($"[{Account.RegistrationUser}] Unregister Guard Timeout");
 			StopUnRegistrationGuardTimer(false);
@@ -660,10 +671,11 @@ namespace com.daldator.eqall.windows.Model
 			lanList.Add("172.30.");
 			lanList.Add("172.28.");
 			lanList.Add("172.40.");
-			lanList.Add("172.");
+			// The private 172.16.0.0/12 block.
+			for (int i = 16; i < 32; i++) lanList.Add("172." + i + ".");
 			lanList.Add("10.");
 			// A domain that looks like a private address skips the outbound proxy. These are plain
-			// string prefix tests, and "172." matches every 172 address.
+			// string prefix tests.
 			bool isWan = true;
 			foreach (var s in lanList)
 			{
@@ -1140,7 +1152,8 @@ namespace com.daldator.eqall.windows.Model
 			Account.IsEnabled = false;
 			AccountIsDeleted = true;
 			deleteAccountTimer = new Timer(2000) {AutoReset = false};
-			deleteAccountTimer.Elapsed += (o, args) =>
+			// The timer elapses on a pool thread; the teardown runs on the dispatcher's thread.
+			deleteAccountTimer.Elapsed += (o, args) => ServiceManager.Instance.Dispatcher.BeginInvoke(new Action(() =>
 			{
 				deleteAccountTimer.Dispose();
 				LOG.Debug($"[{Account.RegistrationUser}] Destroying account timeout {Account.SipRegistrationState}");
@@ -1155,7 +1168,7 @@ namespace com.daldator.eqall.windows.Model
 						ConfigurationUpdated?.Invoke(this, Account);
 						break;
 				}
-			};
+			}));
 			deleteAccountTimer.Start();
 		}
 

@@ -864,10 +864,9 @@ namespace com.daldator.eqall.windows.Services
             LOG.Debug("WaitForServiceCompletion Waiting for termination");
             // The result is true as soon as all five stopped flags are set at once. The result is
             // false once the cycles run out, and the caller then carries on regardless.
-            int cycles = secToWait * 10;
-            // Polls in 20 ms steps but counts secToWait*10 cycles, so the sleeps add up to about a
-            // fifth of secToWait; for example, secToWait 5 gives 50 cycles, roughly 1 second of
-            // sleeping. ProviderServiceStopped is set to true in the constructor and has no
+            int cycles = secToWait * 50;
+            // Polls in 20 ms steps, 50 cycles a second, so the sleeps add up to about secToWait
+            // seconds. ProviderServiceStopped is set to true in the constructor and has no
             // setter, so it never holds the loop open.
             while ((cycles--) > 0)
             {

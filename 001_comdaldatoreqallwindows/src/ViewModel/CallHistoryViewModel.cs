@@ -347,9 +347,8 @@ namespace com.daldator.eqall.windows.ViewModel
 						// only the first matching item is removed.
 						Calls.Remove(item);
 
-						// The count is only decreased while above zero, so it never goes negative
-						// even for missed calls that were already seen.
-						if (item.Model.CallEvent.Status == CDRState.Unanswered && _unseenMissedCallsCount > 0)
+						// Only an unseen missed call lowers the count, and only while above zero.
+						if (item.Model.CallEvent.Status == CDRState.Unanswered && DateTime.Compare(item.Model.CallEvent.EndTime, item.Model.CallEvent.Account.LastMissedSeenDate) > 0 && _unseenMissedCallsCount > 0)
                         {
 							_unseenMissedCallsCount--;
 							MissedCallsCountChanged?.Invoke(null, EventArgs.Empty);

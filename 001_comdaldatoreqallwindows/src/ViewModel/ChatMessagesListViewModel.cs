@@ -602,12 +602,8 @@ namespace com.daldator.eqall.windows.ViewModel
             _chatSvc.RemoteIsComposing -= OnMessageComposing;
             _chatSvc.ConversationUnReadStateChanged -= OnUnreadStateChanged;
             _messageProcessor.Stop();
-            // The timer is disposed and dropped here.
-            if (_composingHideTimer != null)
-            {
-                _composingHideTimer.Dispose();
-                _composingHideTimer = null;
-            }
+            // The timer is only stopped here, so a later SubscribeForEvents can use it again.
+            _composingHideTimer.Stop();
         }
 
         public void UpdateNotifications()

@@ -98,10 +98,11 @@ namespace com.daldator.eqall.windows.ViewModel
 
             _contactsService.LoadFavoriteOptions(_contactsService.Contacts, false);
             // While this is true, FilterContactsList rejects every row on the Contact tab. Rows
-            // added during the load are hidden until the view is refreshed again.
+            // added during the load are hidden until the view is refreshed below.
             _filterSipDisabled = true;
             LoadContacts(ContactType.Contact);
             _filterSipDisabled = false;
+            ContactsListView?.Refresh();
             OnPropertyChanged("Contacts");
         }
 
@@ -127,6 +128,7 @@ namespace com.daldator.eqall.windows.ViewModel
             _filterOutlookDisabled = true;
             LoadContacts(ContactType.OutLook);
             _filterOutlookDisabled = false;
+            ContactsListView?.Refresh();
 
             ShowLoadingInfo = false;
             OnPropertyChanged("Contacts");

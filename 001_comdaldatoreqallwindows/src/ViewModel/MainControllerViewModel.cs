@@ -513,7 +513,7 @@ namespace com.daldator.eqall.windows.ViewModel
             ContactModel.NewAvatarPath = string.Empty;
             bool isDefaultAvatar;
             ContactModel.Avatar = ImageHelper.LoadContactAvatar(ContactModel.AvatarPath, out isDefaultAvatar);
-            ContactModel.IsDefaultAvatar = false;
+            ContactModel.IsDefaultAvatar = isDefaultAvatar;
             NavigationModel.ActivePage = NavigationType.AddContact;
         }
 

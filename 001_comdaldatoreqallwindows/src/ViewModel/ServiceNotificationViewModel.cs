@@ -134,6 +134,10 @@ namespace com.daldator.eqall.windows.ViewModel
                     case "UnreadMessages":
                         OnPropertyChanged(e.PropertyName);
                         break;
+                    // The count shown depends on the registration state too.
+                    case "SipRegistrationState":
+                        OnPropertyChanged("UnreadMessages");
+                        break;
                 }
             }
         }

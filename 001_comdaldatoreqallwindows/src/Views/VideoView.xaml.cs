@@ -127,8 +127,10 @@ namespace com.daldator.eqall.windows.Views
                 this.Height = newCallViewSize.Height;
                 this.Width = newCallViewSize.Width;
 
-                this.Left = screen.Bounds.Left;
-                this.Top = screen.Bounds.Top;
+                // Screen bounds are in device pixels; the window is placed in device-independent units.
+                var fromDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
+                this.Left = screen.Bounds.Left * fromDevice.M11;
+                this.Top = screen.Bounds.Top * fromDevice.M22;
 
                 CombinedUICallViewSize.Height = this.Height;
                 CombinedUICallViewSize.Width = this.Width;
@@ -515,8 +517,9 @@ namespace com.daldator.eqall.windows.Views
             if (_mainViewModel.IsInCallFullScreen)
             {
                 winForms.Screen screen = winForms.Screen.FromHandle(new WindowInteropHelper(this).Handle);
-                newCallViewSize.Width = screen.Bounds.Width;
-                newCallViewSize.Height = screen.Bounds.Height;
+                var fromDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
+                newCallViewSize.Width = screen.Bounds.Width * fromDevice.M11;
+                newCallViewSize.Height = screen.Bounds.Height * fromDevice.M22;
             }
             return newCallViewSize;
         }

@@ -6,6 +6,7 @@ using log4net;
 using MahApps.Metro.Controls.Dialogs;
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -58,7 +59,7 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
         /// Caches the avatar first, then saves the contact and returns to the list. A new picture
         /// replaces the old cache file, and clearing the picture only deletes it.
         /// </summary>
-        private void ExecuteAcceptCommand(object sender, RoutedEventArgs e)
+        private async void ExecuteAcceptCommand(object sender, RoutedEventArgs e)
         {
             // Copy file to avatar cache
             if (!string.IsNullOrEmpty(_viewModel.NewAvatarPath)) // if there is a new avatar specified.
@@ -90,9 +91,8 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
                     DeleteFile(_viewModel.AvatarPath); // Remove up-to-date avatar file.
             }
 
-            // When the overwrite prompt is shown, GotoContacts runs while it is still open. The
-            // save happens only after the answer.
-            AddorUpdateContact();
+            // When the overwrite prompt is shown, the save and GotoContacts wait for the answer.
+            await AddorUpdateContact();
             _viewModel.GotoContacts();
         }
 
@@ -115,7 +115,7 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
             }
         }
 
-        async private void AddorUpdateContact()
+        async private Task AddorUpdateContact()
         {
             com.daldator.eqall.core.Model.Contact tmpContact = ServiceManager.Instance.ContactService.FindPersonalContact(_viewModel.Remote);
             Console.WriteLine("Contact = " + tmpContact + "  REmote: " + _viewModel.Remote);

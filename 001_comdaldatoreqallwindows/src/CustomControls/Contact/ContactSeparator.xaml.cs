@@ -20,6 +20,7 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
 
         public ContactSeparator(string name) : this()
         {
+            DisplayText = name;
         }
 
         public override bool IsSeparator
@@ -29,9 +30,7 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
 
         public override string DisplayText
         {
-            // Set this before reading it, because ShowInList reads it first and the label's
-            // Content starts unset.
-            get { return lblDN.Content.ToString(); }
+            get { return lblDN.Content?.ToString(); }
             set { lblDN.Content = value; }
         }
 

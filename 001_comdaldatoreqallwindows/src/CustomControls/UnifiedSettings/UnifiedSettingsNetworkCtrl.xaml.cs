@@ -44,8 +44,8 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
         private void OnStunServerChecked(object sender, RoutedEventArgs e)
         {
             // Only acts when the toggle differs from the stored account value, so repeated clicks
-            // do not re-send the change. CurrentAccount is not null-checked here.
-            if (NetworkPreferences.UseStunServer != NetworkPreferences.CurrentAccount.EnableSTUN)
+            // do not re-send the change.
+            if (NetworkPreferences.CurrentAccount != null && NetworkPreferences.UseStunServer != NetworkPreferences.CurrentAccount.EnableSTUN)
             {
                 NetworkPreferences.CurrentAccount.EnableSTUN = NetworkPreferences.UseStunServer;
                 // Unlike the other network handlers, this does not save the account here, and it
@@ -94,7 +94,7 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
         {
             // Skips saving when the bound value already matches the account, so focus or no-op
             // clicks cause no write.
-            if (NetworkPreferences.UseOutboundProxy != NetworkPreferences.CurrentAccount.UseOutboundProxy)
+            if (NetworkPreferences.CurrentAccount != null && NetworkPreferences.UseOutboundProxy != NetworkPreferences.CurrentAccount.UseOutboundProxy)
             {
                 NetworkPreferences.CurrentAccount.UseOutboundProxy = NetworkPreferences.UseOutboundProxy;
                 ServiceManager.Instance.SaveAccountSettings(NetworkPreferences.CurrentAccount);

@@ -100,6 +100,7 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
 				// When the processor registry key is missing, the body reads "CPU: no data" and
 				// sending goes on.
 				var cpuName = string.Format("CPU: {0}", rk?.GetValue("ProcessorNameString") ?? "no data");
+				rk?.Dispose();
 
 				mailBody.AppendLine("============== System Information ==============\n");
 				mailBody.AppendLine($"eQall v{Assembly.GetEntryAssembly().GetName().Version}");

@@ -135,8 +135,7 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
         }
 
         /// <summary>
-        /// The state is read from the control and kept on App.DefaultAccount, while
-        /// CurrentAccount is what gets saved.
+        /// The state is read from the control and kept on CurrentAccount, which is saved.
         /// </summary>
         private void OnVideoMute(object sender, RoutedEventArgs e)
         {
@@ -147,9 +146,9 @@ namespace com.daldator.eqall.windows.CustomControls.UnifiedSettings
 
             // An indeterminate toggle (null) counts as muted.
             bool value = VideoMuteCheckBox.IsChecked ?? true;
-            if (value != App.DefaultAccount.VideoMute)
+            if (value != VideoPreferences.CurrentAccount.VideoMute)
             {
-                App.DefaultAccount.VideoMute = value;
+                VideoPreferences.CurrentAccount.VideoMute = value;
                 ServiceManager.Instance.SaveAccountSettings(VideoPreferences.CurrentAccount);
             }
         }
