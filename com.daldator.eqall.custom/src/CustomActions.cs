@@ -42,9 +42,9 @@ namespace com.daldator.eqall.custom
 
             try
             {
-                using (RegistryKey eqAll = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
+                using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
                 {
-                    eqAll.DeleteValue("eQall", false);
+                    runKey.DeleteValue("eQall", false);
                 }
             }
             catch (Exception)
@@ -88,7 +88,7 @@ namespace com.daldator.eqall.custom
                 request.Method = "GET";
                 request.Timeout = 30000;
                 // get the response
-                response = (HttpWebResponse)request.GetResponse();
+                response = request.GetResponse();
                 using (BinaryReader reader = new BinaryReader(response.GetResponseStream()))
                 {
                     int bytes_at_a_time = 1048576;
