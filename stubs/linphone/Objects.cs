@@ -1,6 +1,6 @@
 // Stands in for the objects of liblinphone, the native SIP/media engine (a host library that is
 // not here): addresses, proxy configs, calls, events, chat messages, conferences, devices and
-// payload types. Only what the core's LinphoneService uses.
+// payload types. Only what the core and the tests use.
 using System;
 using System.Collections.Generic;
 using System.Text;
