@@ -36,7 +36,7 @@ namespace com.daldator.eqall.core.Interfaces
 
         void ComposeAndSendMessage(Chat chat, string text, string remote, int port);
 
-        void SendAttachment(Chat chat, string message, MessageContentType type);
+        void SendAttachment(Chat chat, string filePath, MessageContentType type);
 
         void ResendChatMessage(ChatMessage message);
 

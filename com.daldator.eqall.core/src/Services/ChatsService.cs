@@ -178,13 +178,13 @@ namespace com.daldator.eqall.core.Services
         }
 
         /// <summary>
-        /// Sends a file; message is its path.
+        /// Sends the file at filePath.
         /// </summary>
-        public void SendAttachment(Chat chat, string message, MessageContentType type)
+        public void SendAttachment(Chat chat, string filePath, MessageContentType type)
         {
-            if (chat == null || string.IsNullOrEmpty(message))
+            if (chat == null || string.IsNullOrEmpty(filePath))
                 return;
-            Send(chat, new ChatMessage { Text = Path.GetFileName(message), FilePath = message, ContentType = type }, RemoteUri(chat));
+            Send(chat, new ChatMessage { Text = Path.GetFileName(filePath), FilePath = filePath, ContentType = type }, RemoteUri(chat));
         }
 
         public void ResendChatMessage(ChatMessage message)
