@@ -9,7 +9,7 @@ using MahApps.Metro.Controls.Dialogs;
 namespace com.daldator.eqall.windows.CustomControls.Messaging
 {
     /// <summary>
-    /// Interaction logic for ChatCtrl.xaml
+    /// Interaction logic for ChatItemCtrl.xaml
     /// </summary>
     public partial class ChatItemCtrl : UserControl
     {
@@ -79,8 +79,8 @@ namespace com.daldator.eqall.windows.CustomControls.Messaging
         /// </summary>
         private void OnGridClicked(object sender, MouseButtonEventArgs e)
         {
-            var sourecCtrl = Mouse.DirectlyOver;
-            if (sourecCtrl is Button || sourecCtrl is Border)
+            var sourceCtrl = Mouse.DirectlyOver;
+            if (sourceCtrl is Button || sourceCtrl is Border)
             {
                 return;
             }
