@@ -17,11 +17,11 @@ namespace com.daldator.eqall.windows.CustomControls
     public partial class MessageComposingCtrl : UserControl
     {
         #region Data Declarations
+        private ChatMessagesListViewModel _viewModel;
         /// <summary>
         /// Reset to true when loading history is allowed; cleared while the thumb is dragged or
         /// during a programmatic scroll.
         /// </summary>
-        private ChatMessagesListViewModel _viewModel;
         private bool _loadMoreMessages;
         private ScrollBar verticalScrollBar;
         private ScrollViewer _messageScrollView;
@@ -184,7 +184,7 @@ namespace com.daldator.eqall.windows.CustomControls
 
         private void OnChatRoomUpdated(object sender, core.Events.ConversationUpdatedEventArgs e)
         {
-            if (e.Conversation == (ChatID)null)
+            if (e.Conversation == null)
             {
                 // System generated message. No need to process
                 return;
@@ -210,7 +210,7 @@ namespace com.daldator.eqall.windows.CustomControls
                 _loadMoreMessages = false;
                 if (_messageScrollView != null)
                 {
-                    if ((ComposingModel != null) && (ComposingModel.Chat != (ChatID)null))
+                    if ((ComposingModel != null) && (ComposingModel.Chat != null))
                     {
                         // -1 means the chat has no saved position, so it opens at the newest
                         // message.
@@ -267,7 +267,7 @@ namespace com.daldator.eqall.windows.CustomControls
 
             // Skipping an unchanged offset keeps repeated events at one position from saving again
             // or reloading.
-            if (ComposingModel == null || ComposingModel.Chat == (ChatID)null || ComposingModel.Chat.ScrollPosition == offset)
+            if (ComposingModel == null || ComposingModel.Chat == null || ComposingModel.Chat.ScrollPosition == offset)
             {
                 // Nothing to be done
                 return;
