@@ -77,9 +77,9 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
         /// </summary>
         protected void TextBlock_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if ((this) is FavoriteContactItem)
+            if (this is FavoriteContactItem)
             {
-                Model.MakeCallCommand.Execute((this as FavoriteContactItem).FavoriteNumber);
+                Model.MakeCallCommand.Execute(FavoriteNumber);
             }
             else
                 Model.IsSelected = !Model.IsSelected;

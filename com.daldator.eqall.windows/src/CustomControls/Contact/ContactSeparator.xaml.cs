@@ -53,20 +53,20 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
 
         #endregion
         
-        internal bool ShowInList(string p)
+        internal bool ShowInList(string filter)
         {
             // A separator with no heading is never hidden by the filter.
             if (string.IsNullOrEmpty(this.DisplayText)) { return true; }
             // The filter must not be null. A filter of only whitespace counts as blank and keeps
             // the separator visible.
-            if (string.IsNullOrEmpty(p.Trim()))
+            if (string.IsNullOrEmpty(filter.Trim()))
             {
                 return true;
             }
 
             // This is a case-insensitive substring match, so "ann" matches "Joanna". A group with
             // no members is hidden for any non-blank filter.
-            return groupMemberList.Any(member => member.IndexOf(p, System.StringComparison.InvariantCultureIgnoreCase) != -1);
+            return groupMemberList.Any(member => member.IndexOf(filter, System.StringComparison.InvariantCultureIgnoreCase) != -1);
         }
     }
 }
