@@ -92,7 +92,7 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
             }
 
             // When the overwrite prompt is shown, the save and GotoContacts wait for the answer.
-            await AddorUpdateContact();
+            await AddOrUpdateContact();
             _viewModel.GotoContacts();
         }
 
@@ -115,15 +115,15 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
             }
         }
 
-        async private Task AddorUpdateContact()
+        async private Task AddOrUpdateContact()
         {
-            com.daldator.eqall.core.Model.Contact tmpContact = ServiceManager.Instance.ContactService.FindPersonalContact(_viewModel.Remote);
-            Console.WriteLine("Contact = " + tmpContact + "  REmote: " + _viewModel.Remote);
-            if (tmpContact != null)
+            com.daldator.eqall.core.Model.Contact existingContact = ServiceManager.Instance.ContactService.FindPersonalContact(_viewModel.Remote);
+            Console.WriteLine("Contact = " + existingContact + "  REmote: " + _viewModel.Remote);
+            if (existingContact != null)
             {
                 // Asks before overwriting when adding, when no contact is being edited, or when
                 // the entry found for this address has a different username.
-                if (_viewModel.Contact == null || !tmpContact.Username.Equals(_viewModel.Contact.Username) || _viewModel.IsAddMode)
+                if (_viewModel.Contact == null || !existingContact.Username.Equals(_viewModel.Contact.Username) || _viewModel.IsAddMode)
                 {
                     MahApps.Metro.Controls.MetroWindow window = Application.Current.MainWindow as MahApps.Metro.Controls.MetroWindow;
                     var settings = new MetroDialogSettings
@@ -135,7 +135,7 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
                         DialogMessageFontSize = 13
                     };
 
-                    MessageDialogResult result = await window.ShowMessageAsync("Add Contact", "Do you want to update existing contact " + tmpContact.ContactName_ForUI + "?", MessageDialogStyle.AffirmativeAndNegative, settings);
+                    MessageDialogResult result = await window.ShowMessageAsync("Add Contact", "Do you want to update existing contact " + existingContact.ContactName_ForUI + "?", MessageDialogStyle.AffirmativeAndNegative, settings);
 
                     // Any answer but Yes leaves the contact unchanged, though the avatar cache has
                     // already been updated above.
@@ -159,7 +159,7 @@ namespace com.daldator.eqall.windows.CustomControls.Contact
             else
             {
                 // A contact found by Remote takes precedence over the one being edited.
-                ServiceManager.Instance.ContactService.EditLinphoneContact(tmpContact != null ? tmpContact : _viewModel.Contact,
+                ServiceManager.Instance.ContactService.EditLinphoneContact(existingContact != null ? existingContact : _viewModel.Contact,
                     _viewModel.FirstName + " " + _viewModel.LastName, _viewModel.Remote, App.DefaultDomain);
             }
         }
