@@ -62,22 +62,22 @@ namespace com.daldator.eqall.windows.CustomControls.Recents
             ServiceManager.Instance.DefaultAccountChanged += OnDefaultAccountChanged;
             // A one-shot 500 ms timer loads the list for whatever account is default at that
             // moment, since no change event may arrive if the account was already set.
-            DispatcherTimer dT_ = new DispatcherTimer( DispatcherPriority.Normal )
+            DispatcherTimer timer = new DispatcherTimer( DispatcherPriority.Normal )
             {
                 Interval = TimeSpan.FromMilliseconds( 500 )
             };
-            dT_.Tick += ( tm, args ) =>
+            timer.Tick += ( o, args ) =>
             {
-                DispatcherTimer t_ = tm as DispatcherTimer;
-                if ( t_ != null )
+                DispatcherTimer t = o as DispatcherTimer;
+                if ( t != null )
                 {
                     // Stopping on the first tick makes the initial load run once.
-                    t_.Stop( );
+                    t.Stop( );
                 }
                 // No previous account is known here, so the old value is passed as null.
                 OnDefaultAccountChanged( this, new DefaultAccountChangedEventArgs( App.DefaultAccount, null ) );
             };
-            dT_.Start( );
+            timer.Start( );
         }
 
         private void OnDefaultAccountChanged( object sender, DefaultAccountChangedEventArgs e )
@@ -113,7 +113,7 @@ namespace com.daldator.eqall.windows.CustomControls.Recents
             // No dialog appears unless a search selects records and an account is set.
             if ( _callsViewModel.AllowClearSelectedRecents && App.DefaultAccount != null )
             {
-                MetroWindow mw = System.Windows.Application.Current.MainWindow as MetroWindow;
+                MetroWindow window = System.Windows.Application.Current.MainWindow as MetroWindow;
                 var settings = new MetroDialogSettings
                 {
                     AffirmativeButtonText = "Yes",
@@ -122,15 +122,15 @@ namespace com.daldator.eqall.windows.CustomControls.Recents
                     DialogTitleFontSize = 18.0,
                     DialogMessageFontSize = 13.0
                 };
-                MessageDialogResult confirm_result_ =
-                    await mw.ShowMessageAsync(
+                MessageDialogResult result =
+                    await window.ShowMessageAsync(
                         "Clear Recents",
                         "Do you want to delete selected call records?",
                         MessageDialogStyle.AffirmativeAndNegative,
                         settings
                     );
                 // Only Yes clears, and No or dismissing the dialog leaves the records.
-                if ( confirm_result_ == MessageDialogResult.Affirmative )
+                if ( result == MessageDialogResult.Affirmative )
                 {
                     _callsViewModel.ExecuteClearFilteredAction( );
                 }
@@ -141,7 +141,7 @@ namespace com.daldator.eqall.windows.CustomControls.Recents
         {
             if ( _callsViewModel.AllowClearRecents && App.DefaultAccount != null )
             {
-                MetroWindow mw = System.Windows.Application.Current.MainWindow as MetroWindow;
+                MetroWindow window = System.Windows.Application.Current.MainWindow as MetroWindow;
                 var settings = new MetroDialogSettings
                 {
                     AffirmativeButtonText = "Yes",
@@ -152,14 +152,14 @@ namespace com.daldator.eqall.windows.CustomControls.Recents
                 };
                 // The wording follows the list type, e.g. Missed gives "Do you want to delete all
                 // missed call records?".
-                MessageDialogResult confirm_result_ =
-                    await mw.ShowMessageAsync(
+                MessageDialogResult result =
+                    await window.ShowMessageAsync(
                         "Clear Recents",
                         "Do you want to delete all " + ( _callsViewModel.CallsListType == HistoryType.Missed ? "missed " : "" ) + "call records?",
                         MessageDialogStyle.AffirmativeAndNegative,
                         settings
                     );
-                if ( confirm_result_ == MessageDialogResult.Affirmative )
+                if ( result == MessageDialogResult.Affirmative )
                 {
                     _callsViewModel.ExecuteClearAllAction( );
                 }
