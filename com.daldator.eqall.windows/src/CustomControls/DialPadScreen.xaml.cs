@@ -102,34 +102,34 @@ namespace com.daldator.eqall.windows.CustomControls
 			// Caret and selection are read before the number changes. Setting RemotePartyNumber
 			// rebinds the text, which moves the caret.
 			int start = AddressBox.CaretIndex;
-			int sstart = AddressBox.SelectionStart;
-			int len = AddressBox.SelectionLength;
+			int selectionStart = AddressBox.SelectionStart;
+			int selectionLength = AddressBox.SelectionLength;
 			if (string.IsNullOrEmpty(_viewModel.RemotePartyNumber))
 				return;
 
-			string incomingData = _viewModel.RemotePartyNumber;
+			string number = _viewModel.RemotePartyNumber;
 			// With no selection, the character before the caret is removed. With "12345" and the
 			// caret at 3, the result is "1245" with the caret at 2. With a selection, the whole
 			// selection is removed: start 1, length 2 turns "12345" into "145" with the caret at
 			// 1.
 			if (start > 0)
 			{
-				if (len == 0)
+				if (selectionLength == 0)
 				{
 					start--;
 				}
 				else
 				{
-					start = sstart;
+					start = selectionStart;
 				}
-				_viewModel.RemotePartyNumber = incomingData.Remove(start, len == 0 ? 1 : len);
+				_viewModel.RemotePartyNumber = number.Remove(start, selectionLength == 0 ? 1 : selectionLength);
 				if (start < 0) start = 0;
 				AddressBox.CaretIndex = start;
 			}
 			else if (!AddressBox.IsFocused)
 			{
 				// only when not focused
-				_viewModel.RemotePartyNumber = incomingData.Remove(incomingData.Length - 1, 1);
+				_viewModel.RemotePartyNumber = number.Remove(number.Length - 1, 1);
 			}
 		}
 
