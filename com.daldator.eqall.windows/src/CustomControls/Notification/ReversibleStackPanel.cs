@@ -20,8 +20,8 @@ namespace com.daldator.eqall.windows.CustomControls.Notification
 
         protected override Size ArrangeOverride(Size arrangeSize)
         {
-            double accumulatedWidthHeight = 0;
-            double secondaryAxisOffset = 0;
+            double left = 0;
+            double top = 0;
 
             // Relies on the DesiredSize values from StackPanel's own measure pass. Example,
             // vertical with child heights 40, 60 and 30 and ReverseOrder set: the third child sits
@@ -34,18 +34,18 @@ namespace com.daldator.eqall.windows.CustomControls.Notification
                     // The cross axis stretches to the panel's size but never below the child's
                     // desired size.
                     childSize = new Size(child.DesiredSize.Width, Math.Max(arrangeSize.Height, child.DesiredSize.Height));
-                    child.Arrange(new Rect(new Point(accumulatedWidthHeight, secondaryAxisOffset), childSize));
-                    accumulatedWidthHeight += childSize.Width;
+                    child.Arrange(new Rect(new Point(left, top), childSize));
+                    left += childSize.Width;
                 }
                 else
                 {
                     childSize = new Size(Math.Max(arrangeSize.Width, child.DesiredSize.Width), child.DesiredSize.Height);
-                    child.Arrange(new Rect(new Point(accumulatedWidthHeight, secondaryAxisOffset), childSize));
-                    secondaryAxisOffset += childSize.Height;
+                    child.Arrange(new Rect(new Point(left, top), childSize));
+                    top += childSize.Height;
                 }
             }
 
-            return Orientation == Orientation.Horizontal ? new Size(accumulatedWidthHeight, arrangeSize.Height) : new Size(arrangeSize.Width, secondaryAxisOffset);
+            return Orientation == Orientation.Horizontal ? new Size(left, arrangeSize.Height) : new Size(arrangeSize.Width, top);
         }
     }
 }
