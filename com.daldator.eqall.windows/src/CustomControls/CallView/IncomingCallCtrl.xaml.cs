@@ -95,7 +95,7 @@ namespace com.daldator.eqall.windows.CustomControls.CallView
         }
 
         /// <summary>
-        /// Event handler for OnIncoming call event of CalssViewModel
+        /// Event handler for the OnIncomingCall event of CallsViewModel
         /// </summary>
         /// <param name="sender">Object that raised the event</param>
         /// <param name="e">Call event arguments if any</param>

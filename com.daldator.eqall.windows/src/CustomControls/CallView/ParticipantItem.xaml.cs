@@ -12,7 +12,7 @@ namespace com.daldator.eqall.windows.CustomControls.CallView
         private CallViewModel _model;
         public CallViewModel Model { get { return _model; } }
         /// <summary>
-        /// Constructore
+        /// Constructor
         /// </summary>
         public ParticipantItem()
         {
