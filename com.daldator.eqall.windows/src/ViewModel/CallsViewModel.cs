@@ -181,8 +181,7 @@ namespace com.daldator.eqall.windows.ViewModel
         {
             get
             {
-                ImageSource bmp = ForegroundCall?.Avatar;
-                return bmp ?? default(BitmapImage);
+                return ForegroundCall?.Avatar;
             }
         }
 
@@ -699,11 +698,10 @@ namespace com.daldator.eqall.windows.ViewModel
 
             if (ServiceManager.Instance.Dispatcher.Thread != Thread.CurrentThread)
             {
-                var currentVM = callViewModel;
                 ServiceManager.Instance.Dispatcher.BeginInvoke(
                     (Action)(() =>
                     {
-                        OnCallStateChanged(currentVM, call, newCallState);
+                        OnCallStateChanged(callViewModel, call, newCallState);
                     }));
             }
             else
@@ -1075,7 +1073,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 // logged.
                 if (FindCallViewModel(viewModel) && viewModel.CallState != CallState.Declined)
                 {
-                    LOG.Info(string.Format("Terminating call for {0}. {1} With message {2}", viewModel.DisplayName, ((LinphoneObject)viewModel.ActiveCall.NativeCall).NativePtr, message));
+                    LOG.Info(string.Format("Terminating call for {0}. {1} With message {2}", viewModel.DisplayName, viewModel.ActiveCall.NativeCall.NativePtr, message));
                     try
                     {
                         ServiceManager.Instance.LinphoneService.TerminateCall(viewModel.ActiveCall.NativeCall, message);
@@ -1097,7 +1095,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 if (FindCallViewModel(viewModel))
                 {
                     LOG.Info(string.Format("Accepting call call for {0}. {1}", viewModel.DisplayName
-                                           , ((LinphoneObject)viewModel.ActiveCall.NativeCall).NativePtr));
+                                           , viewModel.ActiveCall.NativeCall.NativePtr));
                     try
                     {
                         ServiceManager.Instance.LinphoneService.AcceptCall(viewModel.ActiveCall.Account, viewModel.ActiveCall.NativeCall, false, false, acceptWithVideo);
@@ -1345,7 +1343,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 vm.AccountName = call.Account?.DisplayName;                
                 vm.DisplayName = string.IsNullOrEmpty(call.Remote.DisplayName) ? call.Remote.Username : call.Remote.DisplayName;
                 vm.RemoteNumber = call.Remote.Username;
-                LOG.Info("Adding new call " + vm.GetHashCode() + " NativeCall: " + ((LinphoneObject) call.NativeCall).GetHashCode());
+                LOG.Info("Adding new call " + vm.GetHashCode() + " NativeCall: " + call.NativeCall.GetHashCode());
                 lock (_callsList)
                 {
                     _callsList.Add(vm);
@@ -1874,7 +1872,7 @@ namespace com.daldator.eqall.windows.ViewModel
         {
             // A service call is one whose remote number starts with "*". A null call or number
             // gives false, so commands that require a non-service call stay disabled.
-            return (bool)(call?.RemoteNumber?.StartsWith("*", StringComparison.CurrentCulture) == false);
+            return call?.RemoteNumber?.StartsWith("*", StringComparison.CurrentCulture) == false;
         }
 
         private void CallTransferAction(object args)
