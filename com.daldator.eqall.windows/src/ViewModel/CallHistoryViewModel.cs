@@ -165,7 +165,7 @@ namespace com.daldator.eqall.windows.ViewModel
                     return;
                 }
 
-                var callHistoryFiltered = _historyService.AllCallsEvents.Cast<CallDetailRecord>()
+                var callHistoryFiltered = _historyService.AllCallsEvents
                     .Where(call => account.Equals(call?.Account))
                     .OrderByDescending(call => call.StartTime);
 
