@@ -243,8 +243,8 @@ namespace com.daldator.eqall.windows.ViewModel
       var savedRinger = ServiceManager.Instance.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.SELECTED_RINGER_DEVICE, "DefaultDevice");
       CfgRingerDevice = new Device(savedRinger, DeviceType.RINGER);
 
-      var savedVibration = ServiceManager.Instance.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.SELECTED_MEDIA_DEVICE, "DefaultDevice");
-      CfgMediaDevice = new Device(savedVibration, DeviceType.MEDIA);
+      var savedMediaDevice = ServiceManager.Instance.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.SELECTED_MEDIA_DEVICE, "DefaultDevice");
+      CfgMediaDevice = new Device(savedMediaDevice, DeviceType.MEDIA);
 
       //-- Refresh Microphone list --//
 
@@ -354,15 +354,15 @@ namespace com.daldator.eqall.windows.ViewModel
         }
       }
 
-      var memicrophoneGain = ServiceManager.Instance.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.MICG_PCT, "100");
-      double lmemicrophoneGain;
+      var micGain = ServiceManager.Instance.ConfigurationService.Get(ConfSection.AUDIO, ConfEntry.MICG_PCT, "100");
+      double lmicrophoneGain;
       // Unparsable text falls back to 100. TryParse uses the current culture, so "75.5" may fail
       // to parse where the comma is the decimal separator.
-      if (!double.TryParse(memicrophoneGain, out lmemicrophoneGain))
+      if (!double.TryParse(micGain, out lmicrophoneGain))
       {
-        lmemicrophoneGain = 100;
+        lmicrophoneGain = 100;
       }
-      CfgMicrophoneGain = lmemicrophoneGain;
+      CfgMicrophoneGain = lmicrophoneGain;
 
       // The cast to int truncates toward zero, for example 75.9 becomes 75. The value is not
       // clamped to any range.
