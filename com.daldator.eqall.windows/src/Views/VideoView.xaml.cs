@@ -302,8 +302,6 @@ namespace com.daldator.eqall.windows.Views
             if (!IsVisible)
                 return;
 
-            ILinphoneService linphoneService = ServiceManager.Instance.LinphoneService;
-
             ShowCallOverlayWindow(true);
             ctrlCall.ctrlOverlay.SetCallerInfo(callViewModel.DisplayName);
 
@@ -428,8 +426,6 @@ namespace com.daldator.eqall.windows.Views
         {
             if (!IsVisible)
                 return;
-
-            ILinphoneService linphoneService = ServiceManager.Instance.LinphoneService;
         }
 
         private void VideoView_OnLoaded(object sender, RoutedEventArgs e)
@@ -446,7 +442,7 @@ namespace com.daldator.eqall.windows.Views
 
             // The tone always plays locally; DTMF reaches the remote party only when a call is
             // attached.
-            linphoneService.PlayDtmf((char)e.Key, 25 * 10);
+            linphoneService.PlayDtmf((char)e.Key, 250);
             if(ctrlCall.CallModel != null)
                 linphoneService.SendDtmf(ctrlCall.CallModel.ActiveCall, (char)e.Key);
         }
