@@ -28,7 +28,7 @@ namespace com.daldator.eqall.windows.Converters
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var result = null as object;
+            object result = null;
 
             // A null source value matches no case.
             if (value == null)
