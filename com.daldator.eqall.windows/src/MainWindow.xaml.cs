@@ -116,7 +116,7 @@ namespace com.daldator.eqall.windows
             // The assembly name and resource path in this pack URI must match the built assembly,
             // or no icon stream can be loaded.
             var appIcon = Application
-                        .GetResourceStream(new Uri("pack://application:,,,/" + "eQall" + ";component/" + "Resources/ecall_main.ico")).Stream;
+                        .GetResourceStream(new Uri("pack://application:,,,/eQall;component/Resources/ecall_main.ico")).Stream;
             nIcon.Icon = new Icon(appIcon);
             nIcon.Text = "eQall";
 
@@ -435,8 +435,8 @@ namespace com.daldator.eqall.windows
         private void OnIncomingCall(object sender, CallViewModel e)
         {
 
-            // Accept passes false to AcceptCall, and the third callback is null. The popup times
-            // out after 2 minutes.
+            // Accept passes false to AcceptCall, and the accept-with-video callback is null. The
+            // popup times out after 2 minutes.
             _notificationManager.ShowNewCall(e, model =>
             {
                 model?.AcceptCall(false);
@@ -868,7 +868,7 @@ namespace com.daldator.eqall.windows
             // handled key-ups. Class handlers cannot be unregistered.
             EventManager.RegisterClassHandler(typeof(Window), System.Windows.Input.Keyboard.KeyUpEvent, new KeyEventHandler(OnAppKeyUp), true);
             
-            // Everything subscribed here is removed in OnClosed.
+            // The calls and chat model handlers subscribed here are removed in OnClosed.
             ctrlCallScreen.KeypadClicked += OnCallScreenKeypadClicked;
 
             ctrlDialpad.KeypadClicked += OnDialpadKeypadClicked;
