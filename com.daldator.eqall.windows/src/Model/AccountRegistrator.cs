@@ -128,14 +128,14 @@ namespace com.daldator.eqall.windows.Model
 				_checkSyncRequested = true;
 				// One-shot 2 s delay before provisioning runs. The timer disposes itself from its
 				// own Elapsed handler.
-				Timer _ = new Timer(2000) {AutoReset = false};
-				_.Elapsed += (sender, eventArgs) =>
+				Timer delayTimer = new Timer(2000) {AutoReset = false};
+				delayTimer.Elapsed += (sender, eventArgs) =>
 				{
 					RequestConfiguration();
 					var t = sender as Timer;
 					t?.Dispose();
 				};
-				_.Start();
+				delayTimer.Start();
 			}
 		}
 
@@ -572,12 +572,12 @@ namespace com.daldator.eqall.windows.Model
 					_account.DefaultDomain = defDomain.Domain;
 					// A domain port of 0 means the account's proxy port is used.
 					_account.DefaultPort = defDomain.Port == 0 ? _account.ProxyPort : defDomain.Port;
-					DomainInfo sl = null;
+					DomainInfo defaultEntry = null;
 					foreach (var d in _account.AvailableDomains)
 					{
 						if (d.Domain.Equals(_account.DefaultDomain))
 						{
-							sl = d;
+							defaultEntry = d;
 						}
 						else
 						{
@@ -585,10 +585,10 @@ namespace com.daldator.eqall.windows.Model
 							_domainsQueue.Enqueue(d);
 						}
 					}
-					if (sl != null)
+					if (defaultEntry != null)
 					{
-						_domainsQueue.Enqueue(sl);
-						LOG.Debug("Domain: " + sl.Domain);
+						_domainsQueue.Enqueue(defaultEntry);
+						LOG.Debug("Domain: " + defaultEntry.Domain);
 					}
 				}
 				else
@@ -598,9 +598,9 @@ namespace com.daldator.eqall.windows.Model
 						_domainsQueue.Enqueue(d);
 					}
 					// Throws if AvailableDomains is empty.
-					var ds = _domainsQueue.Dequeue();
-					_account.DefaultDomain = ds.Domain;
-					_account.DefaultPort = ds.Port == 0 ? _account.ProxyPort : ds.Port;
+					var nextDomain = _domainsQueue.Dequeue();
+					_account.DefaultDomain = nextDomain.Domain;
+					_account.DefaultPort = nextDomain.Port == 0 ? _account.ProxyPort : nextDomain.Port;
 				}
 
 				_defaultDomainLoaded = false;
@@ -619,13 +619,13 @@ namespace com.daldator.eqall.windows.Model
 						}
 					}
 				}
-				DomainInfo ds;
+				DomainInfo nextDomain;
 				lock(_domainsQueue)
 				{
-					ds = _domainsQueue.Dequeue();
+					nextDomain = _domainsQueue.Dequeue();
 				}
-				_account.DefaultDomain = ds.Domain;
-				_account.DefaultPort = ds.Port == 0 ? _account.ProxyPort : ds.Port;
+				_account.DefaultDomain = nextDomain.Domain;
+				_account.DefaultPort = nextDomain.Port == 0 ? _account.ProxyPort : nextDomain.Port;
 			}
 
 			ServiceManager.Instance.AccountService.Save();
@@ -1182,8 +1182,8 @@ namespace com.daldator.eqall.windows.Model
 			{
 				domain = uri.Segments[uri.Segments.Length - 1];
 			}
-			var provisioningURI = string.Format("{0}://{1}:{2}/api/v1/phonebook/request", uri.Scheme, uri.Host, uri.Port);
-			ServiceManager.Instance.DownloadPhonebook(provisioningURI, domain, Account);
+			var phonebookUri = string.Format("{0}://{1}:{2}/api/v1/phonebook/request", uri.Scheme, uri.Host, uri.Port);
+			ServiceManager.Instance.DownloadPhonebook(phonebookUri, domain, Account);
 		}
 
 		/// <summary>
