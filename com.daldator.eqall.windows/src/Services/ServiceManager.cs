@@ -990,22 +990,22 @@ namespace com.daldator.eqall.windows.Services
             // value map to Off. The default account's config is passed, and it may be null when no
             // default exists.
             string mode = ConfigurationService.Get(ConfSection.Main, ConfEntry.RTCPMode, "Off");
-            AVPFMode rtcfpMode = AVPFMode.AVPF_MODE_OFF;
+            AVPFMode avpfMode = AVPFMode.AVPF_MODE_OFF;
             switch (mode.ToLower())
             {
                 case "implicit":
                     {
-                        rtcfpMode = AVPFMode.AVPF_MODE_OFF;
+                        avpfMode = AVPFMode.AVPF_MODE_OFF;
                     }
                     break;
                 case "explicit":
                     {
-                        rtcfpMode = AVPFMode.AVPF_MODE_EXPLICIT;
+                        avpfMode = AVPFMode.AVPF_MODE_EXPLICIT;
                     }
                     break;
             }
             var registrator = FindAccountRegistrator(App.DefaultAccount);
-            LinphoneService.SetRTCPFeedback(rtcfpMode, registrator?.LinphoneConfig);
+            LinphoneService.SetRTCPFeedback(avpfMode, registrator?.LinphoneConfig);
         }
 
         public event EventHandler<AutoProvisioningCompletedEventArgs> AutoProvisionCompleted;
@@ -1389,9 +1389,9 @@ namespace com.daldator.eqall.windows.Services
             }
         }
 
-        private string GetErrorReason(ExceptionType n)
+        private string GetErrorReason(ExceptionType type)
         {
-            switch (n)
+            switch (type)
             {
                 case ExceptionType.InvalidData:
                     {
