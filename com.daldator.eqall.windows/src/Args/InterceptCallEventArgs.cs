@@ -11,7 +11,7 @@ namespace com.daldator.eqall.windows.Args
 
         public InterceptCallEventArgs(string dialString, string replaces)
         {
-            this.DialString = dialString;
+            DialString = dialString;
             Recplaces = replaces;
         }
     }

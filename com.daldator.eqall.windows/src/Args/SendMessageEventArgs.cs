@@ -10,11 +10,11 @@ namespace com.daldator.eqall.windows.Args
     /// </summary>
     public class SendMessageEventArgs : EventArgs
     {
-        public SendMessageEventArgs(Chat chat, string m,MessageContentType t)
+        public SendMessageEventArgs(Chat chat, string message,MessageContentType contentType)
         {
             Chat = chat;
-            Message = m;
-            ContentType = t;
+            Message = message;
+            ContentType = contentType;
         }
 
         public string Message { get; }
