@@ -42,8 +42,7 @@ namespace com.daldator.eqall.windows.Converters
                                 }
                             };
 
-                    // The enum member is spelled this way in ChatMessageState, so a renamed case
-                    // here must match the enum as declared.
+                    // The enum member is spelled this way in ChatMessageState.
                     case ChatMessageState.Faiure:
 
                         // Unlike the green and amber brushes, this one leaves SpreadMethod and
