@@ -9,7 +9,7 @@ namespace com.daldator.eqall.core.Events
         public string AudioCodec { get; set; }
         public string VideoCodec { get; set; }
         public double DownloadBandwidth { get; set; }
-        public double UploadBandwaidth { get; set; }
+        public double UploadBandwidth { get; set; }
         public double ReceivePacketLoss { get; set; }
         public double SendPacketLoss { get; set; }
         public double ReceiveJitter { get; set; }

@@ -7,6 +7,6 @@ namespace com.daldator.eqall.core.Events
     {
         public Event EventOrigin { get; set; }
         public string AccountId { get; set; }
-        public string TuppleId { get; set; }
+        public string TupleId { get; set; }
     }
 }

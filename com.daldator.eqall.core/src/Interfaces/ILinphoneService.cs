@@ -53,7 +53,7 @@ namespace com.daldator.eqall.core.Interfaces
         void Register(LinphoneConfiguration cfg);
         void Unregister(LinphoneConfiguration cfg);
         void SetDefaultProxy(LinphoneConfiguration cfg);
-        void RemoveConfiguratons(string accountId);
+        void RemoveConfigurations(string accountId);
         void SubscribeForService(string resource, string eventName, Account account);
         void UnsubscribeFromService(Event ev, Account account);
         void PublishPresenceStatus(Account account, PresenceBasicStatus basic, string status, string priority);

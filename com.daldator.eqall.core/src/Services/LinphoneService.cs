@@ -261,7 +261,7 @@ namespace com.daldator.eqall.core.Services
                 _core.DefaultProxy = line.Native;
         }
 
-        public void RemoveConfiguratons(string accountId)
+        public void RemoveConfigurations(string accountId)
         {
             Line line = FindLine(accountId);
             if (line == null)
@@ -485,7 +485,7 @@ namespace com.daldator.eqall.core.Services
             string tupleId = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string body = BuildPidf(line.Wrapper.IdentityAddress, tupleId, basic, status, priority);
             SipEngine.SipEvent native = _core.Publish(line.Native, "presence", 3600, "application/pidf+xml", body);
-            PublishCreatedEvent?.Invoke(new EventNotificationArgs { EventOrigin = WrapEvent(native, line.AccountId), AccountId = line.AccountId, TuppleId = tupleId });
+            PublishCreatedEvent?.Invoke(new EventNotificationArgs { EventOrigin = WrapEvent(native, line.AccountId), AccountId = line.AccountId, TupleId = tupleId });
         }
 
         public void UpdatePresenceStatus(Account account, Event presenceEvent, PresenceBasicStatus basic, string status, string tupleId, string priority)
@@ -1027,7 +1027,7 @@ namespace com.daldator.eqall.core.Services
                 AudioCodec = stats.AudioCodec,
                 VideoCodec = stats.VideoCodec,
                 DownloadBandwidth = stats.DownloadBandwidth,
-                UploadBandwaidth = stats.UploadBandwidth,
+                UploadBandwidth = stats.UploadBandwidth,
                 ReceivePacketLoss = stats.ReceiveLossRate,
                 SendPacketLoss = stats.SendLossRate,
                 ReceiveJitter = stats.JitterBuffer,

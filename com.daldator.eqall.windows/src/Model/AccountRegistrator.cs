@@ -1281,7 +1281,7 @@ namespace com.daldator.eqall.windows.Model
 				return;
 
 			PresencePublication.AccountId = args.AccountId;
-			PresencePublication.TupleId = args.TuppleId;
+			PresencePublication.TupleId = args.TupleId;
 			PresencePublication.PresenceEvent = args.EventOrigin;
 		}
 

@@ -1416,7 +1416,7 @@ namespace com.daldator.eqall.windows.Services
 
         public void RemoveAccount(string id)
         {
-            LinphoneService.RemoveConfiguratons(id);
+            LinphoneService.RemoveConfigurations(id);
         }
 
         public void MakeCall(string remoteUri, bool isVideoOn)

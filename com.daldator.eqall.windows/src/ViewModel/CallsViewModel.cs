@@ -1234,7 +1234,7 @@ namespace com.daldator.eqall.windows.ViewModel
                         vm.AudioCodec = e.AudioCodec;
                         vm.VideoCodec = e.VideoCodec;
                         vm.DownloadBw = e.DownloadBandwidth;
-                        vm.UploadBw = e.UploadBandwaidth;
+                        vm.UploadBw = e.UploadBandwidth;
                         vm.ReceiveLossRate = e.ReceivePacketLoss;
                         vm.SendLossRate = e.SendPacketLoss;
                         vm.RxJitterSize = e.ReceiveJitter;
