@@ -45,7 +45,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
         private ObservableCollection<ContactListItem> _contactsList;
         private ContactViewModel _selectedContact;
-        private ContactType _activeContacts;
+        private ContactType _contactListType;
         private string _eventSearchCriteria = string.Empty;
         private bool _showLoadingInfo;
         private bool _showNoContactNotification;
@@ -146,18 +146,18 @@ namespace com.daldator.eqall.windows.ViewModel
                 return;
             }
 
-            // fn is the favorite row for this exact phone. favorite, despite its name, is the
-            // contact's base, non-favorite row.
-            var fn = FindFavoriteNumber(e.ContactID, e.Phone);
-            var favorite = FindNonFavoriteContact(e.ContactID);
+            // favoriteRow is the favorite row for this exact phone, contactRow the contact's base,
+            // non-favorite row.
+            var favoriteRow = FindFavoriteNumber(e.ContactID, e.Phone);
+            var contactRow = FindNonFavoriteContact(e.ContactID);
 
             if (e.IsFavorite)
             {
                 // A favorite row is added only if none exists yet for this phone and the base row
                 // is listed. This prevents duplicate favorite rows.
-                if (fn == null && favorite != null)
+                if (favoriteRow == null && contactRow != null)
                 {
-                    foreach (var pnum in favorite.Model.Numbers)
+                    foreach (var pnum in contactRow.Model.Numbers)
                     {
                         if (pnum.PhoneNumber == e.Phone)
                         {
@@ -165,12 +165,12 @@ namespace com.daldator.eqall.windows.ViewModel
                         }
                     }
                     // The whole contact counts as a favorite only when its single number is one.
-                    if (favorite.Model.Numbers.Count == 1 && favorite.Model.Numbers[0].IsFavoriteNumber)
+                    if (contactRow.Model.Numbers.Count == 1 && contactRow.Model.Numbers[0].IsFavoriteNumber)
                     {
-                        favorite.Model.IsFavorite = true;
+                        contactRow.Model.IsFavorite = true;
                     }
 
-                    var contact = favorite.Contact != null ? new ContactViewModel(favorite.Contact) : new ContactViewModel(favorite.PhoneBookContact, App.DefaultAccount);
+                    var contact = contactRow.Contact != null ? new ContactViewModel(contactRow.Contact) : new ContactViewModel(contactRow.PhoneBookContact, App.DefaultAccount);
                     contact.IsFavorite = true;
 
                     // The row caption carries the number, e.g. "Ann Lee" with phone 1234 becomes
@@ -178,11 +178,11 @@ namespace com.daldator.eqall.windows.ViewModel
                     contact.ContactUI = contact.ContactUI + " (" + e.Phone + ")";
                     contact.DefaultNumber = e.Phone;
 
-                    if (favorite.PhoneBookContact != null)
+                    if (contactRow.PhoneBookContact != null)
                     {
                         // A new brush from the base row's color, so the favorite row's avatar
                         // matches the phonebook row's.
-                        contact.AvatarBrushColor = new SolidColorBrush(favorite.Model.AvatarBrushColor.Color);
+                        contact.AvatarBrushColor = new SolidColorBrush(contactRow.Model.AvatarBrushColor.Color);
                     }
 
                     contact.AddMakeCallMethod(MakeCallRequested);
@@ -197,20 +197,20 @@ namespace com.daldator.eqall.windows.ViewModel
             else
             {
                 // Contact is deleted from favorites
-                if (fn != null)
+                if (favoriteRow != null)
                 {
                     // The favorite row of this very phone goes, with its own call and chat handlers.
-                    fn.Model?.RemoveMakeCallMethod(MakeCallRequested);
-                    fn.Model?.RemoveStartChatMethod(StartChatRequested);
+                    favoriteRow.Model?.RemoveMakeCallMethod(MakeCallRequested);
+                    favoriteRow.Model?.RemoveStartChatMethod(StartChatRequested);
                     lock (Contacts)
                     {
-                        Contacts.Remove(fn);
+                        Contacts.Remove(favoriteRow);
                     }
                 }
 
-                if (favorite != null)
+                if (contactRow != null)
                 {
-                    foreach (var pnum in favorite.Model.Numbers)
+                    foreach (var pnum in contactRow.Model.Numbers)
                     {
                         if (pnum.PhoneNumber == e.Phone)
                         {
@@ -218,9 +218,9 @@ namespace com.daldator.eqall.windows.ViewModel
                         }
                     }
                     // Cleared even if other numbers of the contact are still favorites.
-                    if (favorite.Model.IsFavorite)
+                    if (contactRow.Model.IsFavorite)
                     {
-                        favorite.Model.IsFavorite = false;
+                        contactRow.Model.IsFavorite = false;
                     }
                 }
             }
@@ -247,11 +247,11 @@ namespace com.daldator.eqall.windows.ViewModel
             Console.WriteLine("Default account changed: " + e.ContactID + " Number: " + e.Phone);
             // This key matches Outlook contacts by ID, or phonebook rows of the default unit by
             // first and last name joined. Personal SIP contacts never match it.
-            var fn = this.FindContact(e.ContactID);
-            if (fn != null)
+            var row = FindContact(e.ContactID);
+            if (row != null)
             {
                 // Update Default
-                foreach (var pnum in fn.Model.Numbers)
+                foreach (var pnum in row.Model.Numbers)
                 {
                     if (pnum.PhoneNumber == e.Phone)
                     {
@@ -413,7 +413,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
         /// <summary>
         /// _outlookLoadEnabled is set before ShowLoadingInfo because the getter reads it. The
-        /// PhoneBookItems-style change notification then sees the new value. Rows are removed only
+        /// change notification of ShowLoadingInfo then sees the new value. Rows are removed only
         /// if loading was on before.
         /// </summary>
         private void OnLoadOutlookContactsChanged(object sender, bool bLoad)
@@ -646,13 +646,13 @@ namespace com.daldator.eqall.windows.ViewModel
             // The favorite row goes first. With isFavorite false, RemoveContactModel takes the
             // first matching row whether it is a favorite or not, so clearing a favorite row here
             // leaves the base row for the second call. Each call removes at most one row.
-            var favorite = RemoveContactModel(e.contactId, null, true);
+            var favoriteRemoved = RemoveContactModel(e.contactId, null, true);
             if (RemoveContactModel(e.contactId, null, false) && ContactListType == ContactType.Contact)
             {
                 // Update the List
                 UpdateContactsView();
             }
-            else if (favorite && ContactListType == ContactType.Favorites)
+            else if (favoriteRemoved && ContactListType == ContactType.Favorites)
             {
                 UpdateContactsView();
             }
@@ -698,11 +698,11 @@ namespace com.daldator.eqall.windows.ViewModel
             }
         }
 
-        private ContactSeparator FindSeparator(string p)
+        private ContactSeparator FindSeparator(string displayText)
         {
             foreach (var item in Contacts)
             {
-                if (item.IsSeparator && item.DisplayText == p)
+                if (item.IsSeparator && item.DisplayText == displayText)
                 {
                     return item as ContactSeparator;
                 }
@@ -1335,11 +1335,11 @@ namespace com.daldator.eqall.windows.ViewModel
         {
             get
             {
-                return _activeContacts;
+                return _contactListType;
             }
             set
             {
-                _activeContacts = value;
+                _contactListType = value;
                 OnPropertyChanged("ContactListType");
                 UpdateContactsView();
             }
