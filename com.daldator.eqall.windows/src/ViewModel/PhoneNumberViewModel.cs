@@ -161,8 +161,7 @@ namespace com.daldator.eqall.windows.ViewModel
             var setDefault = true;
             if(args is Boolean)
             {
-                bool defaultSetting = (bool) args;
-                setDefault = defaultSetting;
+                setDefault = (bool) args;
             }
             if (DefaultNumberChanged != null)
             {
