@@ -206,7 +206,7 @@ namespace com.daldator.eqall.windows.ViewModel
     /// <value>
     /// The troubleshooting settings.
     /// </value>
-    public TroubleshootingSettingsViewModel TroublehhoutingSettings { get; set; }
+    public TroubleshootingSettingsViewModel TroubleshootingSettings { get; set; }
 
     /// <summary>
     /// Gets or sets the about settings.
