@@ -28,7 +28,7 @@ namespace com.daldator.eqall.windows.ViewModel
         private DialpadViewModel _dialPadViewModel;
         private CallHistoryViewModel _historyViewModel;
         private LocalContactViewModel _defaultContactViewModel;
-        private ContactEditViewModel _contactViewModel;
+        private ContactEditViewModel _contactEditViewModel;
         private ServiceNotificationViewModel _serviceNotificationViewModel;
         private ConversationListViewModel _conversationViewModel;
 
@@ -58,10 +58,10 @@ namespace com.daldator.eqall.windows.ViewModel
         #region event-handlers
 
         /// <summary>
-        /// The reset runs before the count is read, so while History is the visible page the badge
+        /// The reset runs before the count is read, so while Recents is the visible page the badge
         /// takes the value after the reset.
         /// </summary>
-        private void OnMissedCallsCountChanged(object callEvent, EventArgs args)
+        private void OnMissedCallsCountChanged(object sender, EventArgs args)
         {
             if (NavigationModel.ActivePage == NavigationType.Recents)
             {
@@ -74,7 +74,7 @@ namespace com.daldator.eqall.windows.ViewModel
         /// <summary>
         /// Any total of zero or below clears the unread flag. Only a positive total sets it.
         /// </summary>
-        private void OnUnreadMesagesCountChanged(object callEvent, int totalUnread)
+        private void OnUnreadMessagesCountChanged(object sender, int totalUnread)
         {
             NavigationModel.HasUnreadMessages = (totalUnread > 0);
         }
@@ -204,7 +204,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
         public ContactEditViewModel ContactModel
         {
-            get { return _contactViewModel ?? (_contactViewModel = new ContactEditViewModel(ServiceManager.Instance.ContactService)); }
+            get { return _contactEditViewModel ?? (_contactEditViewModel = new ContactEditViewModel(ServiceManager.Instance.ContactService)); }
         }
 
         public ServiceNotificationViewModel ServiceNotificationModel
@@ -287,7 +287,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
             #region conversations
 
-            ConversationsModel.UnreadMessagesCountChanged   += OnUnreadMesagesCountChanged;
+            ConversationsModel.UnreadMessagesCountChanged   += OnUnreadMessagesCountChanged;
             ConversationsModel.StartChatRequested           += StartChatRequested;
 
             #endregion
@@ -337,7 +337,7 @@ namespace com.daldator.eqall.windows.ViewModel
             #endregion
 
             // contact-service explicitly start after subscribing for model-events, so that view-models are ready before loading and firing model-events.
-            (ServiceManager.Instance.ContactService as IECallservice).Start();
+            ServiceManager.Instance.ContactService.Start();
         }
 
         /// <summary>
@@ -375,7 +375,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
             #region conversations
 
-            ConversationsModel.UnreadMessagesCountChanged -= OnUnreadMesagesCountChanged;
+            ConversationsModel.UnreadMessagesCountChanged -= OnUnreadMessagesCountChanged;
             ConversationsModel.StartChatRequested -= StartChatRequested;
             #endregion
 
@@ -622,19 +622,19 @@ namespace com.daldator.eqall.windows.ViewModel
             }
         }
 
-        private void OnViewActivated(object sender, NavigationType n)
+        private void OnViewActivated(object sender, NavigationType page)
         {
-            Console.WriteLine($"Initialize View . {n} LAst View = {NavigationModel.ActivePage}");
+            Console.WriteLine($"Initialize View . {page} LAst View = {NavigationModel.ActivePage}");
 
             // LastPage changes only on a real page change, so re-activating the current page does
             // not overwrite the back target with itself.
-            if (NavigationModel.ActivePage != n)
+            if (NavigationModel.ActivePage != page)
             {
                 NavigationModel.LastPage = NavigationModel.ActivePage;
             }
-            NavigationModel.ActivePage = n;
+            NavigationModel.ActivePage = page;
 
-            if (n  == NavigationType.Dialpad)
+            if (page  == NavigationType.Dialpad)
             {
                 DialpadModel.IsDialTextFocused = true;
             }
