@@ -23,7 +23,7 @@ namespace com.daldator.eqall.windows.ViewModel
         #region Events
         public event EventHandler<EventArgs> ConversationUpdated;
         public event EventHandler<Chat> ConversationReset;
-        public event EventHandler GotToChatsRequested;
+        public event EventHandler GoToChatsRequested;
         public event EventHandler<MakeCallEventArgs> MakeCallRequested;
         public event EventHandler MessageReplied;
         #endregion
@@ -421,7 +421,7 @@ namespace com.daldator.eqall.windows.ViewModel
         private void GoToChatAction(object args)
         {
             ResetChat();
-            GotToChatsRequested?.Invoke(this, EventArgs.Empty);
+            GoToChatsRequested?.Invoke(this, EventArgs.Empty);
         }
         #endregion
         #region MakeCall Commands

@@ -28,7 +28,7 @@ namespace com.daldator.eqall.windows.ViewModel
         private readonly IContactsService _contactService;
         #endregion
         #region public Fields
-        public event EventHandler GotToContactsRequested;
+        public event EventHandler GoToContactsRequested;
         #endregion
         #region Ctor
 
@@ -42,7 +42,7 @@ namespace com.daldator.eqall.windows.ViewModel
         internal void GotoContacts()
         {
             // With no subscribers this does nothing.
-            GotToContactsRequested?.Invoke(this, EventArgs.Empty);
+            GoToContactsRequested?.Invoke(this, EventArgs.Empty);
         } 
         #endregion
 

@@ -294,7 +294,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
             #region chat
 
-            ChatMessagesModel.GotToChatsRequested                   += OnGoToChats;
+            ChatMessagesModel.GoToChatsRequested                   += OnGoToChats;
             ChatMessagesModel.MakeCallRequested                     += MakeCallRequested;
 
             #endregion
@@ -305,7 +305,7 @@ namespace com.daldator.eqall.windows.ViewModel
             ContactsModel.ContactDeleteRequested    += OnDeleteContact;
             ContactsModel.StartChatRequested        += StartChatRequested;
             ContactsModel.MakeCallRequested         += MakeCallRequested;
-            ContactModel.GotToContactsRequested     += OnGotToContacts;
+            ContactModel.GoToContactsRequested     += OnGoToContacts;
             #endregion
 
             #region dialer
@@ -368,7 +368,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
             #region chat
 
-            ChatMessagesModel.GotToChatsRequested -= OnGoToChats;
+            ChatMessagesModel.GoToChatsRequested -= OnGoToChats;
             ChatMessagesModel.MakeCallRequested   -= MakeCallRequested;
 
             #endregion
@@ -386,7 +386,7 @@ namespace com.daldator.eqall.windows.ViewModel
             ContactsModel.ContactDeleteRequested -= OnDeleteContact;
             ContactsModel.StartChatRequested -= StartChatRequested;
             ContactsModel.MakeCallRequested -= MakeCallRequested;
-            ContactModel.GotToContactsRequested -= OnGotToContacts;
+            ContactModel.GoToContactsRequested -= OnGoToContacts;
             #endregion
 
             HistoryModel.NewContactAdded -= OnAddContact;
@@ -522,7 +522,7 @@ namespace com.daldator.eqall.windows.ViewModel
             NavigationModel.ActivePage = NavigationType.Chat;
         }
 
-        private void OnGotToContacts(object sender, EventArgs e)
+        private void OnGoToContacts(object sender, EventArgs e)
         {
             NavigationModel.ActivePage = NavigationType.Contacts;
         }
