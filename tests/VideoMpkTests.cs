@@ -76,7 +76,7 @@ namespace com.daldator.eqall.tests
             var mpk = new MPKViewModel { MPK_1 = key };
             mpk.MakeCallRequested += (s, e) => Assert.Fail("dialed instead of picked up");
             // ServiceManager.InterceptCall builds the target on the default line.
-            mpk.InterceptCallRequested += (s, e) => _svc.InterceptCall("sip:" + e.DialString + "@pbx.example:5060", e.Recplaces);
+            mpk.InterceptCallRequested += (s, e) => _svc.InterceptCall("sip:" + e.DialString + "@pbx.example:5060", e.Replaces);
             mpk.MpkActionCommand.Execute(mpk.MPK_1);
 
             ModelCall pickup = WaitFor(CallState.OutgoingInit);

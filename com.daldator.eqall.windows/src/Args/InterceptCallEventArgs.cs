@@ -7,12 +7,12 @@ namespace com.daldator.eqall.windows.Args
     public class InterceptCallEventArgs : EventArgs
     {
         public string DialString { get; }
-        public string Recplaces { get; }
+        public string Replaces { get; }
 
         public InterceptCallEventArgs(string dialString, string replaces)
         {
             DialString = dialString;
-            Recplaces = replaces;
+            Replaces = replaces;
         }
     }
 }

@@ -255,7 +255,7 @@ namespace com.daldator.eqall.windows.Services
             AccountService.ServiceStarted += OnAccountsServiceStarted;
             HistoryService.ServiceStarted += OnHistoryServiceStarted;
             LinphoneService.ServiceStarted += OnLinphoneServiceStarted;
-            ContactService.ServiceStarted += OnContactserviecStarted;
+            ContactService.ServiceStarted += OnContactServiceStarted;
 
             ConfigurationService.ServiceStopped += OnConfigurationServiceStopped;
             AccountService.ServiceStopped += OnAccountsServiceStopped;
@@ -815,14 +815,14 @@ namespace com.daldator.eqall.windows.Services
             SetupMediaDevices();
         }
 
-        private void OnContactserviecStarted(object sender, EventArgs e)
+        private void OnContactServiceStarted(object sender, EventArgs e)
         {
             ContactServiceStopped = false;
             bool loadContacts = ConfigurationService.Get(ConfSection.Main, ConfEntry.LoadOutlookContacts, true);
             // Listeners get the stored Outlook contacts setting, which defaults to true. If a
             // default account already exists, a successful phonebook completion is replayed so
             // views can fill from cached items.
-            LoadOulookContactsChanged?.Invoke(this, loadContacts);
+            LoadOutlookContactsChanged?.Invoke(this, loadContacts);
             if (App.DefaultAccount != null)
             {
                 var args = new PhonebookRequestCompletedEventArgs(true);
@@ -953,7 +953,7 @@ namespace com.daldator.eqall.windows.Services
         {
             ConfigurationService.Set(ConfSection.Main, ConfEntry.LoadOutlookContacts, loadOutlookContacts);
             ConfigurationService.SaveConfig();
-            LoadOulookContactsChanged?.Invoke(this, loadOutlookContacts);
+            LoadOutlookContactsChanged?.Invoke(this, loadOutlookContacts);
         }
 
         internal static void LogError(string message, System.Exception ex)
@@ -1013,7 +1013,7 @@ namespace com.daldator.eqall.windows.Services
         public event EventHandler<bool> AccountRegistered;
         public event EventHandler<bool> AccountUnregistered;
         public event EventHandler<DefaultAccountChangedEventArgs> DefaultAccountChanged;
-        public event EventHandler<bool> LoadOulookContactsChanged;
+        public event EventHandler<bool> LoadOutlookContactsChanged;
         public event EventHandler<Account> ConfigurationUpdated;
         public event EventHandler<ContactStatusChangedEventArgs> OnContactOnlineStatusChanged;
 

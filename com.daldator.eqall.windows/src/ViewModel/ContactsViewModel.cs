@@ -1444,7 +1444,7 @@ namespace com.daldator.eqall.windows.ViewModel
             _contactsService.DefaultNumbersOptionUpdated += ContactDefaultNumberUpdated;
             ServiceManager.Instance.PhonebookRequestCompleted += OnPhonebookRequestCompleted;
             ServiceManager.Instance.DefaultAccountChanged += OnAccountChanged;
-            ServiceManager.Instance.LoadOulookContactsChanged += OnLoadOutlookContactsChanged;
+            ServiceManager.Instance.LoadOutlookContactsChanged += OnLoadOutlookContactsChanged;
             ServiceManager.Instance.OnContactOnlineStatusChanged += OnContactOnlineStatusChanged;
         }
 
@@ -1462,7 +1462,7 @@ namespace com.daldator.eqall.windows.ViewModel
             _contactsService.DefaultNumbersOptionUpdated -= ContactDefaultNumberUpdated;
             ServiceManager.Instance.PhonebookRequestCompleted -= OnPhonebookRequestCompleted;
             ServiceManager.Instance.DefaultAccountChanged -= OnAccountChanged;
-            ServiceManager.Instance.LoadOulookContactsChanged -= OnLoadOutlookContactsChanged;
+            ServiceManager.Instance.LoadOutlookContactsChanged -= OnLoadOutlookContactsChanged;
             ServiceManager.Instance.OnContactOnlineStatusChanged -= OnContactOnlineStatusChanged;
         }
         #endregion

@@ -529,7 +529,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
         private void InterceptCallRequested(object sender, InterceptCallEventArgs e)
         {
-            ServiceManager.Instance.InterceptCall(e.DialString, e.Recplaces, App.DefaultAccount);
+            ServiceManager.Instance.InterceptCall(e.DialString, e.Replaces, App.DefaultAccount);
         }
 
         /// <summary>
