@@ -943,7 +943,7 @@ namespace com.daldator.eqall.windows
             _mainViewModel.IsDialpadOpened = true;
         }
 
-        public void CloseMeunAnimated()
+        public void CloseMenuAnimated()
         {
         }
 

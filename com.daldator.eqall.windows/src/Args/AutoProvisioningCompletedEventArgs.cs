@@ -10,9 +10,9 @@ namespace com.daldator.eqall.windows.Args
     /// </summary>
     public class AutoProvisioningCompletedEventArgs : EventArgs
     {
-        public AutoProvisioningCompletedEventArgs(bool isSucces)
+        public AutoProvisioningCompletedEventArgs(bool isSuccess)
         {
-            IsSuccess = isSucces;
+            IsSuccess = isSuccess;
         }
 
         public string ErrorMessage { get; set; }

@@ -10,9 +10,9 @@ namespace com.daldator.eqall.windows.Args
     /// </summary>
     public class PhonebookRequestCompletedEventArgs : EventArgs
     {
-        public PhonebookRequestCompletedEventArgs(bool isSucces)
+        public PhonebookRequestCompletedEventArgs(bool isSuccess)
         {
-            IsSuccess = isSucces;
+            IsSuccess = isSuccess;
         }
 
         public string ErrorMessage { get; set; }

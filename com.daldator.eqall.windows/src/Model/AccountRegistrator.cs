@@ -222,7 +222,7 @@ namespace com.daldator.eqall.windows.Model
 			}
 		}
 
-		private void LinphoneServiceOnRegistrationStartSucceded(object sender, LinphoneConfiguration e)
+		private void LinphoneServiceOnRegistrationStartSucceeded(object sender, LinphoneConfiguration e)
 		{
 			// Start events are broadcast for all lines. Reference or value equality with this
 			// line's config filters them.
@@ -719,7 +719,7 @@ namespace com.daldator.eqall.windows.Model
 			}
 		}
 
-		internal void OnSubscripionStateChanged(Event eventOrigin, SubscriptionState state)
+		internal void OnSubscriptionStateChanged(Event eventOrigin, SubscriptionState state)
 		{
 			Console.WriteLine($"Sub State Changed: {eventOrigin.Name} {eventOrigin.Resource.Username}@{eventOrigin.Resource.Domain} {state}");
 			lock (_subscriptionList)
@@ -1292,7 +1292,7 @@ namespace com.daldator.eqall.windows.Model
 			ServiceManager.Instance.AccountService.OnAccountActivityChanged += OnAccountActivityChanged;
 
 			ls.RegistrationStartFailed += LinphoneServiceOnRegistrationStartFailed;
-			ls.RegistrationStartSucceeded += LinphoneServiceOnRegistrationStartSucceded;
+			ls.RegistrationStartSucceeded += LinphoneServiceOnRegistrationStartSucceeded;
 
 			ls.OnMWIReceivedEvent += LinphoneServiceOnMWIReceived;
 			ls.NotifyReceivedEvent += LinphoneServiceOnNotifyReceived;
@@ -1310,7 +1310,7 @@ namespace com.daldator.eqall.windows.Model
 			ServiceManager.Instance.AccountService.OnAccountActivityChanged -= OnAccountActivityChanged;
 
 			ls.RegistrationStartFailed -= LinphoneServiceOnRegistrationStartFailed;
-			ls.RegistrationStartSucceeded -= LinphoneServiceOnRegistrationStartSucceded;
+			ls.RegistrationStartSucceeded -= LinphoneServiceOnRegistrationStartSucceeded;
 
 			ls.OnMWIReceivedEvent -= LinphoneServiceOnMWIReceived;
 			ls.NotifyReceivedEvent -= LinphoneServiceOnNotifyReceived;

@@ -40,7 +40,7 @@ namespace com.daldator.eqall.windows.Services
         {
             get;
         }
-        public bool NetworkRecachable
+        public bool NetworkReachable
         {
             get;
             private set;
@@ -387,7 +387,7 @@ namespace com.daldator.eqall.windows.Services
             registrator.ConfigurationUpdated += OnConfigurationUpdated;
             // The registrator is given the current reachability before its register task is
             // scheduled, so it starts from the right network state.
-            registrator.NetworkStateChanged(this.NetworkRecachable);
+            registrator.NetworkStateChanged(this.NetworkReachable);
             AccountRegistratorList.Add(registrator);
             // When the first registrator is added, its account becomes the default. Later
             // additions leave the default alone.
@@ -400,8 +400,8 @@ namespace com.daldator.eqall.windows.Services
 
         private void OnLinphoneConnectivityChanged(bool reachable)
         {
-            NetworkRecachable = LinphoneService.IsNetworkReachable();
-            LOG.Info($@"### Network Connectivity is {(NetworkRecachable ? "UP" : "DOWN")} {Tools.ToEpoch(DateTime.Now, DateTimeKind.Local)}");
+            NetworkReachable = LinphoneService.IsNetworkReachable();
+            LOG.Info($@"### Network Connectivity is {(NetworkReachable ? "UP" : "DOWN")} {Tools.ToEpoch(DateTime.Now, DateTimeKind.Local)}");
         }
 
         private void OnGlobalStateChanged(GlobalState state)
@@ -533,7 +533,7 @@ namespace com.daldator.eqall.windows.Services
 
             if (registrator != null)
             {
-                registrator.OnSubscripionStateChanged(args.EventOrigin, args.State);
+                registrator.OnSubscriptionStateChanged(args.EventOrigin, args.State);
             }
 
             if (args.EventOrigin.Name == "presence" && (args.State == SubscriptionState.Deleted
@@ -570,7 +570,7 @@ namespace com.daldator.eqall.windows.Services
         private void OnAccountsServiceStarted(object sender, EventArgs args)
         {
             Console.WriteLine("OnAccountService Started");
-            NetworkRecachable = LinphoneService.IsNetworkReachable();
+            NetworkReachable = LinphoneService.IsNetworkReachable();
             AccountServiceStopped = false;
             string defaultAccount = ConfigurationService.Get(ConfSection.Main, ConfEntry.DefaultAccount, string.Empty);
             List<Account> accounts = AccountService.GetAccountsList();
@@ -592,8 +592,8 @@ namespace com.daldator.eqall.windows.Services
                 registrator.RegistrationCompleted += OnAccountRegistered;
                 registrator.UnregistrationCompleted += OnAccountUnregistered;
                 registrator.ConfigurationUpdated += OnConfigurationUpdated;
-                registrator.NetworkStateChanged(NetworkRecachable);
-                if (NetworkRecachable)
+                registrator.NetworkStateChanged(NetworkReachable);
+                if (NetworkReachable)
                 {
                     registrator.RequestConfiguration();
                     registrator.RequestPhonebook();

@@ -121,8 +121,8 @@ namespace com.daldator.eqall.windows.ViewModel
         public CallsViewModel()
         {            
             timerCall = new System.Timers.Timer { Interval = 1000 };
-            timerCall.Elapsed += new ElapsedEventHandler(OnUpdatecallTimer);
-            deferredHideTimer.Tick += DeferedHideOnError;
+            timerCall.Elapsed += new ElapsedEventHandler(OnUpdateCallTimer);
+            deferredHideTimer.Tick += DeferredHideOnError;
 
             // Setup UI List of participants
             _participantsView = CollectionViewSource.GetDefaultView(Participants);
@@ -875,7 +875,7 @@ namespace com.daldator.eqall.windows.ViewModel
                         callViewModel.IsForeground = true;
                         UpdateParticipants();
                     }
-                    OnCallStateRemotePauseing(callViewModel);
+                    OnCallStateRemotePausing(callViewModel);
                     break;
                 case CallState.OutgoingPaused:
                     OnCallStateRemotePaused(callViewModel);
@@ -991,7 +991,7 @@ namespace com.daldator.eqall.windows.ViewModel
         /// </summary>
         /// <returns>The count of calls left.</returns>
         /// <param name="callViewModel">Call module.</param>
-        internal int RemoveCalViewModel(CallViewModel callViewModel)
+        internal int RemoveCallViewModel(CallViewModel callViewModel)
         {
             LOG.Debug("RemoveCall " + callViewModel.GetHashCode());
             int remainCallsCount = 0;
@@ -1447,7 +1447,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 lock(deferredLock)
                 {
                     // The failed call is not removed right away. It is queued and removed by
-                    // DeferedHideOnError once the timer elapses, which keeps the error state
+                    // DeferredHideOnError once the timer elapses, which keeps the error state
                     // visible meanwhile.
                     errorCallQueue.Enqueue(callViewModel);
 
@@ -1476,7 +1476,7 @@ namespace com.daldator.eqall.windows.ViewModel
             bool isTimedout = false;
             callViewModel.OnClosed(ref isTimedout, call.LinphoneMessage, call.SipErrorCode, true);
 
-            // Queued like a failed call, so DeferedHideOnError removes it once the timer elapses.
+            // Queued like a failed call, so DeferredHideOnError removes it once the timer elapses.
             lock (deferredLock)
             {
                 errorCallQueue.Enqueue(callViewModel);
@@ -1499,7 +1499,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 lock (deferredLock)
                 {
                     // When the deferred hide timer is already running, CallViewDestroyed is left
-                    // to DeferedHideOnError, so the view is not destroyed while a failed call is
+                    // to DeferredHideOnError, so the view is not destroyed while a failed call is
                     // still showing its error.
                     if (deferredHideTimer != null && !deferredHideTimer.IsEnabled)
                     {                 
@@ -1523,7 +1523,7 @@ namespace com.daldator.eqall.windows.ViewModel
 
             // Removing the call may reassign ForegroundCall to the first remaining call. The
             // InProgress check below reads that new foreground call.
-            int vmCount = RemoveCalViewModel(callViewModel);
+            int vmCount = RemoveCallViewModel(callViewModel);
             UpdateParticipants();
 
             bool nextItemInProgress = false;
@@ -1595,7 +1595,7 @@ namespace com.daldator.eqall.windows.ViewModel
             OnCallRemotePaused?.Invoke(this, callViewModel);            
         }
 
-        private void OnCallStateRemotePauseing(CallViewModel callViewModel)
+        private void OnCallStateRemotePausing(CallViewModel callViewModel)
         {
             // do nothing
         }
@@ -1700,7 +1700,7 @@ namespace com.daldator.eqall.windows.ViewModel
         /// is raised only once the queue is empty; otherwise the timer is re-armed for the next
         /// entry.
         /// </summary>
-        private void DeferedHideOnError(object sender, EventArgs e)
+        private void DeferredHideOnError(object sender, EventArgs e)
         {
             lock (deferredLock)
             {
@@ -1709,7 +1709,7 @@ namespace com.daldator.eqall.windows.ViewModel
                 // Dequeue throws if the queue is empty. The timer is only started right after an
                 // Enqueue, so each tick expects at least one entry.
                 CallViewModel vm = errorCallQueue.Dequeue();
-                RemoveCalViewModel(vm);
+                RemoveCallViewModel(vm);
                 UpdateParticipants();
                 
                 if (errorCallQueue.Count == 0)
@@ -1936,10 +1936,10 @@ namespace com.daldator.eqall.windows.ViewModel
 
         public ActionCommand SendMessageCommand
         {
-            get { return new ActionCommand(SendMessageAction, CanSendMessagee); }
+            get { return new ActionCommand(SendMessageAction, CanSendMessage); }
         }
 
-        private bool CanSendMessagee(object arg)
+        private bool CanSendMessage(object arg)
         {
             return NotServiceCall(ForegroundCall);
         }
@@ -1994,13 +1994,13 @@ namespace com.daldator.eqall.windows.ViewModel
         /// property changes, because bindings and the participant collection belong to the UI
         /// thread.
         /// </summary>
-        void OnUpdatecallTimer(object sender, ElapsedEventArgs e)
+        void OnUpdateCallTimer(object sender, ElapsedEventArgs e)
         {
             // call the event from dispatcher thread
             if (ServiceManager.Instance.Dispatcher != null && ServiceManager.Instance.Dispatcher.Thread != Thread.CurrentThread)
             {
                 ServiceManager.Instance.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
-                    (EventHandler<ElapsedEventArgs>)OnUpdatecallTimer, sender, e);
+                    (EventHandler<ElapsedEventArgs>)OnUpdateCallTimer, sender, e);
                 return;
             }
 

@@ -56,7 +56,7 @@ namespace com.daldator.eqall.windows.Views
             {
                 if (!IsVisible || ctrlCall.CallModel == null)
                     return;
-                OnConncted(this, ctrlCall.CallModel);
+                OnConnected(this, ctrlCall.CallModel);
                 OnStreamsRunning(this, ctrlCall.CallModel);
             }));
         }
@@ -295,7 +295,7 @@ namespace com.daldator.eqall.windows.Views
         /// Stream modifiers are enabled only for outgoing calls; StreamsRunning enables them for
         /// every call.
         /// </summary>
-        private void OnConncted(object sender, CallViewModel callViewModel)
+        private void OnConnected(object sender, CallViewModel callViewModel)
         {   
             ctrlCall.SetCallViewModel(callViewModel);
 
@@ -576,7 +576,7 @@ namespace com.daldator.eqall.windows.Views
 
         public void SubscribeForCallsEvents(CallsViewModel callsModel)
         {
-            callsModel.OnCallConnected += OnConncted;
+            callsModel.OnCallConnected += OnConnected;
             callsModel.OnCallStreamsRunning += OnStreamsRunning;
             callsModel.OnCallRemotePaused += OnRemotePaused;
             callsModel.OnCallResumed += OnResumed;
@@ -600,7 +600,7 @@ namespace com.daldator.eqall.windows.Views
 
         public void UnsubscribeFromCallsEvents(CallsViewModel callsModel)
         {
-            callsModel.OnCallConnected -= OnConncted;
+            callsModel.OnCallConnected -= OnConnected;
             callsModel.OnCallStreamsRunning -= OnStreamsRunning;
             callsModel.OnCallRemotePaused -= OnRemotePaused;
             callsModel.OnCallResumed -= OnResumed;
